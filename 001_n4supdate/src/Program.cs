@@ -122,7 +122,7 @@ namespace n4supdate
                     // A copy of the replaced config is kept beside the app because update.old is
                     // deleted next; the catch covers runs that did not replace it, or where the
                     // .old copy already exists, since File.Copy without overwrite throws then.
-                    File.Copy(Environment.CurrentDirectory + @"\update.old\melnevel.exe.config", Environment.CurrentDirectory + @"\nobdelix.exe.config.old");
+                    File.Copy(Environment.CurrentDirectory + @"\update.old\melnevel.exe.config", Environment.CurrentDirectory + @"\melnevel.exe.config.old");
                 }
                 catch { }
 
