@@ -304,7 +304,6 @@ namespace melnevel {
             ExcelPackage exc = null;
             ExcelWorksheet ws = null;
 
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
             if (i == 3) {
                 doc.PageLayout.Orientation = Xceed.Document.NET.Orientation.Landscape;
                 exc = new ExcelPackage();

@@ -298,7 +298,7 @@ namespace melnevel
     }
     private Document getDoc(string hash,string fn)
     {
-      return Documente.Where<Document>(s => s.hash == hash).DefaultIfEmpty(null).FirstOrDefault();
+      return Documente.Where<Document>(s => s.hash == hash).FirstOrDefault();
     }
 
     public bool getXmlFromDoc(Document d,string filename)
@@ -403,15 +403,15 @@ namespace melnevel
               PdfDictionary embedded = null;
               PdfDictionary filespec = null;
               PdfDictionary refs = null;
-              PRStream stream = null;
+              PrStream stream = null;
 
-              catalog = (PdfDictionary)PdfReader.GetPdfObject(reader.Catalog.Get(PdfName.NAMES));
+              catalog = (PdfDictionary)PdfReader.GetPdfObject(reader.Catalog.Get(PdfName.Names));
               if (catalog != null) {
-                names = (PdfDictionary)PdfReader.GetPdfObject(catalog.Get(PdfName.EMBEDDEDFILES));
+                names = (PdfDictionary)PdfReader.GetPdfObject(catalog.Get(PdfName.Embeddedfiles));
                 if (names != null && names.Keys.Count > 0)
                 {
                   // check each name
-                  PdfArray a = names.GetAsArray(PdfName.NAMES);
+                  PdfArray a = names.GetAsArray(PdfName.Names);
                   for (int j = 0; j < a.Size; j++) 
                   {
                     j++; //skip ahead to the value - this will normally be an IndirectReference (at least, with iText)
@@ -420,7 +420,7 @@ namespace melnevel
   
                     foreach(PdfName refKey in refs.Keys)
                     {
-                      stream = (PRStream)PdfReader.GetPdfObject(refs.GetAsIndirectObject(refKey));
+                      stream = (PrStream)PdfReader.GetPdfObject(refs.GetAsIndirectObject(refKey));
                       String attachment = filespec.GetAsString(refKey).ToString();
 
                       if(Path.GetExtension(attachment).ToUpper()==".XML")
@@ -839,8 +839,8 @@ namespace melnevel
               {
                 var message = new MimeMessage();
                 message.Subject = "Erori semnare in sesiunea de depunere "+DateTime.Now.ToString("dd.MM.yyyy HH:mm");
-                message.From.Add(new MailboxAddress(mailuser.Trim()));
-                foreach(string hs in kv.Key.Trim().Split(';')) message.To.Add(new MailboxAddress(hs.Trim()));
+                message.From.Add(new MailboxAddress("", mailuser.Trim()));
+                foreach(string hs in kv.Key.Trim().Split(';')) message.To.Add(new MailboxAddress("", hs.Trim()));
 
                 
                 var bodyBuilder = new BodyBuilder();
@@ -986,15 +986,15 @@ namespace melnevel
               PdfDictionary names = null;
               PdfDictionary filespec = null;
               PdfDictionary refs = null;
-              PRStream stream = null;
+              PrStream stream = null;
 
-              catalog = (PdfDictionary)PdfReader.GetPdfObject(reader.Catalog.Get(PdfName.NAMES));
+              catalog = (PdfDictionary)PdfReader.GetPdfObject(reader.Catalog.Get(PdfName.Names));
               if (catalog != null)
               {
-                names = (PdfDictionary)PdfReader.GetPdfObject(catalog.Get(PdfName.EMBEDDEDFILES));
+                names = (PdfDictionary)PdfReader.GetPdfObject(catalog.Get(PdfName.Embeddedfiles));
                 if (names != null)
                 {
-                  PdfArray a = names.GetAsArray(PdfName.NAMES);
+                  PdfArray a = names.GetAsArray(PdfName.Names);
                   for (int j = 0; j < a.Size; j++)
                   {
                     j++;
@@ -1002,7 +1002,7 @@ namespace melnevel
                     refs = filespec.GetAsDict(PdfName.EF);
                     foreach(PdfName refKey in refs.Keys)
                     {
-                      stream = (PRStream)PdfReader.GetPdfObject(refs.GetAsIndirectObject(refKey));
+                      stream = (PrStream)PdfReader.GetPdfObject(refs.GetAsIndirectObject(refKey));
                       String attachment = filespec.GetAsString(refKey).ToString();
                       byte[] b = PdfReader.GetStreamBytes(stream);
                       if(Path.GetExtension(attachment).ToUpper().Contains("XML"))
@@ -1291,8 +1291,8 @@ namespace melnevel
                 {
                   var message = new MimeMessage();
                   message.Subject = "Raport depuneri pentru responsabil "+k[0]+" ("+DateTime.Now.ToString("dd.MM.yyyy HH:mm")+")";
-                  message.From.Add(new MailboxAddress(mailuser.Trim()));
-                  foreach(string hs in k[1].Trim().Split(';')) message.To.Add(new MailboxAddress(hs.Trim()));
+                  message.From.Add(new MailboxAddress("", mailuser.Trim()));
+                  foreach(string hs in k[1].Trim().Split(';')) message.To.Add(new MailboxAddress("", hs.Trim()));
 
                   var bodyBuilder = new BodyBuilder();
                   bodyBuilder.TextBody="Raportul sesiunii de depunere este atasat.";
@@ -1502,12 +1502,12 @@ namespace melnevel
                   string pdfText="";
                   try
                   {
-                    PdfReader reader = new PdfReader(d.fisier_recipisa);
+                    UglyToad.PdfPig.PdfDocument reader = UglyToad.PdfPig.PdfDocument.Open(d.fisier_recipisa);
                     for (int j = 1; j <= reader.NumberOfPages; j++)
                     {
-                      pdfText+=iTextSharp.text.pdf.parser.PdfTextExtractor.GetTextFromPage(reader, j);
+                      pdfText+=UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor.ContentOrderTextExtractor.GetText(reader.GetPage(j));
                     }
-                    reader.Close();
+                    reader.Dispose();
                   }
                   catch{d.recipisa = 3;d.stare="Recipisa descărcata. Eroare citire PDF.";}
 
@@ -1718,8 +1718,8 @@ namespace melnevel
                     string den="";if(Extra.cuiNuiInfo.cuiInfo.ContainsKey(kv.Key)) den=Extra.cuiNuiInfo.cuiInfo[kv.Key].denumire;int cnt=0;
                     message.Subject = "OP ale "+den+" ("+DateTime.Now.ToString("dd.MM.yyyy HH:mm")+")";
                     
-                    message.From.Add(new MailboxAddress(mailuser.Trim()));
-                    foreach(string hs in Extra.cuiNuiInfo.cuiInfo[kv.Key].emailOp.Split(';')) message.To.Add(new MailboxAddress(hs.Trim()));
+                    message.From.Add(new MailboxAddress("", mailuser.Trim()));
+                    foreach(string hs in Extra.cuiNuiInfo.cuiInfo[kv.Key].emailOp.Split(';')) message.To.Add(new MailboxAddress("", hs.Trim()));
                     
                     var bodyBuilder = new BodyBuilder();
                     bodyBuilder.TextBody="OP-urile generate automat in urma descarcarii recipiselor sunt atasate.";
@@ -1762,8 +1762,8 @@ namespace melnevel
             {
               var message = new MimeMessage();
               message.Subject = "Sesiune descărcări recipise - "+DateTime.Now.ToString("dd.MM.yyyy HH:mm");
-              message.From.Add(new MailboxAddress(Extra.userMail.Trim()));
-              message.To.Add(new MailboxAddress(Extra.userMail.Trim()));
+              message.From.Add(new MailboxAddress("", Extra.userMail.Trim()));
+              message.To.Add(new MailboxAddress("", Extra.userMail.Trim()));
               var bodyBuilder = new BodyBuilder();
               bodyBuilder.HtmlBody="Rezumatul sesiunii de descarcare recipise, "+DateTime.Now.ToString("dd.MM.yyyy HH:mm")+": <br><br>";
               bodyBuilder.HtmlBody+="<table style='border-collapse: collapse;' cellpadding='5' border=1>"+"<thead><tr>"+
@@ -1798,8 +1798,8 @@ namespace melnevel
               var message = new MimeMessage();
               message.Subject = "Sesiune descărcări recipise, responsabil "+k[0]+", "+DateTime.Now.ToString("dd.MM.yyyy HH:mm");
               
-              message.From.Add(new MailboxAddress(Extra.userMail.Trim()));
-              foreach(string hs in k[1].Trim().Split(';')) message.To.Add(new MailboxAddress(hs.Trim()));
+              message.From.Add(new MailboxAddress("", Extra.userMail.Trim()));
+              foreach(string hs in k[1].Trim().Split(';')) message.To.Add(new MailboxAddress("", hs.Trim()));
 
               var bodyBuilder = new BodyBuilder();
               bodyBuilder.HtmlBody="Rezumatul sesiunii de descarcare recipise, responsabil"+k[0]+", "+DateTime.Now.ToString("dd.MM.yyyy HH:mm")+": <br><br>";

@@ -663,9 +663,9 @@ namespace melnevel
                                 {
                                     var m = new MimeMessage();
                                     m.Subject = "Documente SPV - responsabil " + d.Key + " (" + DateTime.Now.ToString("dd.MM.yyyy HH:mm") + ")";
-                                    m.From.Add(new MailboxAddress(email.Trim()));
+                                    m.From.Add(new MailboxAddress("", email.Trim()));
                                     foreach (var emaddress in Extra.responsabilEmail[d.Key].Split(';'))
-                                        m.To.Add(new MailboxAddress(emaddress.Trim()));
+                                        m.To.Add(new MailboxAddress("", emaddress.Trim()));
 
 
                                     var bodyBuilder = new BodyBuilder();
@@ -700,9 +700,9 @@ namespace melnevel
                                     if (Extra.cuiNuiInfo.cuiInfo.ContainsKey(d.Key))
                                         eName = Extra.cuiNuiInfo.cuiInfo[d.Key].denumire;
                                     m.Subject = "Documente SPV ale " + eName + " (" + DateTime.Now.ToString("dd.MM.yyyy HH:mm") + ")";
-                                    m.From.Add(new MailboxAddress(email.Trim()));
+                                    m.From.Add(new MailboxAddress("", email.Trim()));
                                     foreach (var emaddress in Extra.cuiNuiInfo.cuiInfo[d.Key].emailSpv.Split(';'))
-                                        m.To.Add(new MailboxAddress(emaddress.Trim()));
+                                        m.To.Add(new MailboxAddress("", emaddress.Trim()));
 
 
                                     var bodyBuilder = new BodyBuilder();

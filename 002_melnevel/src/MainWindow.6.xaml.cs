@@ -161,9 +161,6 @@ namespace melnevel
             var saveFileDialog = new SaveFileDialog();
             saveFileDialog.CheckPathExists = true;
             saveFileDialog.Filter = "XLSX|*.xlsx";
-            // EPPlus needs a license context before an ExcelPackage is created. This handler sets
-            // it, and ExportXLS does not.
-            OfficeOpenXml.ExcelPackage.LicenseContext = OfficeOpenXml.LicenseContext.Commercial;
             using (var package = new ExcelPackage())
             {
                 var worksheet = package.Workbook.Worksheets.Add("obdelix");

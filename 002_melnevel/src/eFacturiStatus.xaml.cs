@@ -106,8 +106,8 @@ namespace melnevel
                     colWidth[3] = 14.0F;
                     colWidth[4] = 30.0F;
                     iTextSharp.text.Rectangle pgSize = PageSize.GetRectangle("A4");
-                    pgSize = new iTextSharp.text.Rectangle(pgSize.Height, pgSize.Width, 90);
-                    using (Document doc = new Document(pgSize, 10, 10, 10, 10))
+                    pgSize = pgSize.Rotate();
+                    using (iTextSharp.text.Document doc = new iTextSharp.text.Document(pgSize, 10, 10, 10, 10))
                     {
                         PdfWriter writer = PdfWriter.GetInstance(doc, fs);
                         if (!doc.IsOpen())
@@ -180,29 +180,29 @@ namespace melnevel
                         mainTable.AddCell(sctInvoice);
 
                         div.KeepTogether = true;
-                        div.AddElement(new Paragraph("Raport eFactura " + startAt, new Font(Font.FontFamily.TIMES_ROMAN, 14, Font.NORMAL)));
+                        div.AddElement(new Paragraph("Raport eFactura " + startAt, new Font(Font.TIMES_ROMAN, 14, Font.NORMAL)));
                         div.AddElement(new Paragraph("   "));
                         div.AddElement(mainTable);
                         if (cancel)
                         {
-                            div.AddElement(new Paragraph("Procesul a fost anulat de utilizator", new Font(Font.FontFamily.TIMES_ROMAN, 14, Font.NORMAL)));
+                            div.AddElement(new Paragraph("Procesul a fost anulat de utilizator", new Font(Font.TIMES_ROMAN, 14, Font.NORMAL)));
                             div.AddElement(new Paragraph("   "));
                         }
-                        div.AddElement(new Paragraph("Total documente procesate: " + totalProcesate, new Font(Font.FontFamily.TIMES_ROMAN, 14, Font.NORMAL)));
+                        div.AddElement(new Paragraph("Total documente procesate: " + totalProcesate, new Font(Font.TIMES_ROMAN, 14, Font.NORMAL)));
                         div.AddElement(new Paragraph("   "));
                         if (_download)
-                            div.AddElement(new Paragraph("Total descarcate: " + totalDescarcarcate, new Font(Font.FontFamily.TIMES_ROMAN, 14, Font.NORMAL)));
+                            div.AddElement(new Paragraph("Total descarcate: " + totalDescarcarcate, new Font(Font.TIMES_ROMAN, 14, Font.NORMAL)));
                         else
-                            div.AddElement(new Paragraph("Total incarcate: " + totalIncarcate, new Font(Font.FontFamily.TIMES_ROMAN, 14, Font.NORMAL)));
+                            div.AddElement(new Paragraph("Total incarcate: " + totalIncarcate, new Font(Font.TIMES_ROMAN, 14, Font.NORMAL)));
                         div.AddElement(new Paragraph("   "));
-                        div.AddElement(new Paragraph("Lipsa index ANAF: " + totalFaraId, new Font(Font.FontFamily.TIMES_ROMAN, 14, Font.NORMAL)));
+                        div.AddElement(new Paragraph("Lipsa index ANAF: " + totalFaraId, new Font(Font.TIMES_ROMAN, 14, Font.NORMAL)));
                         div.AddElement(new Paragraph("   "));
-                        div.AddElement(new Paragraph("Total erori: " + totalErori, new Font(Font.FontFamily.TIMES_ROMAN, 14, Font.NORMAL)));
+                        div.AddElement(new Paragraph("Total erori: " + totalErori, new Font(Font.TIMES_ROMAN, 14, Font.NORMAL)));
                         div.AddElement(new Paragraph("   "));
 
                         doc.Add(div);
 
-                        doc.CloseDocument();
+                        doc.Close();
                     }
             }
             }));
@@ -664,8 +664,8 @@ namespace melnevel
 
                                     var message = new MimeMessage();
                                     message.Subject = "Documente e-Facturi TRIMISE - responsabil " + contactPerson + " (" + xxx + ")";
-                                    message.From.Add(new MailboxAddress(spvMailUser.Trim()));
-                                    message.To.Add(new MailboxAddress(mailUser.Trim()));
+                                    message.From.Add(new MailboxAddress("", spvMailUser.Trim()));
+                                    message.To.Add(new MailboxAddress("", mailUser.Trim()));
 
                                     var bodyBuilder = new BodyBuilder();
                                     bodyBuilder.HtmlBody = "Buna ziua.<br><br>\r\n\r\nAcest email contine o arhiva zip cu toate e-Facturile TRIMISE care au fost descarcate in sesiunea " + xxx + ", grupate per responsabil.\r\nSperam sa va fie de folos,<br>\r\n\r\nEchipa obdelix\r\n<br><br>\r\n";
@@ -716,8 +716,8 @@ namespace melnevel
 
                                     var message = new MimeMessage();
                                     message.Subject = "Documente e-Facturi PRIMITE - responsabil " + contactPerson + " (" + xxx + ")";
-                                    message.From.Add(new MailboxAddress(spvMailUser.Trim()));
-                                    message.To.Add(new MailboxAddress(mailUser.Trim()));
+                                    message.From.Add(new MailboxAddress("", spvMailUser.Trim()));
+                                    message.To.Add(new MailboxAddress("", mailUser.Trim()));
 
                                     var bodyBuilder = new BodyBuilder();
                                     bodyBuilder.HtmlBody = "Buna ziua.<br><br>\r\n\r\nAcest email contine o arhiva zip cu toate e-Facturile PRIMITE care au fost descarcate in sesiunea " + xxx + ", grupate per responsabil.\r\nSperam sa va fie de folos,<br>\r\n\r\nEchipa obdelix\r\n<br><br>\r\n";
@@ -768,9 +768,9 @@ namespace melnevel
 
                                     var message = new MimeMessage();
                                     message.Subject = "Documente e-Facturi TRIMISE  (" + xxx + ")";
-                                    message.From.Add(new MailboxAddress(spvMailUser.Trim()));
-                                    message.To.Add(new MailboxAddress(mailUser.Trim()));
-                                    message.Cc.Add(new MailboxAddress(mailCc.Trim()));
+                                    message.From.Add(new MailboxAddress("", spvMailUser.Trim()));
+                                    message.To.Add(new MailboxAddress("", mailUser.Trim()));
+                                    message.Cc.Add(new MailboxAddress("", mailCc.Trim()));
 
                                     var bodyBuilder = new BodyBuilder();
                                     bodyBuilder.HtmlBody = "Buna ziua.<br><br>\r\n\r\nAcest email contine o arhiva zip cu toate e-Facturile TRIMISE care au fost descarcate in sesiunea " + xxx + ".\r\nSperam sa va fie de folos,<br>\r\n\r\nEchipa obdelix\r\n<br><br>\r\n";
@@ -821,9 +821,9 @@ namespace melnevel
 
                                     var message = new MimeMessage();
                                     message.Subject = "Documente e-Facturi PRIMITE  (" + xxx + ")";
-                                    message.From.Add(new MailboxAddress(spvMailUser.Trim()));
-                                    message.To.Add(new MailboxAddress(mailUser.Trim()));
-                                    message.Cc.Add(new MailboxAddress(mailCc.Trim()));
+                                    message.From.Add(new MailboxAddress("", spvMailUser.Trim()));
+                                    message.To.Add(new MailboxAddress("", mailUser.Trim()));
+                                    message.Cc.Add(new MailboxAddress("", mailCc.Trim()));
 
                                     var bodyBuilder = new BodyBuilder();
                                     bodyBuilder.HtmlBody = "Buna ziua.<br><br>\r\n\r\nAcest email contine o arhiva zip cu toate e-Facturile PRIMITE care au fost descarcate in sesiunea " + xxx + ".\r\nSperam sa va fie de folos,<br>\r\n\r\nEchipa obdelix\r\n<br><br>\r\n";

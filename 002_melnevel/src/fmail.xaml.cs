@@ -56,12 +56,12 @@ namespace melnevel
                 {
                     var message = new MimeKit.MimeMessage();
                     message.Subject = tbSubiect.Text;
-                    message.From.Add(new MimeKit.MailboxAddress(email.Trim()));
+                    message.From.Add(new MimeKit.MailboxAddress("", email.Trim()));
                     // Several recipients are separated by ';', and each part is trimmed before it
                     // is added.
                     var lm = tbDestinatar.Text.Split(';');
                     foreach (var dest in lm)
-                        message.To.Add(new MimeKit.MailboxAddress(dest.Trim()));
+                        message.To.Add(new MimeKit.MailboxAddress("", dest.Trim()));
 
                     message.Body = new MimeKit.TextPart("plain")
                     {

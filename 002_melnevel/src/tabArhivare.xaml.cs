@@ -10,6 +10,7 @@ using Microsoft.Win32;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
 using System.IO;
+using SharpCompress.Writers;
 
 namespace melnevel
 {
@@ -767,11 +768,11 @@ namespace melnevel
             using (System.IO.FileStream stream = new System.IO.FileStream(pdfpath, System.IO.FileMode.Create))
             {
                 Rectangle pageSize = iTextSharp.text.PageSize.GetRectangle("A4");
-                // A4 is swapped to landscape by exchanging width and height. The third argument
-                // sets a 90 degree rotation.
-                pageSize = new Rectangle(pageSize.Height, pageSize.Width, 90);
+                // A4 is swapped to landscape by exchanging width and height, with a 90 degree
+                // rotation.
+                pageSize = pageSize.Rotate();
 
-                using (Document doc = new Document(pageSize, 10, 10, 10, 10))
+                using (iTextSharp.text.Document doc = new iTextSharp.text.Document(pageSize, 10, 10, 10, 10))
                 {
                     PdfWriter.GetInstance(doc, stream);
                     // The page must be open before elements are added.
@@ -834,7 +835,7 @@ namespace melnevel
 
                     tExterior.AddCell(nested);
                     divExterior.KeepTogether = true; // This is to keep the spaces title and total area together on the same afacere
-                    divExterior.AddElement(new Paragraph($"Raport arhivare {DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss")}", new Font(Font.FontFamily.TIMES_ROMAN, 16, Font.BOLD)));
+                    divExterior.AddElement(new Paragraph($"Raport arhivare {DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss")}", new Font(Font.TIMES_ROMAN, 16, Font.BOLD)));
                     divExterior.AddElement(new Paragraph("   "));
                     divExterior.AddElement(tExterior);
                     divExterior.AddElement(new Paragraph("   "));
@@ -886,7 +887,7 @@ namespace melnevel
                     doc.Add(divExterior);
 
 
-                    doc.CloseDocument();
+                    doc.Close();
                 }
             }
             // This opens the PDF with the default associated viewer.

@@ -242,11 +242,11 @@ namespace melnevel
                                                     denumire = Extra.cuiNuiInfo.cuiInfo[s].denumire;
                                                 }
                                                 message.Subject = "Raport Termene.ro ale " + denumire + " (" + DateTime.Now.ToString("dd.MM.yyyy HH:mm") + ")";
-                                                message.From.Add(new MimeKit.MailboxAddress(from.Trim()));
+                                                message.From.Add(new MimeKit.MailboxAddress("", from.Trim()));
                                                 // Recipients are separated by ';' in emailTermene;
                                                 // each part is trimmed and added as its own address.
                                                 foreach (string email in Extra.cuiNuiInfo.cuiInfo[s].emailTermene.Split(';'))
-                                                    message.To.Add(new MimeKit.MailboxAddress(email.Trim()));
+                                                    message.To.Add(new MimeKit.MailboxAddress("", email.Trim()));
 
                                                 var builder = new MimeKit.BodyBuilder();
                                                 builder.HtmlBody = @"Buna ziua.<br><br>
@@ -340,9 +340,9 @@ Echipa obdelix
 
                         var message = new MimeKit.MimeMessage();
                         message.Subject = "Test setari email";
-                        message.From.Add(new MimeKit.MailboxAddress(from.Trim()));
+                        message.From.Add(new MimeKit.MailboxAddress("", from.Trim()));
                         foreach (string email in from.Split(';'))
-                            message.To.Add(new MimeKit.MailboxAddress(email.Trim()));
+                            message.To.Add(new MimeKit.MailboxAddress("", email.Trim()));
                         _smtpClient.Send(message);
                         _smtpClient.Disconnect(true);
 
