@@ -35,7 +35,7 @@ namespace melnevel
         /// An empty emailDst keeps the reply button hidden; any other value shows it and is passed
         /// on as the mail destination.
         /// </summary>
-        public Raport(bool showCont, string _txt, bool showOpenFolder, string emailDst)
+        public Raport(bool showCont, string _txt, bool showOpenFolder = false, string emailDst = "")
         {
             cont = false;
             dst = emailDst;

@@ -365,7 +365,7 @@ namespace melnevel
                 bkgMesaje = selectedBkg;
         }
 
-        public void setSolicitariRunning(int b, bool withNotification)
+        public void setSolicitariRunning(int b, bool withNotification = true)
         {
             solicitariStatus = b;
             if (solicitariStatus == 0) 

@@ -58,6 +58,11 @@ namespace melnevel
             });
         }
 
+        public void setProgres(int total, int procesate)
+        {
+            setProgres(total, procesate, 0, true, -1);
+        }
+
         public void setProgres(int total, int procesate, int erori, bool withSummary)
         {
             setProgres(total, procesate, erori, withSummary, -1);
