@@ -1,6 +1,5 @@
 using Microsoft.Win32;
 using System;
-using System.Drawing.Printing;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -34,13 +33,8 @@ namespace melnevel
             cbAutoRecpInterval.Items.Add("5 minute");
             cbAutoRecpInterval.Items.Add("10 minute");
             cbAutoRecpInterval.Items.Add("15 minute");
-            // Same strings in the same order as the printer list of the settings tab, because the
-            // settings reload applies one index to both lists.
-            cbImprimanta.Items.Add("Fără imprimantă (alegere la tipărire)");
-            foreach (string printer in PrinterSettings.InstalledPrinters)
-            {
-                cbImprimanta.Items.Add(printer);
-            }
+            // The same list as the settings tab's (see tabSetari.incarcaImprimante).
+            tabSetari.incarcaImprimante(cbImprimanta);
 
             if ((string)Registry.GetValue(regPath, "cbAutoRecp", "") == "1")
             {
@@ -71,15 +65,6 @@ namespace melnevel
             if ((string)Registry.GetValue(regPath, "cbPrintPaginaAlba", "") == "1")
             {
                 cbPrintPaginaAlba.IsChecked = true;
-            }
-            string s = (string)Registry.GetValue(regPath, "imprimanta", "");
-            if (s == "")
-            {
-                cbImprimanta.SelectedIndex = 0;
-            }
-            else
-            {
-                cbImprimanta.SelectedItem = s;
             }
             lbDescarcarePath.Text = Extra.recipisePath;
             // Set last so the Click and SelectionChanged handlers skip writing while the controls

@@ -23,22 +23,7 @@ namespace melnevel
         public tabSetari()
         {
             InitializeComponent();
-            // Same strings in the same order as the printer list of the receipts tab, because the
-            // settings reload applies one index to both lists.
-            cbImprimanta.Items.Add("Fără imprimantă (alegere la tipărire)");
-            foreach (string printer in PrinterSettings.InstalledPrinters)
-            {
-                cbImprimanta.Items.Add(printer);
-            }
-            string s = (string)Registry.GetValue(regPath, "imprimanta", "");
-            if (s == "")
-            {
-                cbImprimanta.SelectedIndex = 0;
-            }
-            else
-            {
-                cbImprimanta.SelectedItem = s;
-            }
+            incarcaImprimante(cbImprimanta);
             if ((string)Registry.GetValue(regPath, "cbPrintPaginaAlba", "") == "1")
             {
                 cbPrintPaginaAlba.IsChecked = true;
@@ -53,7 +38,7 @@ namespace melnevel
             }
             tbSpvMailUser.Text = (string)Registry.GetValue(regPath, "SpvMailUser", "");
             tbSpvMailServer.Text = (string)Registry.GetValue(regPath, "SpvMailServer", "");
-            s = (string)Registry.GetValue(regPath, "SpvMailPass", "");
+            string s = (string)Registry.GetValue(regPath, "SpvMailPass", "");
             if (s != "")
             {
                 try
@@ -74,6 +59,29 @@ namespace melnevel
             // Set last so the Click and SelectionChanged handlers skip writing while the controls
             // are being filled from the registry.
             loaded = true;
+        }
+
+        /// <summary>
+        /// Fills a printer list and selects the saved printer. The receipts tab uses it too, so both
+        /// lists hold the same strings in the same order: the settings reload applies one index to
+        /// both.
+        /// </summary>
+        internal static void incarcaImprimante(ComboBox cb)
+        {
+            cb.Items.Add("Fără imprimantă (alegere la tipărire)");
+            foreach (string printer in PrinterSettings.InstalledPrinters)
+            {
+                cb.Items.Add(printer);
+            }
+            string s = (string)Registry.GetValue(regPath, "imprimanta", "");
+            if (s == "")
+            {
+                cb.SelectedIndex = 0;
+            }
+            else
+            {
+                cb.SelectedItem = s;
+            }
         }
 
         /// <summary>
