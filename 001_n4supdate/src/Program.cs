@@ -21,11 +21,15 @@ namespace n4supdate
                 L = Process.GetProcesses();
                 foreach(Process CP in L)
                 {
-                    if(CP.ProcessName=="melnevel")
+                    try
                     {
-                        K = true;
-                        CP.Kill();
+                        if(CP.ProcessName=="melnevel")
+                        {
+                            K = true;
+                            CP.Kill();
+                        }
                     }
+                    catch(InvalidOperationException) { } // the process ended after GetProcesses()
                 }
                 if(!K)
                 {
