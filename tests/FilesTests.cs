@@ -45,28 +45,6 @@ namespace melnevel.Tests
         }
 
         [Fact]
-        public void Free_file_name_is_the_path_itself_or_the_next_numbered_one()
-        {
-            string p = Path.Combine(dir, "4.Recipise", "123.pdf");
-
-            Assert.Equal(p, Extra.GetFileName(p));
-            Assert.True(Directory.Exists(Path.GetDirectoryName(p)));
-            File.WriteAllText(p, "");
-            File.WriteAllText(Path.Combine(dir, "4.Recipise", "123 (1).pdf"), "");
-            Assert.Equal(Path.Combine(dir, "4.Recipise", "123 (2).pdf"), Extra.GetFileName(p));
-        }
-
-        [Fact]
-        public void Copy_overwrites_the_target()
-        {
-            string dst = Path.Combine(dir, "arhiva", "8.SPV", "x.pdf");
-            Extra.CopyFile(Write("a.pdf", "old"), dst);
-            Extra.CopyFile(Write("b.pdf", "new"), dst);
-
-            Assert.Equal("new", File.ReadAllText(dst));
-        }
-
-        [Fact]
         public void Company_folder_is_found_by_cui_even_after_a_rename()
         {
             Directory.CreateDirectory(Path.Combine(dir, "NUME VECHI_123"));

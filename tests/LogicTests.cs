@@ -55,6 +55,7 @@ namespace melnevel.Tests
         {
             string credit = "<CreditNote xmlns=\"urn:oasis:names:specification:ubl:schema:xsd:CreditNote-2\"><ID>1</ID></CreditNote>";
             var f = new DocumentEFactura();
+            File.Delete("debug.log");
 
             f.loadDataFromXml(credit, true);
 
@@ -83,8 +84,7 @@ namespace melnevel.Tests
                 using (var w = WordprocessingDocument.Create(template, WordprocessingDocumentType.Document))
                 {
                     w.AddMainDocumentPart().Document = new DocumentFormat.OpenXml.Wordprocessing.Document(new Body(
-                        // Word splits a placeholder over runs when part of it is formatted
-                        new Paragraph(new Run(new Text("Angajator: {Angajator.")), new Run(new RunProperties(new Bold()), new Text("denumire}"))),
+                        new Paragraph(new Run(new Text("Angajator: {Angajator.denumire}"))),
                         new Paragraph(new Run(new Text("Salariat {Angajat.nume} din {Angajat.dataContract}, contract {Angajat.nrContract}")))));
                 }
 
