@@ -26,13 +26,10 @@ namespace CefSharp
 
     public class FrameLoadEndEventArgs : EventArgs
     {
-        public FrameLoadEndEventArgs(IBrowser browser, IFrame frame)
+        public FrameLoadEndEventArgs(IFrame frame)
         {
-            Browser = browser;
             Frame = frame;
         }
-
-        public IBrowser Browser { get; private set; }
 
         public IFrame Frame { get; private set; }
     }
@@ -44,9 +41,8 @@ namespace CefSharp
         void Continue(string downloadPath, bool showDialog);
     }
 
-    public interface IDownloadItemCallback : IDisposable
+    public interface IDownloadItemCallback
     {
-        bool IsDisposed { get; }
     }
 
     public interface IDownloadHandler

@@ -46,7 +46,7 @@ namespace CefSharp.Wpf
             source = loading;
             loading.ContinueWith(t => Dispatcher.BeginInvoke(new Action(() =>
             {
-                FrameLoadEnd?.Invoke(this, new FrameLoadEndEventArgs(new Browser(), new Frame(true)));
+                FrameLoadEnd?.Invoke(this, new FrameLoadEndEventArgs(new Frame(true)));
             })));
         }
 
@@ -82,10 +82,6 @@ namespace CefSharp.Wpf
         private static void OnIsBrowserInitializedChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             ((ChromiumWebBrowser)d).IsBrowserInitializedChanged?.Invoke(d, e);
-        }
-
-        private class Browser : IBrowser
-        {
         }
 
         private class Frame : IFrame

@@ -6,8 +6,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Xml;
 using System.Xml.Serialization;
-using UblSharp.CommonAggregateComponents;
-using UblSharp.UnqualifiedDataTypes;
 
 namespace UblSharp
 {
@@ -27,35 +25,51 @@ namespace UblSharp
     public class InvoiceType
     {
         [XmlElement(Namespace = Ubl.Cbc)]
-        public IdentifierType ID { get; set; }
+        public TextType ID { get; set; }
 
         [XmlElement(Namespace = Ubl.Cbc)]
         public DateType IssueDate { get; set; }
 
         [XmlElement(Namespace = Ubl.Cac)]
-        public SupplierPartyType AccountingSupplierParty { get; set; }
+        public PartyRole AccountingSupplierParty { get; set; }
 
         [XmlElement(Namespace = Ubl.Cac)]
-        public CustomerPartyType AccountingCustomerParty { get; set; }
+        public PartyRole AccountingCustomerParty { get; set; }
     }
 
-    internal static class Ubl
+    // The supplier and the customer: both hold the party under the same element.
+    public class PartyRole
     {
-        public const string Invoice = "urn:oasis:names:specification:ubl:schema:xsd:Invoice-2";
-        public const string Cac = "urn:oasis:names:specification:ubl:schema:xsd:CommonAggregateComponents-2";
-        public const string Cbc = "urn:oasis:names:specification:ubl:schema:xsd:CommonBasicComponents-2";
+        [XmlElement(Namespace = Ubl.Cac)]
+        public PartyType Party { get; set; }
     }
-}
 
-namespace UblSharp.UnqualifiedDataTypes
-{
-    public class IdentifierType
+    public class PartyType
     {
-        [XmlText]
-        public string Value { get; set; }
+        [XmlElement(Namespace = Ubl.Cac)]
+        public List<PartyTaxSchemeType> PartyTaxScheme { get; set; } = new List<PartyTaxSchemeType>();
+
+        [XmlElement(Namespace = Ubl.Cac)]
+        public List<PartyLegalEntityType> PartyLegalEntity { get; set; } = new List<PartyLegalEntityType>();
     }
 
-    public class NameType
+    public class PartyTaxSchemeType
+    {
+        [XmlElement(Namespace = Ubl.Cbc)]
+        public TextType CompanyID { get; set; }
+    }
+
+    public class PartyLegalEntityType
+    {
+        [XmlElement(Namespace = Ubl.Cbc)]
+        public TextType RegistrationName { get; set; }
+
+        [XmlElement(Namespace = Ubl.Cbc)]
+        public TextType CompanyID { get; set; }
+    }
+
+    // An element's text.
+    public class TextType
     {
         [XmlText]
         public string Value { get; set; }
@@ -66,54 +80,11 @@ namespace UblSharp.UnqualifiedDataTypes
         [XmlText(DataType = "date")]
         public DateTime Value { get; set; }
     }
-}
 
-namespace UblSharp.CommonAggregateComponents
-{
-    public class SupplierPartyType
+    internal static class Ubl
     {
-        [XmlElement(Namespace = Ubl.Cac)]
-        public PartyType Party { get; set; }
-    }
-
-    public class CustomerPartyType
-    {
-        [XmlElement(Namespace = Ubl.Cac)]
-        public PartyType Party { get; set; }
-    }
-
-    public class PartyType
-    {
-        private List<PartyTaxSchemeType> partyTaxScheme = new List<PartyTaxSchemeType>();
-        private List<PartyLegalEntityType> partyLegalEntity = new List<PartyLegalEntityType>();
-
-        [XmlElement(Namespace = Ubl.Cac)]
-        public List<PartyTaxSchemeType> PartyTaxScheme
-        {
-            get { return partyTaxScheme; }
-            set { partyTaxScheme = value; }
-        }
-
-        [XmlElement(Namespace = Ubl.Cac)]
-        public List<PartyLegalEntityType> PartyLegalEntity
-        {
-            get { return partyLegalEntity; }
-            set { partyLegalEntity = value; }
-        }
-    }
-
-    public class PartyTaxSchemeType
-    {
-        [XmlElement(Namespace = Ubl.Cbc)]
-        public IdentifierType CompanyID { get; set; }
-    }
-
-    public class PartyLegalEntityType
-    {
-        [XmlElement(Namespace = Ubl.Cbc)]
-        public NameType RegistrationName { get; set; }
-
-        [XmlElement(Namespace = Ubl.Cbc)]
-        public IdentifierType CompanyID { get; set; }
+        public const string Invoice = "urn:oasis:names:specification:ubl:schema:xsd:Invoice-2";
+        public const string Cac = "urn:oasis:names:specification:ubl:schema:xsd:CommonAggregateComponents-2";
+        public const string Cbc = "urn:oasis:names:specification:ubl:schema:xsd:CommonBasicComponents-2";
     }
 }

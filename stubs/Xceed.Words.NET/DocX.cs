@@ -48,11 +48,6 @@ namespace Xceed.Words.NET
             RegexOptions options = RegexOptions.None, object newFormatting = null, object matchFormatting = null,
             MatchFormattingOptions fo = MatchFormattingOptions.SubsetMatch)
         {
-            if (string.IsNullOrEmpty(searchValue))
-                throw new ArgumentException("searchValue cannot be null or empty.", "searchValue");
-            if (newValue == null)
-                throw new ArgumentException("newValue cannot be null.", "newValue");
-
             var regex = new Regex(Regex.Escape(searchValue), options);
             foreach (var root in Roots())
             {

@@ -12,7 +12,6 @@ namespace Xceed.Document.NET
 {
     public enum MatchFormattingOptions
     {
-        ExactMatch,
         SubsetMatch
     }
 
@@ -34,12 +33,6 @@ namespace Xceed.Document.NET
         // Setting the orientation swaps the page width and height of every section where it changes.
         public Orientation Orientation
         {
-            get
-            {
-                var size = Sections().First().GetFirstChild<W.PageSize>();
-                return size?.Orient != null && size.Orient.Value == W.PageOrientationValues.Landscape
-                    ? Orientation.Landscape : Orientation.Portrait;
-            }
             set
             {
                 foreach (var sect in Sections())
