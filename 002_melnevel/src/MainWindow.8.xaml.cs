@@ -113,6 +113,8 @@ namespace melnevel
             AddHandler(tabRobot.StartRobot, new RoutedEventHandler(OnStartRobot));
             AddHandler(tabSetari.ReloadSettings, new RoutedEventHandler(OnReloadSettings));
 
+            if (Extra.cuiNuiInfo.cuiInfo.Count == 0)
+                Extra.reloadCui();
             // Same filling as in OnModificareVector: "TOTI" first, then the responsible persons.
             TabVector.gdFlt.Tag = "isLoading";
             fltResponsabil.Items.Add("TOTI");

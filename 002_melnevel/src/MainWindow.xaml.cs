@@ -526,12 +526,12 @@ namespace melnevel
                         {
                             if (pos == 0 && Convert.ToInt32(elem) > 0)
                             {
-                                Application.Current.Dispatcher.Invoke(() =>
+                                Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                                 {
                                     newMessages = true;
 
                                     msjInfo.Visibility = Visibility.Visible;
-                                });
+                                }));
                             }
                             if (pos == 1 && elem != "")
                             {
@@ -549,10 +549,11 @@ namespace melnevel
                             if (pos == 5)
                             {
                                 string[] tmp = elem.Split(new char[] { '-' });
-                                Application.Current.Dispatcher.Invoke(() =>
+                                string statusDoc = "Documente în așteptare: " + tmp[0] + ", primite de la " + tmp[1] + " CUI";
+                                Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                                 {
-                                    this.tabDocumente.tbStatusDoc.Text = "Documente în așteptare: " + tmp[0] + ", primite de la " + tmp[1] + " CUI";
-                                });
+                                    this.tabDocumente.tbStatusDoc.Text = statusDoc;
+                                }));
 
                             }
                             pos++;
@@ -563,7 +564,7 @@ namespace melnevel
 
                     if (rssMsj != "")
                     {
-                        Application.Current.Dispatcher.Invoke(() =>
+                        Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                         {
                             FlowDocument offline = new FlowDocument();
                             Paragraph p = new Paragraph();
@@ -581,7 +582,7 @@ namespace melnevel
                             r.setRap(offline);
                             r.WindowStartupLocation = WindowStartupLocation.CenterScreen;
                             r.ShowDialog();
-                        });
+                        }));
                     }
 
                     try
