@@ -209,6 +209,7 @@ namespace melnevel
                     }
 
                     int nr = 0, descarcate = 0;
+                    Dictionary<string, int> descarcateCui = new Dictionary<string, int>();
                     foreach (SyncDoc sd in docs)
                     {
                         nr++;
@@ -239,6 +240,7 @@ namespace melnevel
                             File.WriteAllBytes(Extra.GetFileName(dir + "\\" + fileName), content);
 
                             descarcate++;
+                            descarcateCui[sd.cui] = (descarcateCui.ContainsKey(sd.cui) ? descarcateCui[sd.cui] : 0) + 1;
                             runStatus.downloadedDocs++;
 
                             lock (_lockQD)
@@ -270,6 +272,32 @@ namespace melnevel
                     if (descarcate > 0 && runStatus.notificationType == 0)
                     {
                         runStatus.notificationType = 1;
+                    }
+
+                    // With "Raport" checked on the Documente tab, a pass that downloaded documents
+                    // shows a line per company with its count.
+                    if (descarcate > 0 && (string)Registry.GetValue(regPath, "cbQDRaport", "") == "1")
+                    {
+                        Application.Current.Dispatcher.Invoke(() =>
+                        {
+                            FlowDocument fdq = new FlowDocument();
+                            Paragraph p = new Paragraph();
+                            p.Inlines.Add(new Bold(new Run("Raport descărcare documente - " + DateTime.Now.ToString("dd.MM.yyyy HH:mm"))));
+                            p.FontSize = 14;
+                            p.Margin = new Thickness(1, 3, 1, 2);
+                            fdq.Blocks.Add(p);
+                            foreach (KeyValuePair<string, int> item in descarcateCui)
+                            {
+                                p = new Paragraph(new Run(Extra.getCuiName(item.Key, "") + " (" + item.Key + "): " + item.Value.ToString() + " documente descărcate"));
+                                p.FontSize = 14;
+                                p.Margin = new Thickness(1);
+                                fdq.Blocks.Add(p);
+                            }
+                            Raport r = new Raport(false, "Documente descărcate");
+                            r.setRap(fdq);
+                            r.WindowStartupLocation = WindowStartupLocation.CenterScreen;
+                            r.ShowDialog();
+                        });
                     }
                 }
                 catch (Exception e)
