@@ -344,12 +344,12 @@ namespace melnevel
         }
 
         /// <summary>
-        /// Opens the D100 generator (tip 0) for the month and year selected on the Vector tab,
+        /// Opens the D100 generator (tip 0) for month 12 of the year selected on the Vector tab,
         /// over the declarations in 3.Depuse and the archive ("4S").
         /// </summary>
         private void btnGD100_Click(object sender, RoutedEventArgs e)
         {
-            GD100 g = new GD100("4S", 0, TabVector.cbLuna.SelectedIndex + 1, TabVector.cbAn.Items[TabVector.cbAn.SelectedIndex].ToString());
+            GD100 g = new GD100("4S", 0, 12, TabVector.cbAn.Items[TabVector.cbAn.SelectedIndex].ToString());
             g.ShowDialog();
         }
     }
