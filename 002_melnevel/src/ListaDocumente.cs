@@ -478,6 +478,9 @@ namespace melnevel
               {
                 try {File.Delete(d.cale + "\\" + filename + ".xml");} catch {}
               }
+              // Each D112 read here registers its employer (name, register, administrator, address).
+              if(d.tip=="D112")
+                try {using(LAngajatori la=new LAngajatori()) la.addCui(d);} catch(Exception ex) {Extra.ev_log("addCui "+ex.ToString(),true);}
 
               if(d.tip!="F1129")
               {
