@@ -52,6 +52,9 @@ namespace melnevel
             }
 
             tbServerPort4200.Text = (string)Registry.GetValue(regPath, "4200port", "");
+            lbSagaPath.Text = Extra.caleSaga;
+            lbCielPath.Text = Extra.caleCiel;
+            lbMentorPath.Text = Extra.caleMentor;
             cb4200SendMailAuth.Items.Add("Fără securizare");
             cb4200SendMailAuth.Items.Add("Autodetectare");
             cb4200SendMailAuth.Items.Add("SSL/TLS");
