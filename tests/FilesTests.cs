@@ -99,15 +99,24 @@ namespace melnevel.Tests
         {
             const string key = @"HKEY_CURRENT_USER\Software\obdelix";
             object old = Registry.GetValue(key, "tbArhivareFormat", null);
+            Extra.CuiNuiInfo oldInfo = Extra.cuiNuiInfo;
             try
             {
                 Registry.SetValue(key, "tbArhivareFormat", @"{AN}\{CUI}-{TIP}\{LUNA}");
                 string root = Path.Combine(dir, "arhiva");
 
                 Assert.Equal(Path.Combine(root, "2024", "123-D112", "03"), Extra.getDstPathArhivare(6, root, "Firma", "123", "3", "2024", "D112", false));
+
+                // Archiving passes the short name from the file name, opening passes the XML's name: one folder.
+                Registry.SetValue(key, "tbArhivareFormat", @"{FIRMA}\{AN}");
+                Extra.cuiNuiInfo = new Extra.CuiNuiInfo();
+                Extra.cuiNuiInfo.cuiInfo["123"] = new Extra.CuiInfo { denumire = "Firma Lunga SRL" };
+                Assert.Equal(Path.Combine(root, "FIRMA LUNGA SRL", "2024"), Extra.getDstPathArhivare(6, root, "Firma", "123", "3", "2024", "D112", false));
+                Assert.Equal(Path.Combine(root, "FIRMA LUNGA SRL", "2024"), Extra.getDstPathArhivare(6, root, "FIRMA LUNGA S.R.L.", "123", "3", "2024", "D112", false));
             }
             finally
             {
+                Extra.cuiNuiInfo = oldInfo;
                 using (RegistryKey k = Registry.CurrentUser.OpenSubKey(@"Software\obdelix", true))
                 {
                     if (old != null) k.SetValue("tbArhivareFormat", old);

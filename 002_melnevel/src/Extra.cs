@@ -329,7 +329,8 @@ namespace melnevel
         /// Archive folder of a declaration or receipt, always under root. structura (registry arhivareOpt):
         /// 1 root\FIRMA_CUI\an\luna, 2 root\FIRMA_CUI\an\tip, 3 root\an\luna\FIRMA_CUI, 4 root\an\FIRMA_CUI\luna,
         /// 5 root\FIRMA_CUI\tip\an, 6 the registry template tbArhivareFormat ({FIRMA} {CUI} {AN} {LUNA} {TIP},
-        /// folders separated by \ or /; empty = layout 1). The company folder is found by CUI (getFinalDirectory).
+        /// folders separated by \ or /; empty = layout 1). The company folder is found by CUI (getFinalDirectory;
+        /// in layout 6 {FIRMA} is the name known for the CUI, getCuiName).
         /// alternativ adds the sub-folder Rectificative.
         /// </summary>
         public static string getDstPathArhivare(int structura, string root, string firma, string cui, string luna, string an, string tip, bool alternativ)
@@ -368,7 +369,7 @@ namespace melnevel
                         int parti = 0;
                         foreach (string seg in regString("tbArhivareFormat").Split(new char[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries))
                         {
-                            string s = curataNume(seg.Replace("{FIRMA}", f).Replace("{CUI}", c).Replace("{AN}", a).Replace("{LUNA}", l).Replace("{TIP}", t));
+                            string s = curataNume(seg.Replace("{FIRMA}", getCuiName(c, firma).ToUpper()).Replace("{CUI}", c).Replace("{AN}", a).Replace("{LUNA}", l).Replace("{TIP}", t));
                             if (s == "" || s == "." || s == "..")
                                 continue;
                             rez = Path.Combine(rez, s);
