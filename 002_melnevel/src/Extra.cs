@@ -1595,7 +1595,8 @@ namespace melnevel
         }
 
         /// <summary>
-        /// Scans the declarations (path "4S" = the archive and the filed folder, else the folder path): per CUI the
+        /// Scans the declarations (path "4S" = the archive, its D112 folder arhivarePath3 when set and the filed
+        /// folder, else the folder path): per CUI the
         /// D112 of the last 7 months (salary situations: 1 full-time contracts, 2 part-time, 3 other) and the
         /// D394 of the last 12 months (purchase invoices and distinct suppliers). Companies not yet in list are
         /// added. Each period is counted once.
@@ -1608,6 +1609,8 @@ namespace melnevel
             {
                 if (arhivarePath != "" && Directory.Exists(arhivarePath))
                     files.AddRange(Directory.EnumerateFiles(arhivarePath, "*.*", SearchOption.AllDirectories));
+                if (arhivarePath3 != "" && Directory.Exists(arhivarePath3))
+                    files.AddRange(Directory.EnumerateFiles(arhivarePath3, "*.*", SearchOption.AllDirectories));
                 if (Directory.Exists(depusePath))
                     files.AddRange(Directory.EnumerateFiles(depusePath, "*.*", SearchOption.AllDirectories));
             }
