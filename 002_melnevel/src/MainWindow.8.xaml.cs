@@ -98,7 +98,6 @@ namespace melnevel
             AddHandler(tabDepunere.ReloadSettings, new RoutedEventHandler(OnReloadSettings));
             AddHandler(tabDepunere.Tiparire, new RoutedEventHandler(OnTiparire));
             AddHandler(tabRecipise.Recipise, new RoutedEventHandler(OnRecipiseAsync));
-            AddHandler(tabRecipise.Tiparire, new RoutedEventHandler(OnTiparire));
             AddHandler(tabRecipise.ReloadSettings, new RoutedEventHandler(OnReloadSettings));
             AddHandler(tab4200.Do4200, new RoutedEventHandler(OnDo4200Async));
             AddHandler(tab4200.Do4200F, new RoutedEventHandler(OnDo4200FAsync));

@@ -13,11 +13,10 @@ namespace melnevel
         const string regPath = @"HKEY_CURRENT_USER\Software\obdelix";
         bool loaded = false;
         /// <summary>
-        /// Bubbling routed events, so a parent element handles the receipts download, printing and
-        /// the settings reload; this control only raises them.
+        /// Bubbling routed events, so a parent element handles the receipts download and the
+        /// settings reload; this control only raises them.
         /// </summary>
         public static readonly RoutedEvent Recipise = EventManager.RegisterRoutedEvent("Recipise", RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(tabRecipise));
-        public static readonly RoutedEvent Tiparire = EventManager.RegisterRoutedEvent("Tiparire", RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(tabRecipise));
         public static readonly RoutedEvent ReloadSettings = EventManager.RegisterRoutedEvent("ReloadSettings", RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(tabRecipise));
 
         public tabRecipise()
@@ -76,11 +75,6 @@ namespace melnevel
         {
             Extra.getServerStatus();
             RaiseEvent(new RoutedEventArgs(tabRecipise.Recipise));
-        }
-
-        private void btnTipareste_Click(object sender, RoutedEventArgs e)
-        {
-            RaiseEvent(new RoutedEventArgs(tabRecipise.Tiparire));
         }
 
         private void ButtonDeschide(object sender, RoutedEventArgs e)
