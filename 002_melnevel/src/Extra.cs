@@ -23,8 +23,8 @@ namespace melnevel
     /// <summary>
     /// Settings, session state and shared helpers of the application. Everything is static; login fills the
     /// paths and the account fields, the rest is used from the UI thread and from worker threads.
-    /// No member (field, initializer or the body of a non-UI method) touches a WPF type: the only WPF lines
-    /// are in serverUrl and showServerStatus, called only by the members that talk to the product server.
+    /// WPF is touched only by serverUrl and showServerStatus, called only by the members that talk to the
+    /// product server, and by doRaportSaga1 and doScanRaportD112, which take the main window for progress.
     /// </summary>
     public static class Extra
     {
@@ -60,7 +60,7 @@ namespace melnevel
             spvPath = "", opPath = "", documentePath = "", resursePath = "", efacturaUploadPath = "", efacturaDownloadPath = "",
             arhivarePath = "", arhivarePath2 = "", arhivarePath3 = "", efacturaGrupatPath = "", java = "", dukjar = "";
 
-        // Saved by tab4200 under these registry values; nothing else reads them back.
+        // Saved by tab4200 under these registry values and read back from them here at start.
         public static string caleSaga = regString("lbSagaPath");
         public static string caleCiel = regString("lbCielPath");
         public static string caleMentor = regString("lbMentorPath");
