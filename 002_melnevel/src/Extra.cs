@@ -23,8 +23,8 @@ namespace melnevel
     /// <summary>
     /// Settings, session state and shared helpers of the application. Everything is static; login fills the
     /// paths and the account fields, the rest is used from the UI thread and from worker threads.
-    /// No member (field, initializer or the body of a non-UI method) touches a WPF type: the only WPF lines
-    /// are in serverUrl and showServerStatus, called only by the members that talk to the product server.
+    /// WPF is touched only by serverUrl and showServerStatus, called only by the members that talk to the
+    /// product server, and by doRaportSaga1 and doScanRaportD112, which take the main window for progress.
     /// </summary>
     public static class Extra
     {
@@ -60,7 +60,7 @@ namespace melnevel
             spvPath = "", opPath = "", documentePath = "", resursePath = "", efacturaUploadPath = "", efacturaDownloadPath = "",
             arhivarePath = "", arhivarePath2 = "", arhivarePath3 = "", efacturaGrupatPath = "", java = "", dukjar = "";
 
-        // Saved by tab4200 under these registry values; nothing else reads them back.
+        // Saved by tab4200 under these registry values and read back from them here at start.
         public static string caleSaga = regString("lbSagaPath");
         public static string caleCiel = regString("lbCielPath");
         public static string caleMentor = regString("lbMentorPath");
@@ -329,7 +329,8 @@ namespace melnevel
         /// Archive folder of a declaration or receipt, always under root. structura (registry arhivareOpt):
         /// 1 root\FIRMA_CUI\an\luna, 2 root\FIRMA_CUI\an\tip, 3 root\an\luna\FIRMA_CUI, 4 root\an\FIRMA_CUI\luna,
         /// 5 root\FIRMA_CUI\tip\an, 6 the registry template tbArhivareFormat ({FIRMA} {CUI} {AN} {LUNA} {TIP},
-        /// folders separated by \ or /; empty = layout 1). The company folder is found by CUI (getFinalDirectory).
+        /// folders separated by \ or /; empty = layout 1). The company folder is found by CUI (getFinalDirectory;
+        /// in layout 6 {FIRMA} is the name known for the CUI, getCuiName).
         /// alternativ adds the sub-folder Rectificative.
         /// </summary>
         public static string getDstPathArhivare(int structura, string root, string firma, string cui, string luna, string an, string tip, bool alternativ)
@@ -368,7 +369,7 @@ namespace melnevel
                         int parti = 0;
                         foreach (string seg in regString("tbArhivareFormat").Split(new char[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries))
                         {
-                            string s = curataNume(seg.Replace("{FIRMA}", f).Replace("{CUI}", c).Replace("{AN}", a).Replace("{LUNA}", l).Replace("{TIP}", t));
+                            string s = curataNume(seg.Replace("{FIRMA}", getCuiName(c, firma).ToUpper()).Replace("{CUI}", c).Replace("{AN}", a).Replace("{LUNA}", l).Replace("{TIP}", t));
                             if (s == "" || s == "." || s == "..")
                                 continue;
                             rez = Path.Combine(rez, s);
@@ -1594,7 +1595,8 @@ namespace melnevel
         }
 
         /// <summary>
-        /// Scans the declarations (path "4S" = the archive and the filed folder, else the folder path): per CUI the
+        /// Scans the declarations (path "4S" = the archive, its D112 folder arhivarePath3 when set and the filed
+        /// folder, else the folder path): per CUI the
         /// D112 of the last 7 months (salary situations: 1 full-time contracts, 2 part-time, 3 other) and the
         /// D394 of the last 12 months (purchase invoices and distinct suppliers). Companies not yet in list are
         /// added. Each period is counted once.
@@ -1607,6 +1609,8 @@ namespace melnevel
             {
                 if (arhivarePath != "" && Directory.Exists(arhivarePath))
                     files.AddRange(Directory.EnumerateFiles(arhivarePath, "*.*", SearchOption.AllDirectories));
+                if (arhivarePath3 != "" && Directory.Exists(arhivarePath3))
+                    files.AddRange(Directory.EnumerateFiles(arhivarePath3, "*.*", SearchOption.AllDirectories));
                 if (Directory.Exists(depusePath))
                     files.AddRange(Directory.EnumerateFiles(depusePath, "*.*", SearchOption.AllDirectories));
             }

@@ -98,7 +98,6 @@ namespace melnevel
             AddHandler(tabDepunere.ReloadSettings, new RoutedEventHandler(OnReloadSettings));
             AddHandler(tabDepunere.Tiparire, new RoutedEventHandler(OnTiparire));
             AddHandler(tabRecipise.Recipise, new RoutedEventHandler(OnRecipiseAsync));
-            AddHandler(tabRecipise.Tiparire, new RoutedEventHandler(OnTiparire));
             AddHandler(tabRecipise.ReloadSettings, new RoutedEventHandler(OnReloadSettings));
             AddHandler(tab4200.Do4200, new RoutedEventHandler(OnDo4200Async));
             AddHandler(tab4200.Do4200F, new RoutedEventHandler(OnDo4200FAsync));
@@ -113,6 +112,8 @@ namespace melnevel
             AddHandler(tabRobot.StartRobot, new RoutedEventHandler(OnStartRobot));
             AddHandler(tabSetari.ReloadSettings, new RoutedEventHandler(OnReloadSettings));
 
+            if (Extra.cuiNuiInfo.cuiInfo.Count == 0)
+                Extra.reloadCui();
             // Same filling as in OnModificareVector: "TOTI" first, then the responsible persons.
             TabVector.gdFlt.Tag = "isLoading";
             fltResponsabil.Items.Add("TOTI");
@@ -207,6 +208,7 @@ namespace melnevel
                     }
 
                     int nr = 0, descarcate = 0;
+                    Dictionary<string, int> descarcateCui = new Dictionary<string, int>();
                     foreach (SyncDoc sd in docs)
                     {
                         nr++;
@@ -237,6 +239,7 @@ namespace melnevel
                             File.WriteAllBytes(Extra.GetFileName(dir + "\\" + fileName), content);
 
                             descarcate++;
+                            descarcateCui[sd.cui] = (descarcateCui.ContainsKey(sd.cui) ? descarcateCui[sd.cui] : 0) + 1;
                             runStatus.downloadedDocs++;
 
                             lock (_lockQD)
@@ -268,6 +271,32 @@ namespace melnevel
                     if (descarcate > 0 && runStatus.notificationType == 0)
                     {
                         runStatus.notificationType = 1;
+                    }
+
+                    // With "Raport" checked on the Documente tab, a pass that downloaded documents
+                    // shows a line per company with its count.
+                    if (descarcate > 0 && (string)Registry.GetValue(regPath, "cbQDRaport", "") == "1")
+                    {
+                        Application.Current.Dispatcher.Invoke(() =>
+                        {
+                            FlowDocument fdq = new FlowDocument();
+                            Paragraph p = new Paragraph();
+                            p.Inlines.Add(new Bold(new Run("Raport descărcare documente - " + DateTime.Now.ToString("dd.MM.yyyy HH:mm"))));
+                            p.FontSize = 14;
+                            p.Margin = new Thickness(1, 3, 1, 2);
+                            fdq.Blocks.Add(p);
+                            foreach (KeyValuePair<string, int> item in descarcateCui)
+                            {
+                                p = new Paragraph(new Run(Extra.getCuiName(item.Key, "") + " (" + item.Key + "): " + item.Value.ToString() + " documente descărcate"));
+                                p.FontSize = 14;
+                                p.Margin = new Thickness(1);
+                                fdq.Blocks.Add(p);
+                            }
+                            Raport r = new Raport(false, "Documente descărcate");
+                            r.setRap(fdq);
+                            r.WindowStartupLocation = WindowStartupLocation.CenterScreen;
+                            r.ShowDialog();
+                        });
                     }
                 }
                 catch (Exception e)
@@ -314,12 +343,12 @@ namespace melnevel
         }
 
         /// <summary>
-        /// Opens the D100 generator (tip 0) for the month and year selected on the Vector tab,
+        /// Opens the D100 generator (tip 0) for month 12 of the year selected on the Vector tab,
         /// over the declarations in 3.Depuse and the archive ("4S").
         /// </summary>
         private void btnGD100_Click(object sender, RoutedEventArgs e)
         {
-            GD100 g = new GD100("4S", 0, TabVector.cbLuna.SelectedIndex + 1, TabVector.cbAn.Items[TabVector.cbAn.SelectedIndex].ToString());
+            GD100 g = new GD100("4S", 0, 12, TabVector.cbAn.Items[TabVector.cbAn.SelectedIndex].ToString());
             g.ShowDialog();
         }
     }
