@@ -1050,6 +1050,24 @@ namespace melnevel
                 return this.Where(s => s.chk && s.tip.Contains("RASPUNS SOLICITARE")).Count();
         }
 
+        /// <summary>
+        /// Queues the checked items of one kind as update does for descarcat 10: those not yet
+        /// downloaded, or every checked one with redescarcare. Returns how many were queued.
+        /// </summary>
+        public int descarcaSelected(bool solicitari, bool redescarcare)
+        {
+            bool print = ((string)Microsoft.Win32.Registry.GetValue(@"HKEY_CURRENT_USER\Software\obdelix", solicitari ? "cbImprimaAutomatMesajeSL" : "cbImprimaAutomatMesajeMS", "")) == "1";
+            List<DocumentSPV> lista = this.Where(s => s.chk && s.tip.Contains("RASPUNS SOLICITARE") == solicitari && (redescarcare || s.descarcat != 1)).ToList();
+            foreach (DocumentSPV x in lista)
+            {
+                x.forDownload = 1;
+                x.isEnabled = false;
+                x.descarcat = 5;
+                x.toPrint = print;
+            }
+            return lista.Count;
+        }
+
         public void printSelected(bool solicitari)
         {
             IEnumerable<DocumentSPV> toPrint = null;

@@ -328,6 +328,27 @@ namespace melnevel
             t.Start();
         }
         /// <summary>
+        /// Queues the checked SPV requests or messages, depending on which tab is active, for the
+        /// SPV loop to download, as EFacturi.descarca does for e-invoices.
+        /// </summary>
+        private void OnDescarcaMesajeSpv(object sender, RoutedEventArgs e)
+        {
+            CheckBox cbRedescarcare = thSolicitariSPV.IsSelected ? tabSolicitariSPV.cbRedescarcare : tabMesajeSPV.cbRedescarcare;
+            if (listaSpv.descarcaSelected(thSolicitariSPV.IsSelected, cbRedescarcare.IsChecked == true) == 0)
+            {
+                MessageBox.Show("Trebuie să selectați cel puțin un document!");
+                return;
+            }
+            listaSpv.checkAll(false, thSolicitariSPV.IsSelected);
+            dgridspv.SelectedItems.Clear();
+            if (cbAll != null)
+            {
+                cbAll.IsChecked = false;
+            }
+            cbRedescarcare.IsChecked = false;
+            runStatus.changeSpvRunState(true);
+        }
+        /// <summary>
         /// Called when a 4200 run ends. It adds the counters to the report started in
         /// OnDo4200Async/OnDo4200FAsync, shows it in a modal window, and returns to the 4200 tab.
         /// </summary>

@@ -108,8 +108,10 @@ namespace melnevel
             AddHandler(tabVector.XLSVector, new RoutedEventHandler(OnXLSVector));
             AddHandler(tabMesajeSPV.PrintMesajeSpv, new RoutedEventHandler(OnPrintMesajeSpv));
             AddHandler(tabMesajeSPV.ReloadSettings, new RoutedEventHandler(OnReloadSettings));
+            AddHandler(tabMesajeSPV.DescarcaMesajeSpv, new RoutedEventHandler(OnDescarcaMesajeSpv));
             AddHandler(tabSolicitariSPV.CerereSPV, new RoutedEventHandler(OnCerereSPV));
             AddHandler(tabSolicitariSPV.PrintMesajeSpv, new RoutedEventHandler(OnPrintMesajeSpv));
+            AddHandler(tabSolicitariSPV.DescarcaMesajeSpv, new RoutedEventHandler(OnDescarcaMesajeSpv));
             AddHandler(tabRobot.StartRobot, new RoutedEventHandler(OnStartRobot));
             AddHandler(tabSetari.ReloadSettings, new RoutedEventHandler(OnReloadSettings));
 

@@ -17,6 +17,7 @@ namespace melnevel
         /// the settings; this control only raises them.
         /// </summary>
         public static readonly RoutedEvent PrintMesajeSpv = EventManager.RegisterRoutedEvent("PrintMesajeSpv", RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(tabMesajeSPV));
+        public static readonly RoutedEvent DescarcaMesajeSpv = EventManager.RegisterRoutedEvent("DescarcaMesajeSpv", RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(tabMesajeSPV));
         public static readonly RoutedEvent ReloadSettings = EventManager.RegisterRoutedEvent("ReloadSettings", RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(tabMesajeSPV));
 
         public tabMesajeSPV()
@@ -72,6 +73,11 @@ namespace melnevel
         private void btnTipareste_Click(object sender, RoutedEventArgs e)
         {
             RaiseEvent(new RoutedEventArgs(tabMesajeSPV.PrintMesajeSpv));
+        }
+
+        private void btnDescarca_Click(object sender, RoutedEventArgs e)
+        {
+            RaiseEvent(new RoutedEventArgs(tabMesajeSPV.DescarcaMesajeSpv));
         }
     }
 }

@@ -18,6 +18,7 @@ namespace melnevel
         /// </summary>
         public static readonly RoutedEvent CerereSPV = EventManager.RegisterRoutedEvent("CerereSPV", RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(tabSolicitariSPV));
         public static readonly RoutedEvent PrintMesajeSpv = EventManager.RegisterRoutedEvent("PrintMesajeSpv", RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(tabSolicitariSPV));
+        public static readonly RoutedEvent DescarcaMesajeSpv = EventManager.RegisterRoutedEvent("DescarcaMesajeSpv", RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(tabSolicitariSPV));
 
         public tabSolicitariSPV()
         {
@@ -105,6 +106,11 @@ namespace melnevel
         private void btnTipareste_Click(object sender, RoutedEventArgs e)
         {
             RaiseEvent(new RoutedEventArgs(tabSolicitariSPV.PrintMesajeSpv));
+        }
+
+        private void btnDescarca_Click(object sender, RoutedEventArgs e)
+        {
+            RaiseEvent(new RoutedEventArgs(tabSolicitariSPV.DescarcaMesajeSpv));
         }
     }
 }
