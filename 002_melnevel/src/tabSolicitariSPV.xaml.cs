@@ -83,6 +83,12 @@ namespace melnevel
                 MessageBox.Show("Nu ați selectat CUI-ul pentru care faceți cererea", "obdelix", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
+            MainWindow win = Window.GetWindow(this) as MainWindow;
+            if (win.runStatus.solicitariRunning)
+            {
+                MessageBox.Show("Aveți solicitări în curs. După ce acestea se vor termina, sau le anulați, veți putea trimite o altă solicitare.", "obdelix", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
             RaiseEvent(new RoutedEventArgs(tabSolicitariSPV.CerereSPV));
         }
 
