@@ -63,9 +63,6 @@ namespace melnevel
             }
             cbAn.SelectedIndex = 0;
             cbLuna.SelectedIndex = cbLunaStop.SelectedIndex = DateTime.Now.Month - 1;
-            // The reason is sent as text with its spaces encoded; no list of reasons is known.
-            cbMotivCazier.Items.Add("Motiv 1");
-            cbMotivCazier.SelectedIndex = 0;
             if ((string)Registry.GetValue(regPath, "cbImprimaAutomatMesajeSL", "") == "1")
             {
                 cbImprimaAutomatMesaje.IsChecked = true;
@@ -88,6 +85,19 @@ namespace melnevel
             {
                 MessageBox.Show("Aveți solicitări în curs. După ce acestea se vor termina, sau le anulați, veți putea trimite o altă solicitare.", "obdelix", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
+            }
+            if (cbTip.SelectedIndex == 35)
+            {
+                if (cbMotivCazier.Text == "")
+                {
+                    MessageBox.Show("Nu ați completat motivul pentru care cereți cazierul", "obdelix", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return;
+                }
+                // No list of reasons is known, so the reason is typed; OnCerereSPV reads the
+                // selected item, which is made the typed text.
+                if (!cbMotivCazier.Items.Contains(cbMotivCazier.Text))
+                    cbMotivCazier.Items.Add(cbMotivCazier.Text);
+                cbMotivCazier.SelectedItem = cbMotivCazier.Text;
             }
             RaiseEvent(new RoutedEventArgs(tabSolicitariSPV.CerereSPV));
         }
