@@ -116,5 +116,30 @@ namespace melnevel.Tests
             Assert.Equal("", Extra.printPdf(new List<Tuple<string, string>> { Tuple.Create(Path.Combine(dir, "missing.pdf"), "") }, "_R"));
             Assert.Equal("", Extra.printPdf(new List<Tuple<string, string>>(), ""));
         }
+
+        [Fact]
+        public void Printing_checked_spv_answers_finds_the_file_where_the_download_saved_it()
+        {
+            Extra.CuiNuiInfo old = Extra.cuiNuiInfo;
+            try
+            {
+                Extra.cuiNuiInfo = new Extra.CuiNuiInfo();
+                Extra.cuiNuiInfo.cuiInfo["998877"] = new Extra.CuiInfo { denumire = "ALFA SRL" };
+                Extra.spvPath = Path.Combine(dir, "8.Spv");
+                Extra.rapoartePath = Path.Combine(dir, "9.Rapoarte");
+                Directory.CreateDirectory(Path.Combine(Extra.spvPath, "ALFA_998877"));
+                Pdfs.Make(Path.Combine(Extra.spvPath, "ALFA_998877", "ALFA_998877_Vector fiscal_01.02.2024 10.20.30.pdf"), 2);
+                var l = new ListaSPV();
+                l.Add(new DocumentSPV("998877") { cui = "998877", tip = "RASPUNS SOLICITARE", tip_cerere = "Vector fiscal", data_creare = new DateTime(2024, 2, 1, 10, 20, 30), descarcat = 1, chk = true });
+
+                l.printSelected(true);
+
+                Assert.Equal(2, Pdfs.Pages(l.printFile));
+            }
+            finally
+            {
+                Extra.cuiNuiInfo = old;
+            }
+        }
     }
 }

@@ -1083,17 +1083,17 @@ namespace melnevel
                     string file = "";
                     try
                     {
-                        string cName = Extra.getCuiName(d.cui, "");
+                        string cName = Extra.getCuiName(d.cui, "").Replace(" SRL", "").Replace(" S.R.L.", "");
                         if (cName.Length > 15)
                         {
                             cName = cName.Substring(0, 15).Trim();
                         }
-                        // The path is rebuilt from the client name and tax ID. Only items marked
-                        // as downloaded are printed, and errors in building a path are skipped.
-                        file = Extra.spvPath + "\\" + cName + "_" + d.cui;
-                        if (d.robot_id > 0)
+                        // The path is rebuilt as processQ saved it. Only items marked as
+                        // downloaded are printed, and errors in building a path are skipped.
+                        file = Extra.spvPath + "\\" + Extra.getFinalDirectory(Extra.spvPath, d.cui, cName);
+                        if (d.sync == 100 || d.sync == 101 || d.sync == 102)
                             file += "\\Robot";
-                        file = file + "\\" + parteNume(cName) + "_" + parteNume(d.cui) + "_" + parteNume(d.tip) + "_" + d.data_creare.Value.ToString("dd.MM.yyyy HH:mm:ss").Replace(':', '.') + ".pdf";
+                        file = file + "\\" + parteNume(cName) + "_" + parteNume(d.cui) + "_" + parteNume(d.tip_cerere != null && d.tip_cerere != "" && d.tip_cerere.Length > 3 ? d.tip_cerere : d.tip) + "_" + d.data_creare.Value.ToString("dd.MM.yyyy HH:mm:ss").Replace(':', '.') + ".pdf";
                         printFiles.Add(new Tuple<string, string>(file, ""));
                     }
                     catch { }
