@@ -325,15 +325,15 @@ namespace melnevel
                         {
                             d.descarcat = 1;
                             // Statements also yield an .xls and an .xml. Both names are made from
-                            // the grouped path by swapping the extension. Each is attached to the
+                            // the download path by swapping the extension. Each is attached to the
                             // mails only if it exists after extraction.
                             if (d.tip.ToUpper().Contains("EXTRAS"))
                             {
-                                string spvExtrasFile = spvDirGrupat.Replace(".pdf", ".xls");
-                                string spvExtrasXml = spvDirGrupat.Replace(".pdf", ".xml");
+                                string spvExtrasFile = spvDir.Replace(".pdf", ".xls");
+                                string spvExtrasXml = spvDir.Replace(".pdf", ".xml");
                                 try
                                 {
-                                    Extra.getXlsFromExtras(spvDirGrupat, spvExtrasFile, spvExtrasXml);
+                                    Extra.getXlsFromExtras(spvDir, spvExtrasFile, spvExtrasXml);
                                 }
                                 catch (Exception exc)
                                 {
