@@ -324,40 +324,6 @@ namespace melnevel
                         if (getSpvMessage(d.spv_id, spvDir))
                         {
                             d.descarcat = 1;
-                            // Statements also yield an .xls and an .xml. Both names are made from
-                            // the download path by swapping the extension. Each is attached to the
-                            // mails only if it exists after extraction.
-                            if (d.tip.ToUpper().Contains("EXTRAS"))
-                            {
-                                string spvExtrasFile = spvDir.Replace(".pdf", ".xls");
-                                string spvExtrasXml = spvDir.Replace(".pdf", ".xml");
-                                try
-                                {
-                                    Extra.getXlsFromExtras(spvDir, spvExtrasFile, spvExtrasXml);
-                                }
-                                catch (Exception exc)
-                                {
-                                    Extra.ev_log("Err extragere xml din extras " + exc.ToString(), true);
-                                }
-
-                                if (File.Exists(spvExtrasFile))
-                                {
-                                    //mail responsabil
-                                    mailData[d.cui].Add(spvExtrasFile);
-                                    if (Extra.cuiNuiInfo.cuiInfo.ContainsKey(d.cui))
-                                        responsabilData[Extra.cuiNuiInfo.cuiInfo[d.cui].persoanaContact].Add(spvExtrasFile);
-                                }
-
-                                if (File.Exists(spvExtrasXml))
-                                {
-                                    //mail responsabil
-                                    mailData[d.cui].Add(spvExtrasXml);
-                                    if (Extra.cuiNuiInfo.cuiInfo.ContainsKey(d.cui))
-                                        responsabilData[Extra.cuiNuiInfo.cuiInfo[d.cui].persoanaContact].Add(spvExtrasXml);
-                                }
-
-                            }
-
                             if (Extra.sendMailMesaje)
                             {
                                 if (!mailData.ContainsKey(d.cui))                                    
@@ -375,6 +341,40 @@ namespace melnevel
                                     if (Extra.cuiNuiInfo.cuiInfo.ContainsKey(d.cui))
                                         responsabilData[Extra.cuiNuiInfo.cuiInfo[d.cui].persoanaContact].Add(spvDir);
                                 }
+                            }
+
+                            // Statements also yield an .xls and an .xml. Both names are made from
+                            // the download path by swapping the extension. Each is attached to the
+                            // mails only if it exists after extraction.
+                            if (d.tip.ToUpper().Contains("EXTRAS"))
+                            {
+                                string spvExtrasFile = spvDir.Replace(".pdf", ".xls");
+                                string spvExtrasXml = spvDir.Replace(".pdf", ".xml");
+                                try
+                                {
+                                    Extra.getXlsFromExtras(spvDir, spvExtrasFile, spvExtrasXml);
+                                }
+                                catch (Exception exc)
+                                {
+                                    Extra.ev_log("Err extragere xml din extras " + exc.ToString(), true);
+                                }
+
+                                if (Extra.sendMailMesaje && File.Exists(spvExtrasFile))
+                                {
+                                    //mail responsabil
+                                    mailData[d.cui].Add(spvExtrasFile);
+                                    if (Extra.cuiNuiInfo.cuiInfo.ContainsKey(d.cui))
+                                        responsabilData[Extra.cuiNuiInfo.cuiInfo[d.cui].persoanaContact].Add(spvExtrasFile);
+                                }
+
+                                if (Extra.sendMailMesaje && File.Exists(spvExtrasXml))
+                                {
+                                    //mail responsabil
+                                    mailData[d.cui].Add(spvExtrasXml);
+                                    if (Extra.cuiNuiInfo.cuiInfo.ContainsKey(d.cui))
+                                        responsabilData[Extra.cuiNuiInfo.cuiInfo[d.cui].persoanaContact].Add(spvExtrasXml);
+                                }
+
                             }
 
                             if (d.sync == 100 || d.sync == 101 || d.sync == 102)
