@@ -61,6 +61,8 @@ namespace melnevel
             listaRobot = new ListaRobot(ref runStatus);
             listaEFactura = new ListaEFactura(ref runStatus);
             listaSpv = new ListaSPV(ref runStatus);
+            // Not null, so the SPV loop prints downloads marked for automatic printing.
+            listaSpv.printFile = "";
             runStatus.listaRobot = listaRobot;
             runStatus.listaEFactura = listaEFactura;
             runStatus.listaSpv = listaSpv;
