@@ -324,40 +324,6 @@ namespace melnevel
                         if (getSpvMessage(d.spv_id, spvDir))
                         {
                             d.descarcat = 1;
-                            // Statements also yield an .xls and an .xml. Both names are made from
-                            // the grouped path by swapping the extension. Each is attached to the
-                            // mails only if it exists after extraction.
-                            if (d.tip.ToUpper().Contains("EXTRAS"))
-                            {
-                                string spvExtrasFile = spvDirGrupat.Replace(".pdf", ".xls");
-                                string spvExtrasXml = spvDirGrupat.Replace(".pdf", ".xml");
-                                try
-                                {
-                                    Extra.getXlsFromExtras(spvDirGrupat, spvExtrasFile, spvExtrasXml);
-                                }
-                                catch (Exception exc)
-                                {
-                                    Extra.ev_log("Err extragere xml din extras " + exc.ToString(), true);
-                                }
-
-                                if (File.Exists(spvExtrasFile))
-                                {
-                                    //mail responsabil
-                                    mailData[d.cui].Add(spvExtrasFile);
-                                    if (Extra.cuiNuiInfo.cuiInfo.ContainsKey(d.cui))
-                                        responsabilData[Extra.cuiNuiInfo.cuiInfo[d.cui].persoanaContact].Add(spvExtrasFile);
-                                }
-
-                                if (File.Exists(spvExtrasXml))
-                                {
-                                    //mail responsabil
-                                    mailData[d.cui].Add(spvExtrasXml);
-                                    if (Extra.cuiNuiInfo.cuiInfo.ContainsKey(d.cui))
-                                        responsabilData[Extra.cuiNuiInfo.cuiInfo[d.cui].persoanaContact].Add(spvExtrasXml);
-                                }
-
-                            }
-
                             if (Extra.sendMailMesaje)
                             {
                                 if (!mailData.ContainsKey(d.cui))                                    
@@ -375,6 +341,40 @@ namespace melnevel
                                     if (Extra.cuiNuiInfo.cuiInfo.ContainsKey(d.cui))
                                         responsabilData[Extra.cuiNuiInfo.cuiInfo[d.cui].persoanaContact].Add(spvDir);
                                 }
+                            }
+
+                            // Statements also yield an .xls and an .xml. Both names are made from
+                            // the download path by swapping the extension. Each is attached to the
+                            // mails only if it exists after extraction.
+                            if (d.tip.ToUpper().Contains("EXTRAS"))
+                            {
+                                string spvExtrasFile = spvDir.Replace(".pdf", ".xls");
+                                string spvExtrasXml = spvDir.Replace(".pdf", ".xml");
+                                try
+                                {
+                                    Extra.getXlsFromExtras(spvDir, spvExtrasFile, spvExtrasXml);
+                                }
+                                catch (Exception exc)
+                                {
+                                    Extra.ev_log("Err extragere xml din extras " + exc.ToString(), true);
+                                }
+
+                                if (Extra.sendMailMesaje && File.Exists(spvExtrasFile))
+                                {
+                                    //mail responsabil
+                                    mailData[d.cui].Add(spvExtrasFile);
+                                    if (Extra.cuiNuiInfo.cuiInfo.ContainsKey(d.cui))
+                                        responsabilData[Extra.cuiNuiInfo.cuiInfo[d.cui].persoanaContact].Add(spvExtrasFile);
+                                }
+
+                                if (Extra.sendMailMesaje && File.Exists(spvExtrasXml))
+                                {
+                                    //mail responsabil
+                                    mailData[d.cui].Add(spvExtrasXml);
+                                    if (Extra.cuiNuiInfo.cuiInfo.ContainsKey(d.cui))
+                                        responsabilData[Extra.cuiNuiInfo.cuiInfo[d.cui].persoanaContact].Add(spvExtrasXml);
+                                }
+
                             }
 
                             if (d.sync == 100 || d.sync == 101 || d.sync == 102)
@@ -1050,6 +1050,24 @@ namespace melnevel
                 return this.Where(s => s.chk && s.tip.Contains("RASPUNS SOLICITARE")).Count();
         }
 
+        /// <summary>
+        /// Queues the checked items of one kind as update does for descarcat 10: those not yet
+        /// downloaded, or every checked one with redescarcare. Returns how many were queued.
+        /// </summary>
+        public int descarcaSelected(bool solicitari, bool redescarcare)
+        {
+            bool print = ((string)Microsoft.Win32.Registry.GetValue(@"HKEY_CURRENT_USER\Software\obdelix", solicitari ? "cbImprimaAutomatMesajeSL" : "cbImprimaAutomatMesajeMS", "")) == "1";
+            List<DocumentSPV> lista = this.Where(s => s.chk && s.tip.Contains("RASPUNS SOLICITARE") == solicitari && (redescarcare || s.descarcat != 1)).ToList();
+            foreach (DocumentSPV x in lista)
+            {
+                x.forDownload = 1;
+                x.isEnabled = false;
+                x.descarcat = 5;
+                x.toPrint = print;
+            }
+            return lista.Count;
+        }
+
         public void printSelected(bool solicitari)
         {
             IEnumerable<DocumentSPV> toPrint = null;
@@ -1065,17 +1083,17 @@ namespace melnevel
                     string file = "";
                     try
                     {
-                        string cName = Extra.getCuiName(d.cui, "");
+                        string cName = Extra.getCuiName(d.cui, "").Replace(" SRL", "").Replace(" S.R.L.", "");
                         if (cName.Length > 15)
                         {
                             cName = cName.Substring(0, 15).Trim();
                         }
-                        // The path is rebuilt from the client name and tax ID. Only items marked
-                        // as downloaded are printed, and errors in building a path are skipped.
-                        file = Extra.spvPath + "\\" + cName + "_" + d.cui;
-                        if (d.robot_id > 0)
+                        // The path is rebuilt as processQ saved it. Only items marked as
+                        // downloaded are printed, and errors in building a path are skipped.
+                        file = Extra.spvPath + "\\" + Extra.getFinalDirectory(Extra.spvPath, d.cui, cName);
+                        if (d.sync == 100 || d.sync == 101 || d.sync == 102)
                             file += "\\Robot";
-                        file = file + "\\" + parteNume(cName) + "_" + parteNume(d.cui) + "_" + parteNume(d.tip) + "_" + d.data_creare.Value.ToString("dd.MM.yyyy HH:mm:ss").Replace(':', '.') + ".pdf";
+                        file = file + "\\" + parteNume(cName) + "_" + parteNume(d.cui) + "_" + parteNume(d.tip_cerere != null && d.tip_cerere != "" && d.tip_cerere.Length > 3 ? d.tip_cerere : d.tip) + "_" + d.data_creare.Value.ToString("dd.MM.yyyy HH:mm:ss").Replace(':', '.') + ".pdf";
                         printFiles.Add(new Tuple<string, string>(file, ""));
                     }
                     catch { }

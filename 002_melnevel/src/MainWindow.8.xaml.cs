@@ -61,6 +61,8 @@ namespace melnevel
             listaRobot = new ListaRobot(ref runStatus);
             listaEFactura = new ListaEFactura(ref runStatus);
             listaSpv = new ListaSPV(ref runStatus);
+            // Not null, so the SPV loop prints downloads marked for automatic printing.
+            listaSpv.printFile = "";
             runStatus.listaRobot = listaRobot;
             runStatus.listaEFactura = listaEFactura;
             runStatus.listaSpv = listaSpv;
@@ -107,8 +109,10 @@ namespace melnevel
             AddHandler(tabVector.XLSVector, new RoutedEventHandler(OnXLSVector));
             AddHandler(tabMesajeSPV.PrintMesajeSpv, new RoutedEventHandler(OnPrintMesajeSpv));
             AddHandler(tabMesajeSPV.ReloadSettings, new RoutedEventHandler(OnReloadSettings));
+            AddHandler(tabMesajeSPV.DescarcaMesajeSpv, new RoutedEventHandler(OnDescarcaMesajeSpv));
             AddHandler(tabSolicitariSPV.CerereSPV, new RoutedEventHandler(OnCerereSPV));
             AddHandler(tabSolicitariSPV.PrintMesajeSpv, new RoutedEventHandler(OnPrintMesajeSpv));
+            AddHandler(tabSolicitariSPV.DescarcaMesajeSpv, new RoutedEventHandler(OnDescarcaMesajeSpv));
             AddHandler(tabRobot.StartRobot, new RoutedEventHandler(OnStartRobot));
             AddHandler(tabSetari.ReloadSettings, new RoutedEventHandler(OnReloadSettings));
 

@@ -18,6 +18,7 @@ namespace melnevel
         /// </summary>
         public static readonly RoutedEvent CerereSPV = EventManager.RegisterRoutedEvent("CerereSPV", RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(tabSolicitariSPV));
         public static readonly RoutedEvent PrintMesajeSpv = EventManager.RegisterRoutedEvent("PrintMesajeSpv", RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(tabSolicitariSPV));
+        public static readonly RoutedEvent DescarcaMesajeSpv = EventManager.RegisterRoutedEvent("DescarcaMesajeSpv", RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(tabSolicitariSPV));
 
         public tabSolicitariSPV()
         {
@@ -62,9 +63,6 @@ namespace melnevel
             }
             cbAn.SelectedIndex = 0;
             cbLuna.SelectedIndex = cbLunaStop.SelectedIndex = DateTime.Now.Month - 1;
-            // The reason is sent as text with its spaces encoded; no list of reasons is known.
-            cbMotivCazier.Items.Add("Motiv 1");
-            cbMotivCazier.SelectedIndex = 0;
             if ((string)Registry.GetValue(regPath, "cbImprimaAutomatMesajeSL", "") == "1")
             {
                 cbImprimaAutomatMesaje.IsChecked = true;
@@ -81,6 +79,25 @@ namespace melnevel
             {
                 MessageBox.Show("Nu ați selectat CUI-ul pentru care faceți cererea", "obdelix", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
+            }
+            MainWindow win = Window.GetWindow(this) as MainWindow;
+            if (win.runStatus.solicitariRunning)
+            {
+                MessageBox.Show("Aveți solicitări în curs. După ce acestea se vor termina, sau le anulați, veți putea trimite o altă solicitare.", "obdelix", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+            if (cbTip.SelectedIndex == 35)
+            {
+                if (cbMotivCazier.Text == "")
+                {
+                    MessageBox.Show("Nu ați completat motivul pentru care cereți cazierul", "obdelix", MessageBoxButton.OK, MessageBoxImage.Warning);
+                    return;
+                }
+                // No list of reasons is known, so the reason is typed; OnCerereSPV reads the
+                // selected item, which is made the typed text.
+                if (!cbMotivCazier.Items.Contains(cbMotivCazier.Text))
+                    cbMotivCazier.Items.Add(cbMotivCazier.Text);
+                cbMotivCazier.SelectedItem = cbMotivCazier.Text;
             }
             RaiseEvent(new RoutedEventArgs(tabSolicitariSPV.CerereSPV));
         }
@@ -105,6 +122,11 @@ namespace melnevel
         private void btnTipareste_Click(object sender, RoutedEventArgs e)
         {
             RaiseEvent(new RoutedEventArgs(tabSolicitariSPV.PrintMesajeSpv));
+        }
+
+        private void btnDescarca_Click(object sender, RoutedEventArgs e)
+        {
+            RaiseEvent(new RoutedEventArgs(tabSolicitariSPV.DescarcaMesajeSpv));
         }
     }
 }
