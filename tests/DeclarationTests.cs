@@ -8,6 +8,8 @@ namespace melnevel.Tests
 {
     // Reading a declaration out of a signed PDF (signing, filing, D100 generation), the payment orders
     // made from it and the merged print file.
+    // Both classes swap Extra.cuiNuiInfo, so they never run side by side.
+    [Collection("Extra.cuiNuiInfo")]
     public class DeclarationTests : IDisposable
     {
         const string D100 = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>" +

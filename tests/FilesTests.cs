@@ -7,6 +7,8 @@ namespace melnevel.Tests
 {
     // Where signed, filed and archived files go: moves that never overwrite, free names, a company's folder
     // found by its CUI, and the archive layouts.
+    // Both classes swap Extra.cuiNuiInfo, so they never run side by side.
+    [Collection("Extra.cuiNuiInfo")]
     public class FilesTests : IDisposable
     {
         readonly string dir = Path.Combine(Path.GetTempPath(), "files_" + Guid.NewGuid().ToString("N"));
