@@ -611,7 +611,14 @@ namespace melnevel
                 postData.Add("anFact", doc.anFact);
                 postData.Add("descarcat", cod_descarcare.ToString());
                 webClient = new WebClient();
-                var response = Encoding.UTF8.GetString(webClient.UploadValues(new Uri((string)Application.Current.FindResource("appUrl") + "/efactura/setStatus"), "POST", postData));
+                try
+                {
+                    var response = Encoding.UTF8.GetString(webClient.UploadValues(new Uri((string)Application.Current.FindResource("appUrl") + "/efactura/setStatus"), "POST", postData));
+                }
+                catch (Exception Ex4s)
+                {
+                    Extra.ev_log("efactura descarcare 4s " + Ex4s.ToString(), true);
+                }
                 if (throttle > 0)
                     Thread.Sleep(throttle);
                 continue;
@@ -988,7 +995,7 @@ namespace melnevel
                                             }
                                         }
 
-                                        if (response == "nok")
+                                        if (response.Contains("stare=\"nok\""))
                                         {
                                             mark = false;
                                             totalErori++;
