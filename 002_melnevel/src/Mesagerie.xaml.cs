@@ -69,22 +69,27 @@ namespace melnevel
                         }
                     }
                 });
-                // This continuation runs even when the fetch task throws. In that case cnt stays 0
-                // and the header still reads as one new message. The catch below only sees
-                // exceptions from building and starting the task, not from the request.
+                // This continuation runs even when the fetch task throws; the fault is logged and
+                // shown in the header. The catch below only sees exceptions from building and
+                // starting the task, not from the request.
                 t.ContinueWith((r) =>
                 {
                     Application.Current.Dispatcher.Invoke(() =>
                     {
+                        if (r.IsFaulted)
+                        {
+                            Extra.ev_log("mesagerie: " + r.Exception.ToString(), true);
+                            tb1.Text = "A apărut o eroare la preluarea mesajelor.";
+                        }
                         // With all set, every message is listed, so the "new messages" header is
-                        // left at its XAML default.
-                        if (!all)
+                        // left at its XAML default, as it is when no message was received.
+                        else if (!all)
                         {
                             if (cnt > 1)
                             {
                                 tb1.Text = "Aveți " + cnt.ToString() + " mesaje noi:";
                             }
-                            else
+                            else if (cnt == 1)
                             {
                                 tb1.Text = "Aveți un mesaj nou:";
                             }
@@ -132,10 +137,14 @@ namespace melnevel
                 var client = new WebClient();
                 var val = client.UploadValues(uri, nvc);
             });
-            // The window closes whether or not the readAll request succeeded, because the
-            // continuation ignores the task's fault state.
+            // The window closes whether or not the readAll request succeeded; a failure is
+            // logged.
             t.ContinueWith((r) =>
             {                
+                if (r.IsFaulted)
+                {
+                    Extra.ev_log("mesagerie readAll: " + r.Exception.ToString(), true);
+                }
                 canClose = true;
                 Application.Current.Dispatcher.Invoke(() =>
                 {                    
