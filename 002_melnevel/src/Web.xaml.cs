@@ -36,6 +36,7 @@ namespace melnevel
                 wb.GetSourceAsync().ContinueWith(taskHtml => {
                     var html = taskHtml.Result;
                     bool generat = false;
+                    bool eroare = false;
                     if (html.Contains("<a4109>"))
                     {
                         // The 7 is the length of "<a4109>". This takes the text between the first
@@ -72,16 +73,29 @@ namespace melnevel
                                     WebClient wc = new WebClient();
                                     string filePath = Extra.semnarePath + "\\" + fileName;
                                     // The server response is saved as is, one file per pair, into
-                                    // the signing folder.
-                                    byte[] response = wc.UploadValues(new Uri((String)Application.Current.FindResource("appUrl") + "/a4200/getA4109"), "POST", nvc);
-                                    System.IO.File.WriteAllBytes(filePath, response);
-                                    generat = true;
+                                    // the signing folder. A pair that fails is logged and the next
+                                    // pair is still tried.
+                                    try
+                                    {
+                                        byte[] response = wc.UploadValues(new Uri((String)Application.Current.FindResource("appUrl") + "/a4200/getA4109"), "POST", nvc);
+                                        System.IO.File.WriteAllBytes(filePath, response);
+                                        generat = true;
+                                    }
+                                    catch (Exception ex)
+                                    {
+                                        Extra.ev_log("A4109 " + cui + "-" + nui + " " + ex.ToString(), true);
+                                        eroare = true;
+                                    }
                                 }
                             }
                         }
                         if (generat)
                         {
                             MessageBox.Show("Au fost generate fișierele A4109 pentru NUI selectate. Acestea sunt în calea 'De Semnat'.", "obdelix", MessageBoxButton.OK, MessageBoxImage.Information);
+                        }
+                        if (eroare)
+                        {
+                            MessageBox.Show("A apărut o eroare la generarea unor fișiere A4109. Dacă problema persistă, contactați departamentul tehnic", "obdelix", MessageBoxButton.OK, MessageBoxImage.Error);
                         }
                       
                     }
