@@ -356,9 +356,8 @@ namespace melnevel {
             foreach (Angajat ng in lista_ang.getAngajatiList(ang.id).Where(s => s.chk == true)) {
 
                 // The first CNP digit decides the birth century: 1 or 2 means 1900s, 5 or 6 means
-                // 2000s. Any other digit leaves the age empty. Substring throws if the CNP is
-                // empty, and that aborts the whole run.
-                string judC = ng.cnp.Substring(0, 1);
+                // 2000s. Any other digit, or a CNP shorter than 3 characters, leaves the age empty.
+                string judC = ng.cnp.Length > 2 ? ng.cnp.Substring(0, 1) : "";
 
                 double sal = 0.0;
                 double ind = 0.0;
@@ -441,6 +440,7 @@ namespace melnevel {
                 // This replaces every "docx" in the path, including inside folder or company
                 // names, not only the extension.
                 exc.SaveAs(new FileInfo(docPath.Replace("docx", "xlsx")));
+                exc.Dispose();
             }
 
 
