@@ -85,6 +85,7 @@ namespace melnevel
                 catch (Exception err)
                 {
                     Extra.ev_log("TiparireRaportVector " + err.ToString(), true);
+                    pdfFile = "";
                     MessageBox.Show("A apărut o eroare. Dacă problema persistă, contactați departamentul tehnic", "obdelix", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
                 return;
@@ -96,8 +97,8 @@ namespace melnevel
                     p.IsEnabled = true;
                     Mouse.OverrideCursor = null;
                     Web w = new Web(pdfFile);
-                    // Opens the viewer only when a file path was built; the path stays empty if
-                    // the dispatcher call failed before setting it.
+                    // Opens the viewer only when the report was downloaded; the path is emptied
+                    // when building it or the download failed.
                     if (pdfFile != "") w.ShowDialog();
                 }));
             });
@@ -127,13 +128,14 @@ namespace melnevel
                 NameValueCollection reqparm = new NameValueCollection();
                 WebClient wc = new WebClient();
                 reqparm.Add("certUid", Extra.certUid);
-                // Any failure is swallowed with no message, so the user sees nothing if the
-                // request fails.
                 wc.UploadValues(new Uri((string)Application.Current.FindResource("appUrl") + "/vector/trimitemail"), "POST", reqparm);
                 MessageBox.Show("Situatia a fost trimisa pe mail.", "obdelix", MessageBoxButton.OK, MessageBoxImage.Information);
             }
-            catch
-            { }
+            catch (Exception err)
+            {
+                Extra.ev_log("TrimitereMailVector " + err.ToString(), true);
+                MessageBox.Show("A apărut o eroare. Dacă problema persistă, contactați departamentul tehnic", "obdelix", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
     }
 }
