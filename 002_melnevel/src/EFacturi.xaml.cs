@@ -120,8 +120,7 @@ namespace melnevel {
 		private void setDescarcaLabel() {
 			if (cbRedescarcare.IsChecked == true) {
 				// The count leaves out upload errors and documents with no positive anaf_id.
-				// Without Redescarcare it also counts only state 0 or 10, so it can differ from
-				// the list that descarca actually sends.
+				// Without Redescarcare it also counts only state 0 or 10, as descarca sends.
 				btnDescarca.Content = "Descarcă facturile selectate (" + runStatus.listaEFactura.Where(s => s.chk == true && s.tip != "Erori incarcare" && s.anaf_id > 0).Count().ToString() + ")";
 			} else {
 				btnDescarca.Content = "Descarcă facturile selectate (" + runStatus.listaEFactura.Where(s => s.chk == true && s.tip != "Erori incarcare" && s.anaf_id > 0 && (s.descarcat == 0 || s.descarcat == 10)).Count().ToString() + ")";
@@ -164,11 +163,12 @@ namespace melnevel {
 		private void descarca() {
 			List<DocumentEFactura> lista;
 			if (cbRedescarcare.IsChecked == true) {
-				// With Redescarcare, every checked document is sent, whatever its download state.
-				// Otherwise only those in state 0 or 10 are sent.
-				lista = runStatus.listaEFactura.Where(s => s.chk == true).ToList();
+				// With Redescarcare, every checked document with an ANAF index is sent, whatever
+				// its download state; upload errors are left out. Otherwise only those in state 0
+				// or 10 are sent.
+				lista = runStatus.listaEFactura.Where(s => s.chk == true && s.tip != "Erori incarcare" && s.anaf_id > 0).ToList();
 			} else {
-				lista = runStatus.listaEFactura.Where(s => s.chk == true && (s.descarcat == 0 || s.descarcat == 10)).ToList();
+				lista = runStatus.listaEFactura.Where(s => s.chk == true && s.tip != "Erori incarcare" && s.anaf_id > 0 && (s.descarcat == 0 || s.descarcat == 10)).ToList();
 			}
 			if (lista.Count() == 0) {
 				MessageBox.Show("Trebuie să selectați cel puțin un document!");
@@ -255,17 +255,16 @@ namespace melnevel {
 
 			// filtru data
 			if (fltDeLa.Text != "") {
-				// The start date is exclusive: a document created exactly at midnight of the
-				// chosen day is hidden, because SelectedDate carries no time.
-				if (docEF.data_creare <= fltDeLa.SelectedDate) {
+				// The start date is inclusive from midnight of the chosen day, because
+				// SelectedDate carries no time.
+				if (docEF.data_creare < fltDeLa.SelectedDate) {
 					e.Accepted = false;
 					return;
 				}
 			}
 			if (fltPanaLa.Text != "") {
-				// The end date is inclusive up to 23:59 of that day; a document created during the
-				// last minute, e.g. 23:59:30, is still filtered out.
-				if (docEF.data_creare > fltPanaLa.SelectedDate.Value.AddHours(23).AddMinutes(59)) {
+				// The end date is inclusive up to the end of that day.
+				if (docEF.data_creare >= fltPanaLa.SelectedDate.Value.AddDays(1)) {
 					e.Accepted = false;
 					return;
 				}
