@@ -143,9 +143,9 @@ namespace melnevel
 
 
                         // A new job that is still running (status below 3) marks the batch as
-                        // running; a new job that is already finished does not raise the finish
-                        // notification.
-                        if (document.status < 3)
+                        // running, unless a known job has already finished in this batch; a new
+                        // job that is already finished does not raise the finish notification.
+                        if (startdCol < 3 && document.status < 3)
                         {
                             startdCol = document.status;
 
