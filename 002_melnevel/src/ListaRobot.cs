@@ -332,7 +332,7 @@ namespace melnevel
                             if (docToupdate.tip == 101)
                             {
                                
-                                // Any failure in fetching or extracting reports is ignored, so one
+                                // Any failure in fetching or extracting reports is logged, so one
                                 // broken download never stops the rest of the list from updating.
                                 try
                                 {
@@ -350,8 +350,8 @@ namespace melnevel
                                     }
 
                                     // data is dereferenced with .Value; a null date throws here,
-                                    // and the empty catch below swallows it, so no report is
-                                    // fetched for that job.
+                                    // and the catch below only logs it, so no report is fetched
+                                    // for that job.
                                     raportFisaRolPath = raportFisaRolPath + "\\FisaRol_" + docToupdate.data.Value.ToString("dd_MM_yyyy_HH_mm") + ".PDF";
                                     xlspath = xlspath + "\\FisaRol_" + docToupdate.data.Value.ToString("dd_MM_yyyy_HH_mm") + ".XLSX";
 
@@ -440,9 +440,9 @@ namespace melnevel
                                     }
 
                                 }
-                                catch
+                                catch (Exception exc)
                                 {
-
+                                    Extra.ev_log("updateListaRobot raport " + exc.ToString(), true);
                                 }
 
 
