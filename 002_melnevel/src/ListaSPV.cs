@@ -886,7 +886,7 @@ namespace melnevel
                     p.FontSize = 14;
                     if (rdx != null && rdx.fd != null)
                         rdx.fd.Blocks.Add(p);
-                    if (r.fd != null)
+                    else if (r.fd != null)
                         r.fd.Blocks.Add(p);
                 }
             }));
