@@ -775,10 +775,11 @@ namespace melnevel
                         {
                             rdx.detalii = r.infoString;
                             // The robot's cancel flag is cleared as soon as it is seen, so it
-                            // takes effect once.
+                            // takes effect once; the run's own flag keeps it for the report.
                             if (rdx.anulare)
                             {
                                 rdx.anulare = false;
+                                anulare = true;
                                 break;
                             }
                         }
