@@ -124,6 +124,7 @@ namespace melnevel {
                 // The wildcard pass opens the first match only. The found checks stop it from
                 // opening a second file once the exact pass or an earlier folder has succeeded.
                 foreach (string bd in paths) {
+                    if (found) break;
                     string[] files = Directory.GetFiles(bd, "*" + filename2);
                     for (int i = 0; i < files.Length; i++) {
                         string fisier = files[i];
