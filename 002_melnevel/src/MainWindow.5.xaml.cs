@@ -135,9 +135,8 @@ namespace melnevel {
                         break;
                     }
                     if (found) break;
-                    // A missing Robot subfolder makes GetFiles throw, and the catch below logs it
-                    // as a general error instead of reporting a file not found.
-                    files = Directory.GetFiles(bd + "\\Robot", "*" + filename2);
+                    // A folder without a Robot subfolder has no match there.
+                    files = Directory.Exists(bd + "\\Robot") ? Directory.GetFiles(bd + "\\Robot", "*" + filename2) : new string[0];
                     for (int i = 0; i < files.Length; i++) {
                         string fisier = files[i];
 
