@@ -492,8 +492,14 @@ namespace melnevel {
                 nvc.Add("decl", dcl);
                 nvc.Add("luna", luna);
                 nvc.Add("an", an);
-                WebClient wc = new WebClient();
-                wc.UploadValues(new Uri(Application.Current.FindResource("appUrl") + "/vector/ignoradeclaratie"), "POST", nvc);
+                try {
+                    using (WebClient wc = new WebClient())
+                        wc.UploadValues(new Uri(Application.Current.FindResource("appUrl") + "/vector/ignoradeclaratie"), "POST", nvc);
+                } catch (Exception ex) {
+                    Extra.ev_log("VectorIgnoraDepunere " + ex.ToString(), true);
+                    MessageBox.Show("A aparut o eroare. Va rugam sa reincercati sau sa ne contactati daca problema persista!");
+                    return;
+                }
                 // The vector view is reloaded after the POST so the ignored declaration disappears
                 // from the report.
                 OnAfisareVector(sender, e);
