@@ -584,8 +584,9 @@ namespace melnevel {
                     // The continuation restores the tabs hidden by showProgress. Only thProcesare
                     // stays collapsed, and the receipts tab is selected again.
                     t.ContinueWith(_ => {
+                        if (_.IsFaulted) Extra.ev_log("HotFix1 " + _.Exception.ToString(), true);
                         Application.Current.Dispatcher.Invoke(() => {
-                            MessageBox.Show("Modificarile au fost făcute.");
+                            MessageBox.Show(_.IsFaulted ? "A aparut o eroare. Modificarile pot fi incomplete." : "Modificarile au fost făcute.");
                             cvs.View.Refresh();
                             UpdateOtherFilters();
                             btnAplicaFiltre.Visibility = btnAplicaFiltreSpv.Visibility = Visibility.Visible;
