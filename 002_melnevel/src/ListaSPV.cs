@@ -775,10 +775,11 @@ namespace melnevel
                         {
                             rdx.detalii = r.infoString;
                             // The robot's cancel flag is cleared as soon as it is seen, so it
-                            // takes effect once.
+                            // takes effect once; the run's own flag keeps it for the report.
                             if (rdx.anulare)
                             {
                                 rdx.anulare = false;
+                                anulare = true;
                                 break;
                             }
                         }
@@ -886,7 +887,7 @@ namespace melnevel
                     p.FontSize = 14;
                     if (rdx != null && rdx.fd != null)
                         rdx.fd.Blocks.Add(p);
-                    if (r.fd != null)
+                    else if (r.fd != null)
                         r.fd.Blocks.Add(p);
                 }
             }));

@@ -124,6 +124,7 @@ namespace melnevel {
                 // The wildcard pass opens the first match only. The found checks stop it from
                 // opening a second file once the exact pass or an earlier folder has succeeded.
                 foreach (string bd in paths) {
+                    if (found) break;
                     string[] files = Directory.GetFiles(bd, "*" + filename2);
                     for (int i = 0; i < files.Length; i++) {
                         string fisier = files[i];
@@ -134,9 +135,8 @@ namespace melnevel {
                         break;
                     }
                     if (found) break;
-                    // A missing Robot subfolder makes GetFiles throw, and the catch below logs it
-                    // as a general error instead of reporting a file not found.
-                    files = Directory.GetFiles(bd + "\\Robot", "*" + filename2);
+                    // A folder without a Robot subfolder has no match there.
+                    files = Directory.Exists(bd + "\\Robot") ? Directory.GetFiles(bd + "\\Robot", "*" + filename2) : new string[0];
                     for (int i = 0; i < files.Length; i++) {
                         string fisier = files[i];
 
@@ -492,8 +492,14 @@ namespace melnevel {
                 nvc.Add("decl", dcl);
                 nvc.Add("luna", luna);
                 nvc.Add("an", an);
-                WebClient wc = new WebClient();
-                wc.UploadValues(new Uri(Application.Current.FindResource("appUrl") + "/vector/ignoradeclaratie"), "POST", nvc);
+                try {
+                    using (WebClient wc = new WebClient())
+                        wc.UploadValues(new Uri(Application.Current.FindResource("appUrl") + "/vector/ignoradeclaratie"), "POST", nvc);
+                } catch (Exception ex) {
+                    Extra.ev_log("VectorIgnoraDepunere " + ex.ToString(), true);
+                    MessageBox.Show("A aparut o eroare. Va rugam sa reincercati sau sa ne contactati daca problema persista!");
+                    return;
+                }
                 // The vector view is reloaded after the POST so the ignored declaration disappears
                 // from the report.
                 OnAfisareVector(sender, e);
@@ -578,8 +584,9 @@ namespace melnevel {
                     // The continuation restores the tabs hidden by showProgress. Only thProcesare
                     // stays collapsed, and the receipts tab is selected again.
                     t.ContinueWith(_ => {
+                        if (_.IsFaulted) Extra.ev_log("HotFix1 " + _.Exception.ToString(), true);
                         Application.Current.Dispatcher.Invoke(() => {
-                            MessageBox.Show("Modificarile au fost făcute.");
+                            MessageBox.Show(_.IsFaulted ? "A aparut o eroare. Modificarile pot fi incomplete." : "Modificarile au fost făcute.");
                             cvs.View.Refresh();
                             UpdateOtherFilters();
                             btnAplicaFiltre.Visibility = btnAplicaFiltreSpv.Visibility = Visibility.Visible;
