@@ -556,9 +556,9 @@ namespace melnevel
                                 }));
 
                             }
-                            pos++;
                         }
                         catch { }
+                        pos++;
                     }
 
 
