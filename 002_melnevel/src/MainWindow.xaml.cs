@@ -45,13 +45,12 @@ namespace melnevel
             data2.Add("certUid", Extra.certUid);
 
             client = new WebClient();
-            // This call sits outside any try, so a failure here leaves the method before the loop
-            // starts.
-            rsp_cui_tva =
-                System.Text.Encoding.UTF8.GetString(client.UploadValues(new Uri(Application.Current.FindResource("appUrl") as String + "/efactura/getCuiTva"), "POST", data2));
 
             try
             {
+                // A failure here is only logged, and the loop starts without the stored names.
+                rsp_cui_tva =
+                    System.Text.Encoding.UTF8.GetString(client.UploadValues(new Uri(Application.Current.FindResource("appUrl") as String + "/efactura/getCuiTva"), "POST", data2));
                 // Entries are separated by "$$$", and each entry is "cif###name". Entries without
                 // exactly two parts are ignored, and a repeated CIF keeps the last name.
                 foreach (var xx in rsp_cui_tva.Split(new string[] { "$$$" }, StringSplitOptions.None))
@@ -461,9 +460,9 @@ namespace melnevel
                             }
                         }
                     }
-                    // Skips getList and the status update, so the 4-minute retry wait applies
-                    // next.
-                    if (runStatus.eFacturaInfo.Contains("Problemă la ANAF"))
+                    // After a full fetch that hit the ANAF problem, skips getList and the status
+                    // update, so the 4-minute retry wait applies next.
+                    if (runStatus.efacturaSimpleRefresh == false && runStatus.eFacturaInfo.Contains("Problemă la ANAF"))
                     {
                         continue;
                     }
@@ -485,10 +484,9 @@ namespace melnevel
                 catch (Exception e)
                 {
 
-                    // Any unhandled error ends the loop, and this thread stops.
+                    // Any unhandled error is logged, and the next cycle starts after the usual wait.
                     Extra.ev_log("run_eFactura ds " + last_rsp + " current " + DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss") + "\n" + e.ToString() + e.StackTrace, true);
                     Extra.efacturaLocalLog("run_eFactura ds " + last_rsp + " current " + DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss") + "\n" + e.ToString() + e.StackTrace);
-                    break;
                 }
             }
         }
