@@ -119,15 +119,15 @@ namespace melnevel
                 return;
             }
 
-            // The window runs from the selected day at 00:00 to 23:59:00 of that day. For example,
-            // an item at 23:59:30 falls outside it.
-            if (fltSpvCreare.Text!="" && !( (item.data_creare>=fltSpvCreare.SelectedDate ) && (item.data_creare<=fltSpvCreare.SelectedDate.Value.AddHours(23).AddMinutes(59)))  )
+            // The window runs from the selected day at 00:00 up to, but not including, 00:00 of the
+            // next day.
+            if (fltSpvCreare.Text!="" && !( (item.data_creare>=fltSpvCreare.SelectedDate ) && (item.data_creare<fltSpvCreare.SelectedDate.Value.AddDays(1)))  )
             {
                 e.Accepted = item.isVisible = false;
 
                 return;
             }
-            if (fltSpvDescarcare.Text != "" && !((item.data_descarcare >= fltSpvDescarcare.SelectedDate) && (item.data_descarcare <= fltSpvDescarcare.SelectedDate.Value.AddHours(23).AddMinutes(59))))
+            if (fltSpvDescarcare.Text != "" && !((item.data_descarcare >= fltSpvDescarcare.SelectedDate) && (item.data_descarcare < fltSpvDescarcare.SelectedDate.Value.AddDays(1))))
             {
                 e.Accepted = item.isVisible = false;
 
