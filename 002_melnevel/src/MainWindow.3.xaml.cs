@@ -432,10 +432,13 @@ namespace melnevel
                     {
                         StringBuilder errBuff = new StringBuilder(1024);
                         // The signed copy gets a "_semnat" suffix in Semnate. The original is
-                        // moved to Originale only after signing, so if signing throws, the file
-                        // stays in Altele and is tried again on the next run.
+                        // moved to Originale only after signing answers "OK", so if signing fails,
+                        // the file stays in Altele and is tried again on the next run.
                         Extra.semneaza(file, Extra.semnarePath + "\\Altele\\Semnate\\" + Path.GetFileNameWithoutExtension(file) + "_semnat.pdf", errBuff, 1024, "");
-                        Extra.MoveFile(file, Extra.semnarePath + "\\Altele\\Originale\\" + Path.GetFileName(file));
+                        if (errBuff.ToString() == "OK")
+                            Extra.MoveFile(file, Extra.semnarePath + "\\Altele\\Originale\\" + Path.GetFileName(file));
+                        else
+                            Extra.ev_log("semnareAltele " + file + " " + errBuff.ToString(), true);
                     }
                     catch (Exception er)
                     {
