@@ -119,10 +119,7 @@ namespace melnevel
             });
             t.ContinueWith((r) =>
             {
-                // Result 10 also lands here, so the window closes after a generic failure too. Its
-                // message further below is shown as well, because that branch is not part of the
-                // retry group.
-                if (r.Result == 0 || r.Result == 10)
+                if (r.Result == 0)
                 {
                     Application.Current.Dispatcher.Invoke(() =>
                     {
@@ -133,7 +130,7 @@ namespace melnevel
                 }
                 // MessageBox.Show runs on the worker thread here. Only the control reset is
                 // marshalled to the dispatcher.
-                if (r.Result == 1 || r.Result == 2 || r.Result == 3 || r.Result == 5)
+                if (r.Result == 1 || r.Result == 2 || r.Result == 3 || r.Result == 5 || r.Result == 10)
                 {
                     if (r.Result == 1)
                     {
@@ -339,35 +336,33 @@ namespace melnevel
                             System.Diagnostics.Process.Start("https://forms.office.com/Pages/ResponsePage.aspx?id=FORM_ID_PLACEHOLDER");
                         }
                         // Polls again every 5 s, calling this handler with null arguments, until
-                        // the reply is no longer "0". There is no limit on the number of polls.
+                        // the reply is no longer "0" or the window is closed.
                         Task t2 = new Task(() =>
                         {
                             System.Threading.Thread.Sleep(5000);
-                            btnVerificaCui_Click(null, null);
+                            Application.Current.Dispatcher.Invoke(() =>
+                            {
+                                if (IsVisible) btnVerificaCui_Click(null, null);
+                            });
                         });
                         t2.Start();
                     }
                     if (r.Result == 1)
                     {
                         StringBuilder sb = new StringBuilder((int)(512 * 1024));
-                        // If doRegister returns false, nothing happens here, and the progress bar
-                        // and disabled group stay as they are.
-                        if (doRegister("register2", "", "", "", 0, cui, sb, 512 * 1024))
+                        if (doRegister("register2", "", "", "", 0, cui, sb, 512 * 1024) && sb.ToString() == "REGOK")
                         {
-                            if (sb.ToString() == "REGOK")
-                            {
-                                canClose = true;
-                                regFinished = true;
-                                Close();
-                            }
-                            else
-                            {
-                                pbText.Text = "";
-                                pbText.Visibility = pb1.Visibility = Visibility.Hidden;
-                                gbD.IsEnabled = true;
-                                gbD.Opacity = 100;
-                                MessageBox.Show("A apărut o eroare la finalizarea înregistrării. Vă rugăm să încercați din nou în câteva momente. Dacă problema persistă, vă rugăm să ne contactați !", "obdelix", MessageBoxButton.OK, MessageBoxImage.Warning);
-                            }
+                            canClose = true;
+                            regFinished = true;
+                            Close();
+                        }
+                        else
+                        {
+                            pbText.Text = "";
+                            pbText.Visibility = pb1.Visibility = Visibility.Hidden;
+                            gbD.IsEnabled = true;
+                            gbD.Opacity = 100;
+                            MessageBox.Show("A apărut o eroare la finalizarea înregistrării. Vă rugăm să încercați din nou în câteva momente. Dacă problema persistă, vă rugăm să ne contactați !", "obdelix", MessageBoxButton.OK, MessageBoxImage.Warning);
                         }
                     }
                     if (r.Result == 10 || r.Result == 2)
