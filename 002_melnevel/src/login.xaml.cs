@@ -235,7 +235,7 @@ namespace melnevel
                                 Extra.ev_log("Update failed: " + File.ReadAllText(Environment.CurrentDirectory + "\\" + "updatefailed"), true);
                                 if (MessageBox.Show("ATENTIE! Aplicația a detectat o actualizare nereușită. Doriți să reîncercați actualizarea ?\n\nDacă alegeți nu, se continuă cu deschiderea versiunii neactualizate.\n\nDacă problema persistă, contactați departamentul tehnic.", "Actualizare", MessageBoxButton.YesNo, MessageBoxImage.Exclamation) == MessageBoxResult.No)
                                 {
-                                    downloadJava.Start();
+                                    downloadDuk.Start();
                                     return;
                                 }
                             }
@@ -986,8 +986,9 @@ namespace melnevel
                 info.RedirectStandardOutput = true;
                 info.RedirectStandardError = true;
                 curd.Start();
+                Task<string> errTask = curd.StandardError.ReadToEndAsync();
                 output = curd.StandardOutput.ReadToEnd();
-                err = curd.StandardError.ReadToEnd();
+                err = errTask.Result;
                 curd.WaitForExit();
                 startLog = startLog + " linii versiuniCurente " + File.ReadLines(dukpath + "\\config\\versiuniCurente.txt").Count();
                 startLog = startLog + "\n pornireDuk-2: ";
@@ -998,8 +999,9 @@ namespace melnevel
                 info.RedirectStandardOutput = true;
                 info.RedirectStandardError = true;
                 curd.Start();
+                errTask = curd.StandardError.ReadToEndAsync();
                 output = curd.StandardOutput.ReadToEnd();
-                err = curd.StandardError.ReadToEnd();
+                err = errTask.Result;
                 curd.WaitForExit();
                 startLog = startLog + " linii versiuniCurente " + File.ReadLines(dukpath + "\\config\\versiuniCurente.txt").Count();
                 startLog = startLog + "\n Incep update din " + (string)Application.Current.FindResource("dukVersiuniUrl") + "\n";
