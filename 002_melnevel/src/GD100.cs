@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Mail;
+using System.Security;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
@@ -388,15 +389,15 @@ namespace melnevel
                     string[] data1 = new string[15];
                     data1[0] = luna.ToString();
                     data1[1] = an.ToString();
-                    data1[2] = nd.nume_declar;
-                    data1[3] = nd.prenume_declar;
-                    data1[4] = nd.functie_declar;
-                    data1[5] = nd.cui;
-                    data1[6] = nd.denumire;
-                    data1[7] = nd.adresaD;
-                    data1[8] = "telefon=\"" + nd.telefon + "\"";
-                    data1[9] = "fax=\"" + nd.fax + "\"";
-                    data1[10] = "mail=\"" + nd.mail + "\"";
+                    data1[2] = SecurityElement.Escape(nd.nume_declar);
+                    data1[3] = SecurityElement.Escape(nd.prenume_declar);
+                    data1[4] = SecurityElement.Escape(nd.functie_declar);
+                    data1[5] = SecurityElement.Escape(nd.cui);
+                    data1[6] = SecurityElement.Escape(nd.denumire);
+                    data1[7] = SecurityElement.Escape(nd.adresaD);
+                    data1[8] = "telefon=\"" + SecurityElement.Escape(nd.telefon) + "\"";
+                    data1[9] = "fax=\"" + SecurityElement.Escape(nd.fax) + "\"";
+                    data1[10] = "mail=\"" + SecurityElement.Escape(nd.mail) + "\"";
                     if (nd.tipimpozit == "Micro")
                         data1[11] = "121";
                     else
