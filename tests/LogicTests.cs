@@ -75,6 +75,16 @@ namespace melnevel.Tests
         }
 
         [Fact]
+        public void Spv_message_without_details_is_read()
+        {
+            var d = Newtonsoft.Json.JsonConvert.DeserializeObject<DocumentSPV>("{\"id\":7,\"cif\":\"123\",\"detalii\":null}");
+
+            Assert.Equal(7, d.id);
+            Assert.Null(d.detalii);
+            Assert.Equal(0, d.bkgColor);
+        }
+
+        [Fact]
         public void Hr_template_placeholders_are_filled_with_dates_as_day_month_year()
         {
             string template = Path.Combine(Path.GetTempPath(), "tpl_" + Guid.NewGuid().ToString("N") + ".docx");

@@ -543,7 +543,7 @@ namespace melnevel
                 // bkgColor is reset on every assignment, so replacing the text clears a highlight
                 // left by earlier text. bkgColor raises no notification of its own.
                 bkgColor = 0;
-                if (_detalii.Contains("declararea ca inactiv"))
+                if (_detalii != null && _detalii.Contains("declararea ca inactiv"))
                     bkgColor = 1;
                 NotifyPropertyChanged("detalii");
             }
