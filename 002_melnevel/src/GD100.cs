@@ -405,29 +405,30 @@ namespace melnevel
 
                     string _data = "";
                     string _nrevid = "";
+                    string _an = (an % 100).ToString("00");
                     if (luna == 3)
                     {
-                        data1[12] = "25.04." + (DateTime.Now.Year).ToString();
-                        _data = "250424";
-                        _nrevid = "0324";
+                        data1[12] = "25.04." + an.ToString();
+                        _data = "2504" + _an;
+                        _nrevid = "03" + _an;
                     }
                     if (luna == 6)
                     {
-                        data1[12] = "25.07." + (DateTime.Now.Year).ToString();
-                        _data = "250724";
-                        _nrevid = "0624";
+                        data1[12] = "25.07." + an.ToString();
+                        _data = "2507" + _an;
+                        _nrevid = "06" + _an;
                     }
                     if (luna == 9)
                     {
-                        data1[12] = "25.10." + (DateTime.Now.Year).ToString();
-                        _data = "251024";
-                        _nrevid = "0924";
+                        data1[12] = "25.10." + an.ToString();
+                        _data = "2510" + _an;
+                        _nrevid = "09" + _an;
                     }
                     if (luna == 12)
                     {
-                        data1[12] = "25.06.2024";
-                        _data = "250624";
-                        _nrevid = "1223";
+                        data1[12] = "25.06." + (an + 1).ToString();
+                        _data = "2506" + ((an + 1) % 100).ToString("00");
+                        _nrevid = "12" + _an;
                     }
 
                     string _temp = "10" + data1[11] + "01" + _nrevid + _data + "0000";
