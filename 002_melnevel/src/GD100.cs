@@ -449,7 +449,7 @@ namespace melnevel
                     if (nd.mail == "")
                         data1[10] = "";
                     string doc = String.Format(f, data1);
-                    File.WriteAllText(Extra.semnarePath + "\\" + nd.denumire + "_" + nd.cui + "_D100GOL_12" + DateTime.Now.ToString("yyyy") + ".xml", doc);
+                    File.WriteAllText(Extra.semnarePath + "\\" + nd.denumire + "_" + nd.cui + "_D100GOL_" + luna.ToString("00") + an.ToString() + ".xml", doc);
                 }
                 if (cntok > 0)
                 {
