@@ -267,7 +267,7 @@ namespace melnevel
                     }
                     else
                     {
-                        if (nd.tip == "D100" && nd.hasd100suma > 0 && nd.an == prevAnStr)
+                        if (nd.tip == "D100" && nd.hasd100suma > 0 && (nd.an == prevAnStr || nd.an == an.ToString()))
                         {
                             if(!cuSume.Contains(nd.cui))
                                 cuSume.Add(nd.cui);
