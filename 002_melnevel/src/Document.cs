@@ -575,7 +575,7 @@ namespace melnevel
             set
             {
                 if (value == null) _id_solicitare = 0;
-                else _id_solicitare = (Int32)value.Value;
+                else _id_solicitare = value.Value;
                 NotifyPropertyChanged("id_solicitare");
             }
         }
