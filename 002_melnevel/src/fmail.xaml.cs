@@ -58,10 +58,11 @@ namespace melnevel
                     message.Subject = tbSubiect.Text;
                     message.From.Add(new MimeKit.MailboxAddress("", email.Trim()));
                     // Several recipients are separated by ';', and each part is trimmed before it
-                    // is added.
+                    // is added; empty parts are skipped.
                     var lm = tbDestinatar.Text.Split(';');
                     foreach (var dest in lm)
-                        message.To.Add(new MimeKit.MailboxAddress("", dest.Trim()));
+                        if (dest.Trim() != "")
+                            message.To.Add(new MimeKit.MailboxAddress("", dest.Trim()));
 
                     message.Body = new MimeKit.TextPart("plain")
                     {
