@@ -76,8 +76,8 @@ namespace melnevel
             TextRange sourceDocument = new TextRange(src.ContentStart, src.ContentEnd);
             MemoryStream mem = new MemoryStream();
             XamlWriter.Save(sourceDocument, mem);
-            // Load reads the stream from its current position, which is at the end after these
-            // writes.
+            // The XamlPackage save starts its package at the stream's start, dropping the XamlWriter
+            // text, and Load finds the package from the stream's end, so no rewind is needed.
             sourceDocument.Save(mem, DataFormats.XamlPackage);
             TextRange dupDocument = new TextRange(fd.ContentEnd, fd.ContentEnd);
             dupDocument.Load(mem, DataFormats.XamlPackage);
