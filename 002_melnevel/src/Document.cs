@@ -543,7 +543,7 @@ namespace melnevel
                 // bkgColor is reset on every assignment, so replacing the text clears a highlight
                 // left by earlier text. bkgColor raises no notification of its own.
                 bkgColor = 0;
-                if (_detalii.Contains("declararea ca inactiv"))
+                if (_detalii != null && _detalii.Contains("declararea ca inactiv"))
                     bkgColor = 1;
                 NotifyPropertyChanged("detalii");
             }
@@ -575,7 +575,7 @@ namespace melnevel
             set
             {
                 if (value == null) _id_solicitare = 0;
-                else _id_solicitare = (Int32)value.Value;
+                else _id_solicitare = value.Value;
                 NotifyPropertyChanged("id_solicitare");
             }
         }

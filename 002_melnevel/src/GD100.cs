@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Mail;
+using System.Security;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
@@ -266,7 +267,7 @@ namespace melnevel
                     }
                     else
                     {
-                        if (nd.tip == "D100" && nd.hasd100suma > 0 && nd.an == prevAnStr)
+                        if (nd.tip == "D100" && nd.hasd100suma > 0 && (nd.an == prevAnStr || nd.an == an.ToString()))
                         {
                             if(!cuSume.Contains(nd.cui))
                                 cuSume.Add(nd.cui);
@@ -388,15 +389,15 @@ namespace melnevel
                     string[] data1 = new string[15];
                     data1[0] = luna.ToString();
                     data1[1] = an.ToString();
-                    data1[2] = nd.nume_declar;
-                    data1[3] = nd.prenume_declar;
-                    data1[4] = nd.functie_declar;
-                    data1[5] = nd.cui;
-                    data1[6] = nd.denumire;
-                    data1[7] = nd.adresaD;
-                    data1[8] = "telefon=\"" + nd.telefon + "\"";
-                    data1[9] = "fax=\"" + nd.fax + "\"";
-                    data1[10] = "mail=\"" + nd.mail + "\"";
+                    data1[2] = SecurityElement.Escape(nd.nume_declar);
+                    data1[3] = SecurityElement.Escape(nd.prenume_declar);
+                    data1[4] = SecurityElement.Escape(nd.functie_declar);
+                    data1[5] = SecurityElement.Escape(nd.cui);
+                    data1[6] = SecurityElement.Escape(nd.denumire);
+                    data1[7] = SecurityElement.Escape(nd.adresaD);
+                    data1[8] = "telefon=\"" + SecurityElement.Escape(nd.telefon) + "\"";
+                    data1[9] = "fax=\"" + SecurityElement.Escape(nd.fax) + "\"";
+                    data1[10] = "mail=\"" + SecurityElement.Escape(nd.mail) + "\"";
                     if (nd.tipimpozit == "Micro")
                         data1[11] = "121";
                     else
@@ -404,29 +405,30 @@ namespace melnevel
 
                     string _data = "";
                     string _nrevid = "";
+                    string _an = (an % 100).ToString("00");
                     if (luna == 3)
                     {
-                        data1[12] = "25.04." + (DateTime.Now.Year).ToString();
-                        _data = "250424";
-                        _nrevid = "0324";
+                        data1[12] = "25.04." + an.ToString();
+                        _data = "2504" + _an;
+                        _nrevid = "03" + _an;
                     }
                     if (luna == 6)
                     {
-                        data1[12] = "25.07." + (DateTime.Now.Year).ToString();
-                        _data = "250724";
-                        _nrevid = "0624";
+                        data1[12] = "25.07." + an.ToString();
+                        _data = "2507" + _an;
+                        _nrevid = "06" + _an;
                     }
                     if (luna == 9)
                     {
-                        data1[12] = "25.10." + (DateTime.Now.Year).ToString();
-                        _data = "251024";
-                        _nrevid = "0924";
+                        data1[12] = "25.10." + an.ToString();
+                        _data = "2510" + _an;
+                        _nrevid = "09" + _an;
                     }
                     if (luna == 12)
                     {
-                        data1[12] = "25.06.2024";
-                        _data = "250624";
-                        _nrevid = "1223";
+                        data1[12] = "25.06." + (an + 1).ToString();
+                        _data = "2506" + ((an + 1) % 100).ToString("00");
+                        _nrevid = "12" + _an;
                     }
 
                     string _temp = "10" + data1[11] + "01" + _nrevid + _data + "0000";
@@ -447,7 +449,7 @@ namespace melnevel
                     if (nd.mail == "")
                         data1[10] = "";
                     string doc = String.Format(f, data1);
-                    File.WriteAllText(Extra.semnarePath + "\\" + nd.denumire + "_" + nd.cui + "_D100GOL_12" + DateTime.Now.ToString("yyyy") + ".xml", doc);
+                    File.WriteAllText(Extra.semnarePath + "\\" + nd.denumire + "_" + nd.cui + "_D100GOL_" + luna.ToString("00") + an.ToString() + ".xml", doc);
                 }
                 if (cntok > 0)
                 {
