@@ -1687,6 +1687,8 @@ namespace melnevel
                     d.stare="Eroare salvare recipisă.";
                     erori_salvare++;
                   }
+
+                  if (d.recipisa == 4) reloop = true;
                 }
 
               sendinfo(d,"recipisa");
