@@ -1064,8 +1064,10 @@ namespace melnevel
           {
             if(anulare) break;
             Thread.Sleep(3000);
+            // retried after a communication error: its failed attempt is counted again below, its 4200 opis already was
+            if(nd.depunere==4) {i--;erori--;erori_comunicatii--;}
 
-            if(nd.tip.Contains("4200"))
+            if(nd.tip.Contains("4200") && nd.depunere!=4)
             {
               opis++;
               if(opis+totalOpis>Extra.limita4200)
@@ -1240,7 +1242,7 @@ namespace melnevel
 
               tp.setProgres(ss.Length,++i,erori,true,opis);
               sendinfo(nd,"depunere");
-              terminate.Add(nd);
+              if(nd.depunere!=4) terminate.Add(nd);
             }
           }
 
