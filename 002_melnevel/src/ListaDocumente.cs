@@ -982,9 +982,10 @@ namespace melnevel
             d.semnare=d.recipisa=d.depunere=0;
             d.fisier=Path.GetFileName(s);
             d.cale=Path.GetDirectoryName(s);
-            PdfReader reader=new PdfReader(s);
+            PdfReader reader=null;
             try
             {
+              reader=new PdfReader(s);
               PdfDictionary catalog = null;
               PdfDictionary names = null;
               PdfDictionary filespec = null;
