@@ -1293,7 +1293,7 @@ namespace melnevel
 
               using (MailKit.Net.Smtp.SmtpClient client = Extra.getSmtpClient())
               {
-                if(Extra.cuiNuiInfo.cuiInfo.ContainsKey(kv.Key))
+                if(k.Length==2)
                 {
                   var message = new MimeMessage();
                   message.Subject = "Raport depuneri pentru responsabil "+k[0]+" ("+DateTime.Now.ToString("dd.MM.yyyy HH:mm")+")";
