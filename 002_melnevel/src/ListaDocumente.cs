@@ -896,7 +896,7 @@ namespace melnevel
     public async Task BeginDepunere(tabProcesare tp,RunStatus rs,string luna,string an)
     {
       opis=erori=procesate=erori_mutare=erori_comunicatii=erori_extensie=erori_lunaan=erori_preluareindex=erori_raspunsinvalid=0;
-      totalOpis=Documente.Where(s=>s.tip.Contains("A4200") && s.index_depunere>0 && s.recipisa==0 && s.data_depunere>DateTime.Now.AddDays(-60)).Count();
+      totalOpis=Documente.Where(s=>s.tip.Contains("A4200") && s.index_depunere>0 && s.recipisa==0).ToList().Where(s=>s.data_depunere>DateTime.Now.AddDays(-60)).Count();
 
       string da=(string)Registry.GetValue(regPath,@"cbDepunereRetry","");
       bool doRetry=false;if(da=="1") doRetry=true;
