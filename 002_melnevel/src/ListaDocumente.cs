@@ -2372,6 +2372,7 @@ namespace melnevel
                           catch (Exception ex)
                           {
                             logEvents += "Eroare: " + ex.ToString();
+                            rs = 5;
                           }
                         }
                         else
@@ -2393,7 +2394,7 @@ namespace melnevel
                     }
 
 
-                    int wholeResult=-1;bool someStatus=false;foreach(KeyValuePair<string,bool> kv3 in ns)
+                    int wholeResult=rs==5?5:-1;bool someStatus=false;foreach(KeyValuePair<string,bool> kv3 in ns)
                     {
                       logEvents += "\r\nProcesare folder "+kv3.Key+"\r\n";
 
