@@ -1020,8 +1020,9 @@ namespace melnevel
               reader.Close();
               if(!File.Exists(Extra.semnatePath + "\\" + filename + ".xml")) throw new Exception("Nu am gasit XML atasat");
 
-              getXmlFromDoc(d,filename);
+              bool xmlOk=getXmlFromDoc(d,filename);
               try {File.Delete(Extra.semnatePath + "\\" + filename + ".xml");} catch {}
+              if(!xmlOk) throw new Exception(d.eroare_detalii);
               Application.Current.Dispatcher.Invoke(new Action(() => {Add(d);}));
             }
             catch(Exception ex)
