@@ -1509,12 +1509,11 @@ namespace melnevel
                   string pdfText="";
                   try
                   {
-                    UglyToad.PdfPig.PdfDocument reader = UglyToad.PdfPig.PdfDocument.Open(d.fisier_recipisa);
+                    using (UglyToad.PdfPig.PdfDocument reader = UglyToad.PdfPig.PdfDocument.Open(d.fisier_recipisa))
                     for (int j = 1; j <= reader.NumberOfPages; j++)
                     {
                       pdfText+=UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor.ContentOrderTextExtractor.GetText(reader.GetPage(j));
                     }
-                    reader.Dispose();
                   }
                   catch{d.recipisa = 3;d.stare="Recipisa descărcata. Eroare citire PDF.";}
 
@@ -1531,7 +1530,7 @@ namespace melnevel
                     {
                       if (pdfText.Contains("toarele ERORI") || pdfText.Contains("Au fost identificate următoarele ERORI") || pdfText.Contains("nu este un document valid"))
                       {
-                        d.recipisa=2;erori_recipisa++;d.stare="Erori în recipisă.";d.eroare_detalii=pdfText.Substring(pdfText.IndexOf("toarele ERORI")+13);
+                        d.recipisa=2;erori_recipisa++;d.stare="Erori în recipisă.";d.eroare_detalii=pdfText.Contains("toarele ERORI")?pdfText.Substring(pdfText.IndexOf("toarele ERORI")+13):pdfText;
                         if(File.Exists(d.cale+"\\"+d.fisier))
                         {
                           Extra.MoveFile(d.cale+"\\"+d.fisier,Extra.depuseEroriPath +"\\"+ d.fisier);
