@@ -511,7 +511,7 @@ namespace melnevel
                             d.semnare = 2;
                             erori_semnare++;
                             erori++;
-                            tp.setProgres(ss.Length, i, erori, true, opis);
+                            tp.setProgres(ss.Length, ++i, erori, true, opis);
 
                             Application.Current.Dispatcher.Invoke(new Action(() => {Add(d);}));
                             continue;
