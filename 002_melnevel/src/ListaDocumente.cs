@@ -511,7 +511,7 @@ namespace melnevel
                             d.semnare = 2;
                             erori_semnare++;
                             erori++;
-                            tp.setProgres(ss.Length, i, erori, true, opis);
+                            tp.setProgres(ss.Length, ++i, erori, true, opis);
 
                             Application.Current.Dispatcher.Invoke(new Action(() => {Add(d);}));
                             continue;
@@ -896,7 +896,7 @@ namespace melnevel
     public async Task BeginDepunere(tabProcesare tp,RunStatus rs,string luna,string an)
     {
       opis=erori=procesate=erori_mutare=erori_comunicatii=erori_extensie=erori_lunaan=erori_preluareindex=erori_raspunsinvalid=0;
-      totalOpis=Documente.Where(s=>s.tip.Contains("A4200") && s.index_depunere>0 && s.recipisa==0 && s.data_depunere>DateTime.Now.AddDays(-60)).Count();
+      totalOpis=Documente.Where(s=>s.tip.Contains("A4200") && s.index_depunere>0 && s.recipisa==0).ToList().Where(s=>s.data_depunere>DateTime.Now.AddDays(-60)).Count();
 
       string da=(string)Registry.GetValue(regPath,@"cbDepunereRetry","");
       bool doRetry=false;if(da=="1") doRetry=true;
@@ -982,9 +982,10 @@ namespace melnevel
             d.semnare=d.recipisa=d.depunere=0;
             d.fisier=Path.GetFileName(s);
             d.cale=Path.GetDirectoryName(s);
-            PdfReader reader=new PdfReader(s);
+            PdfReader reader=null;
             try
             {
+              reader=new PdfReader(s);
               PdfDictionary catalog = null;
               PdfDictionary names = null;
               PdfDictionary filespec = null;
@@ -1019,8 +1020,9 @@ namespace melnevel
               reader.Close();
               if(!File.Exists(Extra.semnatePath + "\\" + filename + ".xml")) throw new Exception("Nu am gasit XML atasat");
 
-              getXmlFromDoc(d,filename);
+              bool xmlOk=getXmlFromDoc(d,filename);
               try {File.Delete(Extra.semnatePath + "\\" + filename + ".xml");} catch {}
+              if(!xmlOk) throw new Exception(d.eroare_detalii);
               Application.Current.Dispatcher.Invoke(new Action(() => {Add(d);}));
             }
             catch(Exception ex)
@@ -1064,8 +1066,10 @@ namespace melnevel
           {
             if(anulare) break;
             Thread.Sleep(3000);
+            // retried after a communication error: its failed attempt is counted again below, its 4200 opis already was
+            if(nd.depunere==4) {i--;erori--;erori_comunicatii--;}
 
-            if(nd.tip.Contains("4200"))
+            if(nd.tip.Contains("4200") && nd.depunere!=4)
             {
               opis++;
               if(opis+totalOpis>Extra.limita4200)
@@ -1240,7 +1244,7 @@ namespace melnevel
 
               tp.setProgres(ss.Length,++i,erori,true,opis);
               sendinfo(nd,"depunere");
-              terminate.Add(nd);
+              if(nd.depunere!=4) terminate.Add(nd);
             }
           }
 
@@ -1290,7 +1294,7 @@ namespace melnevel
 
               using (MailKit.Net.Smtp.SmtpClient client = Extra.getSmtpClient())
               {
-                if(Extra.cuiNuiInfo.cuiInfo.ContainsKey(kv.Key))
+                if(k.Length==2)
                 {
                   var message = new MimeMessage();
                   message.Subject = "Raport depuneri pentru responsabil "+k[0]+" ("+DateTime.Now.ToString("dd.MM.yyyy HH:mm")+")";
@@ -1505,12 +1509,11 @@ namespace melnevel
                   string pdfText="";
                   try
                   {
-                    UglyToad.PdfPig.PdfDocument reader = UglyToad.PdfPig.PdfDocument.Open(d.fisier_recipisa);
+                    using (UglyToad.PdfPig.PdfDocument reader = UglyToad.PdfPig.PdfDocument.Open(d.fisier_recipisa))
                     for (int j = 1; j <= reader.NumberOfPages; j++)
                     {
                       pdfText+=UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor.ContentOrderTextExtractor.GetText(reader.GetPage(j));
                     }
-                    reader.Dispose();
                   }
                   catch{d.recipisa = 3;d.stare="Recipisa descărcata. Eroare citire PDF.";}
 
@@ -1527,7 +1530,7 @@ namespace melnevel
                     {
                       if (pdfText.Contains("toarele ERORI") || pdfText.Contains("Au fost identificate următoarele ERORI") || pdfText.Contains("nu este un document valid"))
                       {
-                        d.recipisa=2;erori_recipisa++;d.stare="Erori în recipisă.";d.eroare_detalii=pdfText.Substring(pdfText.IndexOf("toarele ERORI")+13);
+                        d.recipisa=2;erori_recipisa++;d.stare="Erori în recipisă.";d.eroare_detalii=pdfText.Contains("toarele ERORI")?pdfText.Substring(pdfText.IndexOf("toarele ERORI")+13):pdfText;
                         if(File.Exists(d.cale+"\\"+d.fisier))
                         {
                           Extra.MoveFile(d.cale+"\\"+d.fisier,Extra.depuseEroriPath +"\\"+ d.fisier);
@@ -1687,6 +1690,8 @@ namespace melnevel
                     d.stare="Eroare salvare recipisă.";
                     erori_salvare++;
                   }
+
+                  if (d.recipisa == 4) reloop = true;
                 }
 
               sendinfo(d,"recipisa");
@@ -2367,6 +2372,7 @@ namespace melnevel
                           catch (Exception ex)
                           {
                             logEvents += "Eroare: " + ex.ToString();
+                            rs = 5;
                           }
                         }
                         else
@@ -2388,7 +2394,7 @@ namespace melnevel
                     }
 
 
-                    int wholeResult=-1;bool someStatus=false;foreach(KeyValuePair<string,bool> kv3 in ns)
+                    int wholeResult=rs==5?5:-1;bool someStatus=false;foreach(KeyValuePair<string,bool> kv3 in ns)
                     {
                       logEvents += "\r\nProcesare folder "+kv3.Key+"\r\n";
 
