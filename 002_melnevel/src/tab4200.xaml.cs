@@ -1001,6 +1001,7 @@ namespace melnevel
 
                 Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
+                    string caleFirma = cui_cod.Trim() != "" ? sagaPathsCod[cui_cod] : sagaPaths[cui];
                     if (cui_cod.Trim() != "")
                     {
                         iesiriPath = Extra.caleSaga + "\\" + sagaPathsCod[cui_cod] + "\\iesiri.dbf";
@@ -1019,17 +1020,17 @@ namespace melnevel
                     }
                     if (cbBackupContab.IsChecked == true)
                     {
-                        if (!Directory.Exists(Extra.caleSaga + "\\" + sagaPaths[cui] + "\\Backup.4s"))
+                        if (!Directory.Exists(Extra.caleSaga + "\\" + caleFirma + "\\Backup.4s"))
                         {
-                            Directory.CreateDirectory(Extra.caleSaga + "\\" + sagaPaths[cui] + "\\Backup.4s");
+                            Directory.CreateDirectory(Extra.caleSaga + "\\" + caleFirma + "\\Backup.4s");
                         }
-                        File.Copy(Extra.caleSaga + "\\" + sagaPaths[cui] + "\\iesiri.dbf", Extra.caleSaga + "\\" + sagaPaths[cui] + "\\Backup.4s\\iesiri.dbf." + DateTime.Now.ToString("dd_MM_yyyy_HH_mm_ss"));
-                        File.Copy(Extra.caleSaga + "\\" + sagaPaths[cui] + "\\ies_det.dbf", Extra.caleSaga + "\\" + sagaPaths[cui] + "\\Backup.4s\\ies_det.dbf." + DateTime.Now.ToString("dd_MM_yyyy_HH_mm_ss"));
-                        File.Copy(Extra.caleSaga + "\\" + sagaPaths[cui] + "\\registru.dbf", Extra.caleSaga + "\\" + sagaPaths[cui] + "\\Backup.4s\\registru.dbf." + DateTime.Now.ToString("dd_MM_yyyy_HH_mm_ss"));
-                        File.Copy(Extra.caleSaga + "\\" + sagaPaths[cui] + "\\note_facturi.dbf", Extra.caleSaga + "\\" + sagaPaths[cui] + "\\Backup.4s\\note_facturi.dbf." + DateTime.Now.ToString("dd_MM_yyyy_HH_mm_ss"));
-                        File.Copy(Extra.caleSaga + "\\" + sagaPaths[cui] + "\\societ.dbf", Extra.caleSaga + "\\" + sagaPaths[cui] + "\\Backup.4s\\societ.dbf." + DateTime.Now.ToString("dd_MM_yyyy_HH_mm_ss"));
-                        File.Copy(Extra.caleSaga + "\\" + sagaPaths[cui] + "\\d394.dbf", Extra.caleSaga + "\\" + sagaPaths[cui] + "\\Backup.4s\\d394.dbf." + DateTime.Now.ToString("dd_MM_yyyy_HH_mm_ss"));
-                        File.Copy(Extra.caleSaga + "\\" + sagaPaths[cui] + "\\d394_vanzari.dbf", Extra.caleSaga + "\\" + sagaPaths[cui] + "\\Backup.4s\\d394_vanzari.dbf." + DateTime.Now.ToString("dd_MM_yyyy_HH_mm_ss"));
+                        File.Copy(Extra.caleSaga + "\\" + caleFirma + "\\iesiri.dbf", Extra.caleSaga + "\\" + caleFirma + "\\Backup.4s\\iesiri.dbf." + DateTime.Now.ToString("dd_MM_yyyy_HH_mm_ss"));
+                        File.Copy(Extra.caleSaga + "\\" + caleFirma + "\\ies_det.dbf", Extra.caleSaga + "\\" + caleFirma + "\\Backup.4s\\ies_det.dbf." + DateTime.Now.ToString("dd_MM_yyyy_HH_mm_ss"));
+                        File.Copy(Extra.caleSaga + "\\" + caleFirma + "\\registru.dbf", Extra.caleSaga + "\\" + caleFirma + "\\Backup.4s\\registru.dbf." + DateTime.Now.ToString("dd_MM_yyyy_HH_mm_ss"));
+                        File.Copy(Extra.caleSaga + "\\" + caleFirma + "\\note_facturi.dbf", Extra.caleSaga + "\\" + caleFirma + "\\Backup.4s\\note_facturi.dbf." + DateTime.Now.ToString("dd_MM_yyyy_HH_mm_ss"));
+                        File.Copy(Extra.caleSaga + "\\" + caleFirma + "\\societ.dbf", Extra.caleSaga + "\\" + caleFirma + "\\Backup.4s\\societ.dbf." + DateTime.Now.ToString("dd_MM_yyyy_HH_mm_ss"));
+                        File.Copy(Extra.caleSaga + "\\" + caleFirma + "\\d394.dbf", Extra.caleSaga + "\\" + caleFirma + "\\Backup.4s\\d394.dbf." + DateTime.Now.ToString("dd_MM_yyyy_HH_mm_ss"));
+                        File.Copy(Extra.caleSaga + "\\" + caleFirma + "\\d394_vanzari.dbf", Extra.caleSaga + "\\" + caleFirma + "\\Backup.4s\\d394_vanzari.dbf." + DateTime.Now.ToString("dd_MM_yyyy_HH_mm_ss"));
                     }
                 }));
 
