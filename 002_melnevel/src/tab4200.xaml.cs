@@ -203,7 +203,7 @@ namespace melnevel
                                 string dbf = bfpath + "\\" + cale + "\\clienti.dbf";
                                 if (File.Exists(dbf))
                                 {
-                                    OleDbConnection havp = new OleDbConnection("Provider=vfpoledb.1;Data Source=" + bfpath + "\\" + cale + "\\clienti.dbf;Collating Sequence=machine;");
+                                    using OleDbConnection havp = new OleDbConnection("Provider=vfpoledb.1;Data Source=" + bfpath + "\\" + cale + "\\clienti.dbf;Collating Sequence=machine;");
                                     using (OleDbCommand cmdClienti = new OleDbCommand())
                                     {
                                         havp.Open();
@@ -652,7 +652,7 @@ namespace melnevel
         int maxVal(string col, string path)
         {
             int ret = 0;
-            OleDbConnection hdfGen = new OleDbConnection("Provider=vfpoledb.1;Data Source=" + path + ";Collating Sequence=general;");
+            using OleDbConnection hdfGen = new OleDbConnection("Provider=vfpoledb.1;Data Source=" + path + ";Collating Sequence=general;");
             hdfGen.Open();
             using (OleDbCommand cmd = new OleDbCommand())
             {
@@ -895,6 +895,7 @@ namespace melnevel
             WebClient wc;
             NameValueCollection reqparm;
             string raspuns, iesiriPath = "", regDbf = "", societDbf = "", noteFacturi = "", iesDetPath = "";
+            OleDbConnection g1 = null;
             try
             {
                 XmlDocument doc = new XmlDocument();
@@ -1050,7 +1051,7 @@ namespace melnevel
                     return ret;
                 }
                 int nr1 = maxid + 1;
-                OleDbConnection g1 = new OleDbConnection("Provider=VFPOLEDB.1;Data Source=" + iesiriPath + ";NULL=OFF");
+                g1 = new OleDbConnection("Provider=VFPOLEDB.1;Data Source=" + iesiriPath + ";NULL=OFF");
                 g1.Open();
                 using (OleDbCommand cmd1 = new OleDbCommand())
                 {
@@ -1069,6 +1070,7 @@ namespace melnevel
                             if (first > 0)
                             {
                                 ret = ret + " Bonul " + doc_ser + " exista deja in saga";
+                                g1.Close();
                                 return ret;
                             }
                         }
@@ -1363,6 +1365,8 @@ namespace melnevel
             }
             catch (Exception e)
             {
+                if (g1 != null)
+                    g1.Close();
                 ret += ": EROARE IMPORT. VERIFICATI MANUAL IN SAGA !!";
                 Extra.ev_log("Import saga, cui " + cui + " nui " + ciel_cod + " " + e.ToString(), true);
             }
