@@ -697,7 +697,7 @@ namespace melnevel
                 wc.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
                 NameValueCollection reqparm = new NameValueCollection();
                 reqparm.Add("certUid", Extra.certUid);
-                string raspuns = Encoding.ASCII.GetString(wc.UploadValues(new Uri((string)Application.Current.FindResource("appUrl") + "/a4200/getNuiInfo/" + cui + "/" + ciel_cod), "POST", reqparm));
+                string raspuns = Encoding.UTF8.GetString(wc.UploadValues(new Uri((string)Application.Current.FindResource("appUrl") + "/a4200/getNuiInfo/" + cui + "/" + ciel_cod), "POST", reqparm));
 
                 if (raspuns.Length == 0)
                 {
@@ -914,7 +914,7 @@ namespace melnevel
                 wc.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
                 reqparm = new NameValueCollection();
                 reqparm.Add("certUid", Extra.certUid);
-                raspuns = Encoding.ASCII.GetString(wc.UploadValues(new Uri((string)Application.Current.FindResource("appUrl") + "/a4200/getNuiInfo/" + cui + "/" + ciel_cod + "/" + cui_cod), "POST", reqparm));
+                raspuns = Encoding.UTF8.GetString(wc.UploadValues(new Uri((string)Application.Current.FindResource("appUrl") + "/a4200/getNuiInfo/" + cui + "/" + ciel_cod + "/" + cui_cod), "POST", reqparm));
 
                 if (raspuns.Length == 0)
                 {
@@ -1396,7 +1396,7 @@ namespace melnevel
                 wc.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
                 NameValueCollection reqparm = new NameValueCollection();
                 reqparm.Add("certUid", Extra.certUid);
-                string raspuns = Encoding.ASCII.GetString(wc.UploadValues(new Uri((string)Application.Current.FindResource("appUrl") + "/a4200/getNuiInfo/" + cui + "/" + mentor_cod), "POST", reqparm));
+                string raspuns = Encoding.UTF8.GetString(wc.UploadValues(new Uri((string)Application.Current.FindResource("appUrl") + "/a4200/getNuiInfo/" + cui + "/" + mentor_cod), "POST", reqparm));
 
                 if (raspuns.Length == 0)
                 {
