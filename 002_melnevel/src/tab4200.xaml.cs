@@ -1520,8 +1520,8 @@ namespace melnevel
                     {
                         string metoda = node.Attributes["tipP"].Value;
                         string factv = node.Attributes["valPl"].Value;
-                        if (metoda == "1") { totCard += Convert.ToSingle(factv); }
-                        if (metoda == "5") { totBonv += Convert.ToSingle(factv); }
+                        if (metoda == "1") { totCec += Convert.ToSingle(factv); }
+                        if (metoda == "5") { totCard += Convert.ToSingle(factv); }
                     }
                 }
                 continut = continut.Replace("####TOTALARTICOL###", nrArticole.ToString());
