@@ -581,6 +581,7 @@ namespace melnevel
             bool withSim = cbPreview.IsChecked == true;
             string nsc = nrStartCiel.Text;
             string sufixCiel = sufix.Text;
+            ret = new List<string>();
             Task task1 = new Task(() =>
             {
                 if (withSim)
@@ -614,7 +615,7 @@ namespace melnevel
                     MessageBoxResult r = MessageBox.Show("Confirmați pornirea importului după ce ați verificat previzualizarea?", "Confirm import", MessageBoxButton.YesNo, MessageBoxImage.Question);
                     if (r == MessageBoxResult.Yes)
                     {
-                        startExport(reexport, bPath, "0", sufixCiel);
+                        startExport(reexport, bPath, nsc, sufixCiel);
                     }
                 }
                 else
@@ -627,6 +628,11 @@ namespace melnevel
                 Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
                     hideProgress();
+                    if (_.IsFaulted)
+                    {
+                        Extra.ev_log("Eroare previzualizare export " + _.Exception.ToString(), true);
+                        MessageBox.Show("A apărut o eroare la previzualizarea exportului. Dacă problema persistă, contactați departamentul tehnic.", "obdelix", MessageBoxButton.OK, MessageBoxImage.Information);
+                    }
                     // afișare raport
                     foreach (string p in ret)
                     {
