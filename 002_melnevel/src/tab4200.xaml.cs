@@ -270,11 +270,12 @@ namespace melnevel
                     {
                         try
                         {
+                            bool citit = false;
                             if (bPath.Length > 3)
                             {
-                                getSagaClients(bPath, true);
+                                citit = getSagaClients(bPath, true);
                             }
-                            if (rows != "")
+                            if (citit && rows != "")
                             {
                                 reqparm.Add("certUid", Extra.certUid);
                                 reqparm.Add("data", rows);
