@@ -165,7 +165,7 @@ namespace melnevel
                 mw.TabProcesare.setCurrentFile("Citire firme SAGA...");
                 mw.TabProcesare.setProgres(0, 0, 0, true);
 
-                int total = 0;
+                int total = 0, d = 0;
                 using (OleDbCommand cmd = new OleDbCommand())
                 {
                     cmd.Connection = havp2;
@@ -193,9 +193,8 @@ namespace melnevel
                             string cale = r1["CALE"].ToString();
                             string cod = r1["COD"].ToString().Trim();
                             sagaPaths[cod_fiscal] = sagaPathsCod[cod] = cale;
-                            mw.TabProcesare.setProgres(total, 0, 0, true);
+                            mw.TabProcesare.setProgres(total, d, 0, true);
 
-                            int d = 0;
                             if (withUpdate)
                             {
                                 Thread.Sleep(500);
