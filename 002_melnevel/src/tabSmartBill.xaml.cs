@@ -109,6 +109,10 @@ namespace melnevel
             showProgress("Executare raport SmartBill");
             // "4S" is passed on as the declaration source when reading from the archive. Any
             // non-empty value makes runSB scan declarations.
+            if (cbPreluareSB.SelectedIndex == 0)
+            {
+                path = "";
+            }
             if (cbPreluareSB.SelectedIndex==1)
             {
                 path = "4S";
