@@ -135,7 +135,15 @@ namespace melnevel
 
             showProgress("Arhivare");
             Task ar = Task.Factory.StartNew(() => doArhivare(w, Extra.arhivarePath));
-            ar.ContinueWith(_ => Application.Current.Dispatcher.Invoke(() => hideProgress()));
+            ar.ContinueWith(_ =>
+            {
+                Application.Current.Dispatcher.Invoke(() => hideProgress());
+                if (_.IsFaulted)
+                {
+                    Extra.ev_log("doArhivare " + _.Exception.ToString(), true);
+                    MessageBox.Show("A apărut o eroare la arhivare. Contactați departamentul tehnic dacă problema persistă", "obdelix", MessageBoxButton.OK, MessageBoxImage.Warning);
+                }
+            });
         }
 
         /// <summary>
@@ -945,9 +953,8 @@ namespace melnevel
                 }
                 else
                 {
-                    // This also runs on Cancel, where SelectedPath is usually empty, so cancelling
-                    // shows the drive-root warning.
-                    if(selectPath.SelectedPath.Length < 4)
+                    // Cancelling the dialog changes nothing and shows no warning.
+                    if(result == System.Windows.Forms.DialogResult.OK && selectPath.SelectedPath.Length < 4)
                     {
                         MessageBox.Show("Nu putem arhiva direct in Drive-ul ales, creati in acesta un folder de tipul 'Arhiva_obdeLix'");
                     } 
