@@ -213,10 +213,11 @@ namespace melnevel
                         byte[] r = werr.UploadValues(new Uri((string)Application.Current.FindResource("appUrl") + "/termene/getRaport"), "POST", reqparm);
                         // A valid reply starts with the PDF signature "%PDF"; any other body is
                         // taken as a server error text and logged as ASCII.
-                        if (r.Length < 4 || (r[0] != 0x25 && r[1] != 0x50 && r[2] != 0x44 && r[3] != 0x46))
+                        if (r.Length < 4 || (r[0] != 0x25 || r[1] != 0x50 || r[2] != 0x44 || r[3] != 0x46))
                         {
                             string err = Encoding.ASCII.GetString(r);
                             log += " EROARE / " + err;
+                            er++;
                         }
                         else
                         {
