@@ -113,7 +113,7 @@ namespace melnevel
         /// </summary>
         private void startTermene()
         {
-            string log;
+            string log = "";
             mw = Window.GetWindow(this) as MainWindow;
             List<string> lcui = new List<string>();
             if (cui == "SELECTIE")
@@ -293,6 +293,11 @@ Echipa obdelix
                 Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
                     hideProgress();
+                    if (Task.IsFaulted)
+                    {
+                        Extra.ev_log("termene " + Task.Exception.ToString(), true);
+                        ret.Add(log + " EROARE / " + Task.Exception.InnerException.Message);
+                    }
                     foreach (string s in ret)
                     {
                         p = new Paragraph(new Run(s));
