@@ -165,7 +165,7 @@ namespace melnevel
                 mw.TabProcesare.setCurrentFile("Citire firme SAGA...");
                 mw.TabProcesare.setProgres(0, 0, 0, true);
 
-                int total = 0;
+                int total = 0, d = 0;
                 using (OleDbCommand cmd = new OleDbCommand())
                 {
                     cmd.Connection = havp2;
@@ -193,9 +193,8 @@ namespace melnevel
                             string cale = r1["CALE"].ToString();
                             string cod = r1["COD"].ToString().Trim();
                             sagaPaths[cod_fiscal] = sagaPathsCod[cod] = cale;
-                            mw.TabProcesare.setProgres(total, 0, 0, true);
+                            mw.TabProcesare.setProgres(total, d, 0, true);
 
-                            int d = 0;
                             if (withUpdate)
                             {
                                 Thread.Sleep(500);
@@ -203,7 +202,7 @@ namespace melnevel
                                 string dbf = bfpath + "\\" + cale + "\\clienti.dbf";
                                 if (File.Exists(dbf))
                                 {
-                                    OleDbConnection havp = new OleDbConnection("Provider=vfpoledb.1;Data Source=" + bfpath + "\\" + cale + "\\clienti.dbf;Collating Sequence=machine;");
+                                    using OleDbConnection havp = new OleDbConnection("Provider=vfpoledb.1;Data Source=" + bfpath + "\\" + cale + "\\clienti.dbf;Collating Sequence=machine;");
                                     using (OleDbCommand cmdClienti = new OleDbCommand())
                                     {
                                         havp.Open();
@@ -270,11 +269,12 @@ namespace melnevel
                     {
                         try
                         {
+                            bool citit = false;
                             if (bPath.Length > 3)
                             {
-                                getSagaClients(bPath, true);
+                                citit = getSagaClients(bPath, true);
                             }
-                            if (rows != "")
+                            if (citit && rows != "")
                             {
                                 reqparm.Add("certUid", Extra.certUid);
                                 reqparm.Add("data", rows);
@@ -581,6 +581,7 @@ namespace melnevel
             bool withSim = cbPreview.IsChecked == true;
             string nsc = nrStartCiel.Text;
             string sufixCiel = sufix.Text;
+            ret = new List<string>();
             Task task1 = new Task(() =>
             {
                 if (withSim)
@@ -614,7 +615,7 @@ namespace melnevel
                     MessageBoxResult r = MessageBox.Show("Confirmați pornirea importului după ce ați verificat previzualizarea?", "Confirm import", MessageBoxButton.YesNo, MessageBoxImage.Question);
                     if (r == MessageBoxResult.Yes)
                     {
-                        startExport(reexport, bPath, "0", sufixCiel);
+                        startExport(reexport, bPath, nsc, sufixCiel);
                     }
                 }
                 else
@@ -627,6 +628,11 @@ namespace melnevel
                 Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
                     hideProgress();
+                    if (_.IsFaulted)
+                    {
+                        Extra.ev_log("Eroare previzualizare export " + _.Exception.ToString(), true);
+                        MessageBox.Show("A apărut o eroare la previzualizarea exportului. Dacă problema persistă, contactați departamentul tehnic.", "obdelix", MessageBoxButton.OK, MessageBoxImage.Information);
+                    }
                     // afișare raport
                     foreach (string p in ret)
                     {
@@ -652,7 +658,7 @@ namespace melnevel
         int maxVal(string col, string path)
         {
             int ret = 0;
-            OleDbConnection hdfGen = new OleDbConnection("Provider=vfpoledb.1;Data Source=" + path + ";Collating Sequence=general;");
+            using OleDbConnection hdfGen = new OleDbConnection("Provider=vfpoledb.1;Data Source=" + path + ";Collating Sequence=general;");
             hdfGen.Open();
             using (OleDbCommand cmd = new OleDbCommand())
             {
@@ -697,7 +703,7 @@ namespace melnevel
                 wc.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
                 NameValueCollection reqparm = new NameValueCollection();
                 reqparm.Add("certUid", Extra.certUid);
-                string raspuns = Encoding.ASCII.GetString(wc.UploadValues(new Uri((string)Application.Current.FindResource("appUrl") + "/a4200/getNuiInfo/" + cui + "/" + ciel_cod), "POST", reqparm));
+                string raspuns = Encoding.UTF8.GetString(wc.UploadValues(new Uri((string)Application.Current.FindResource("appUrl") + "/a4200/getNuiInfo/" + cui + "/" + ciel_cod), "POST", reqparm));
 
                 if (raspuns.Length == 0)
                 {
@@ -895,6 +901,7 @@ namespace melnevel
             WebClient wc;
             NameValueCollection reqparm;
             string raspuns, iesiriPath = "", regDbf = "", societDbf = "", noteFacturi = "", iesDetPath = "";
+            OleDbConnection g1 = null;
             try
             {
                 XmlDocument doc = new XmlDocument();
@@ -913,7 +920,7 @@ namespace melnevel
                 wc.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
                 reqparm = new NameValueCollection();
                 reqparm.Add("certUid", Extra.certUid);
-                raspuns = Encoding.ASCII.GetString(wc.UploadValues(new Uri((string)Application.Current.FindResource("appUrl") + "/a4200/getNuiInfo/" + cui + "/" + ciel_cod + "/" + cui_cod), "POST", reqparm));
+                raspuns = Encoding.UTF8.GetString(wc.UploadValues(new Uri((string)Application.Current.FindResource("appUrl") + "/a4200/getNuiInfo/" + cui + "/" + ciel_cod + "/" + cui_cod), "POST", reqparm));
 
                 if (raspuns.Length == 0)
                 {
@@ -1001,6 +1008,7 @@ namespace melnevel
 
                 Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
+                    string caleFirma = cui_cod.Trim() != "" ? sagaPathsCod[cui_cod] : sagaPaths[cui];
                     if (cui_cod.Trim() != "")
                     {
                         iesiriPath = Extra.caleSaga + "\\" + sagaPathsCod[cui_cod] + "\\iesiri.dbf";
@@ -1019,17 +1027,17 @@ namespace melnevel
                     }
                     if (cbBackupContab.IsChecked == true)
                     {
-                        if (!Directory.Exists(Extra.caleSaga + "\\" + sagaPaths[cui] + "\\Backup.4s"))
+                        if (!Directory.Exists(Extra.caleSaga + "\\" + caleFirma + "\\Backup.4s"))
                         {
-                            Directory.CreateDirectory(Extra.caleSaga + "\\" + sagaPaths[cui] + "\\Backup.4s");
+                            Directory.CreateDirectory(Extra.caleSaga + "\\" + caleFirma + "\\Backup.4s");
                         }
-                        File.Copy(Extra.caleSaga + "\\" + sagaPaths[cui] + "\\iesiri.dbf", Extra.caleSaga + "\\" + sagaPaths[cui] + "\\Backup.4s\\iesiri.dbf." + DateTime.Now.ToString("dd_MM_yyyy_HH_mm_ss"));
-                        File.Copy(Extra.caleSaga + "\\" + sagaPaths[cui] + "\\ies_det.dbf", Extra.caleSaga + "\\" + sagaPaths[cui] + "\\Backup.4s\\ies_det.dbf." + DateTime.Now.ToString("dd_MM_yyyy_HH_mm_ss"));
-                        File.Copy(Extra.caleSaga + "\\" + sagaPaths[cui] + "\\registru.dbf", Extra.caleSaga + "\\" + sagaPaths[cui] + "\\Backup.4s\\registru.dbf." + DateTime.Now.ToString("dd_MM_yyyy_HH_mm_ss"));
-                        File.Copy(Extra.caleSaga + "\\" + sagaPaths[cui] + "\\note_facturi.dbf", Extra.caleSaga + "\\" + sagaPaths[cui] + "\\Backup.4s\\note_facturi.dbf." + DateTime.Now.ToString("dd_MM_yyyy_HH_mm_ss"));
-                        File.Copy(Extra.caleSaga + "\\" + sagaPaths[cui] + "\\societ.dbf", Extra.caleSaga + "\\" + sagaPaths[cui] + "\\Backup.4s\\societ.dbf." + DateTime.Now.ToString("dd_MM_yyyy_HH_mm_ss"));
-                        File.Copy(Extra.caleSaga + "\\" + sagaPaths[cui] + "\\d394.dbf", Extra.caleSaga + "\\" + sagaPaths[cui] + "\\Backup.4s\\d394.dbf." + DateTime.Now.ToString("dd_MM_yyyy_HH_mm_ss"));
-                        File.Copy(Extra.caleSaga + "\\" + sagaPaths[cui] + "\\d394_vanzari.dbf", Extra.caleSaga + "\\" + sagaPaths[cui] + "\\Backup.4s\\d394_vanzari.dbf." + DateTime.Now.ToString("dd_MM_yyyy_HH_mm_ss"));
+                        File.Copy(Extra.caleSaga + "\\" + caleFirma + "\\iesiri.dbf", Extra.caleSaga + "\\" + caleFirma + "\\Backup.4s\\iesiri.dbf." + DateTime.Now.ToString("dd_MM_yyyy_HH_mm_ss"));
+                        File.Copy(Extra.caleSaga + "\\" + caleFirma + "\\ies_det.dbf", Extra.caleSaga + "\\" + caleFirma + "\\Backup.4s\\ies_det.dbf." + DateTime.Now.ToString("dd_MM_yyyy_HH_mm_ss"));
+                        File.Copy(Extra.caleSaga + "\\" + caleFirma + "\\registru.dbf", Extra.caleSaga + "\\" + caleFirma + "\\Backup.4s\\registru.dbf." + DateTime.Now.ToString("dd_MM_yyyy_HH_mm_ss"));
+                        File.Copy(Extra.caleSaga + "\\" + caleFirma + "\\note_facturi.dbf", Extra.caleSaga + "\\" + caleFirma + "\\Backup.4s\\note_facturi.dbf." + DateTime.Now.ToString("dd_MM_yyyy_HH_mm_ss"));
+                        File.Copy(Extra.caleSaga + "\\" + caleFirma + "\\societ.dbf", Extra.caleSaga + "\\" + caleFirma + "\\Backup.4s\\societ.dbf." + DateTime.Now.ToString("dd_MM_yyyy_HH_mm_ss"));
+                        File.Copy(Extra.caleSaga + "\\" + caleFirma + "\\d394.dbf", Extra.caleSaga + "\\" + caleFirma + "\\Backup.4s\\d394.dbf." + DateTime.Now.ToString("dd_MM_yyyy_HH_mm_ss"));
+                        File.Copy(Extra.caleSaga + "\\" + caleFirma + "\\d394_vanzari.dbf", Extra.caleSaga + "\\" + caleFirma + "\\Backup.4s\\d394_vanzari.dbf." + DateTime.Now.ToString("dd_MM_yyyy_HH_mm_ss"));
                     }
                 }));
 
@@ -1049,7 +1057,7 @@ namespace melnevel
                     return ret;
                 }
                 int nr1 = maxid + 1;
-                OleDbConnection g1 = new OleDbConnection("Provider=VFPOLEDB.1;Data Source=" + iesiriPath + ";NULL=OFF");
+                g1 = new OleDbConnection("Provider=VFPOLEDB.1;Data Source=" + iesiriPath + ";NULL=OFF");
                 g1.Open();
                 using (OleDbCommand cmd1 = new OleDbCommand())
                 {
@@ -1068,6 +1076,7 @@ namespace melnevel
                             if (first > 0)
                             {
                                 ret = ret + " Bonul " + doc_ser + " exista deja in saga";
+                                g1.Close();
                                 return ret;
                             }
                         }
@@ -1362,6 +1371,8 @@ namespace melnevel
             }
             catch (Exception e)
             {
+                if (g1 != null)
+                    g1.Close();
                 ret += ": EROARE IMPORT. VERIFICATI MANUAL IN SAGA !!";
                 Extra.ev_log("Import saga, cui " + cui + " nui " + ciel_cod + " " + e.ToString(), true);
             }
@@ -1391,7 +1402,7 @@ namespace melnevel
                 wc.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
                 NameValueCollection reqparm = new NameValueCollection();
                 reqparm.Add("certUid", Extra.certUid);
-                string raspuns = Encoding.ASCII.GetString(wc.UploadValues(new Uri((string)Application.Current.FindResource("appUrl") + "/a4200/getNuiInfo/" + cui + "/" + mentor_cod), "POST", reqparm));
+                string raspuns = Encoding.UTF8.GetString(wc.UploadValues(new Uri((string)Application.Current.FindResource("appUrl") + "/a4200/getNuiInfo/" + cui + "/" + mentor_cod), "POST", reqparm));
 
                 if (raspuns.Length == 0)
                 {
@@ -1515,8 +1526,8 @@ namespace melnevel
                     {
                         string metoda = node.Attributes["tipP"].Value;
                         string factv = node.Attributes["valPl"].Value;
-                        if (metoda == "1") { totCard += Convert.ToSingle(factv); }
-                        if (metoda == "5") { totBonv += Convert.ToSingle(factv); }
+                        if (metoda == "1") { totCec += Convert.ToSingle(factv); }
+                        if (metoda == "5") { totCard += Convert.ToSingle(factv); }
                     }
                 }
                 continut = continut.Replace("####TOTALARTICOL###", nrArticole.ToString());

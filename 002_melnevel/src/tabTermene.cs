@@ -113,7 +113,7 @@ namespace melnevel
         /// </summary>
         private void startTermene()
         {
-            string log;
+            string log = "";
             mw = Window.GetWindow(this) as MainWindow;
             List<string> lcui = new List<string>();
             if (cui == "SELECTIE")
@@ -213,10 +213,11 @@ namespace melnevel
                         byte[] r = werr.UploadValues(new Uri((string)Application.Current.FindResource("appUrl") + "/termene/getRaport"), "POST", reqparm);
                         // A valid reply starts with the PDF signature "%PDF"; any other body is
                         // taken as a server error text and logged as ASCII.
-                        if (r.Length < 4 || (r[0] != 0x25 && r[1] != 0x50 && r[2] != 0x44 && r[3] != 0x46))
+                        if (r.Length < 4 || (r[0] != 0x25 || r[1] != 0x50 || r[2] != 0x44 || r[3] != 0x46))
                         {
                             string err = Encoding.ASCII.GetString(r);
                             log += " EROARE / " + err;
+                            er++;
                         }
                         else
                         {
@@ -292,6 +293,11 @@ Echipa obdelix
                 Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
                     hideProgress();
+                    if (Task.IsFaulted)
+                    {
+                        Extra.ev_log("termene " + Task.Exception.ToString(), true);
+                        ret.Add(log + " EROARE / " + Task.Exception.InnerException.Message);
+                    }
                     foreach (string s in ret)
                     {
                         p = new Paragraph(new Run(s));
