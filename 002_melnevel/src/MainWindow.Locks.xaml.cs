@@ -1,6 +1,6 @@
 namespace melnevel
 {
-    public partial class MainWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+    public partial class MainWindow : System.Windows.Window
     {
         static object _lockLR = new object();
         static object _lockLS = new object();
