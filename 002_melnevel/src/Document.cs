@@ -116,20 +116,17 @@ namespace melnevel
             }
         }
 
-        private string _numeEminent = "";
-        /// <summary>
-        /// The JSON name is numeEmitent even though the backing field is spelled _numeEminent.
-        /// </summary>
+        private string _numeEmitent = "";
         [JsonProperty("numeEmitent")]
         public string numeEmitent
         {
             get
             {
-                return _numeEminent;
+                return _numeEmitent;
             }
             set
             {
-                _numeEminent = value;
+                _numeEmitent = value;
                 NotifyPropertyChanged("numeEmitent");
             }
         }
@@ -288,7 +285,7 @@ namespace melnevel
         {
             
             // Resets the identification fields and the warning flag to empty strings.
-            _warnPeriod = _cifBeneficiar = _cifEmitent = _numeBeneficiar = _numeEminent = "";
+            _warnPeriod = _cifBeneficiar = _cifEmitent = _numeBeneficiar = _numeEmitent = "";
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -321,9 +318,9 @@ namespace melnevel
                     // Counts whole calendar months between the invoice period and the creation
                     // date; days are ignored. For example, period month 11 and creation in month 1
                     // of the next year gives 1*12 + 1 - 11 = 2, so the invoice is flagged.
-                    var lunaFact = ((data_creare.Value.Year - eF.Value.Year) * 12) + data_creare.Value.Month - eF.Value.Month;
+                    var diferentaLuni = ((data_creare.Value.Year - eF.Value.Year) * 12) + data_creare.Value.Month - eF.Value.Month;
                     // One month apart is still accepted; the flag starts at a difference of 2.
-                    if (lunaFact >= 2)
+                    if (diferentaLuni >= 2)
                     {
                         _warnPeriod = "1";
                     }
@@ -364,7 +361,7 @@ namespace melnevel
                     if (invoice.AccountingSupplierParty.Party.PartyLegalEntity.Count > 0)
                     {
                         cifEntitate = invoice.AccountingSupplierParty.Party.PartyLegalEntity[0].CompanyID.Value;
-                        _numeEminent = invoice.AccountingSupplierParty.Party.PartyLegalEntity[0].RegistrationName.Value;
+                        _numeEmitent = invoice.AccountingSupplierParty.Party.PartyLegalEntity[0].RegistrationName.Value;
                     }
                     if (invoice.AccountingSupplierParty.Party.PartyTaxScheme.Count > 0)
                     {

@@ -703,8 +703,8 @@ namespace melnevel
               using(FileStream fs = File.OpenRead(Extra.semnatePath + "\\" + d.fisier))
               {
                 SHA1Managed sha1 = new SHA1Managed();
-                byte[] hash = sha1.ComputeHash(fs);string shash=BitConverter.ToString(hash).Replace("-", "");
-                d.hash=shash;
+                byte[] hash = sha1.ComputeHash(fs);
+                d.hash=BitConverter.ToString(hash).Replace("-", "");
               }
 
               // adauga in evidenta hash semnat + hash fisier sursa
@@ -797,8 +797,7 @@ namespace melnevel
         }
 
         printFileS=Extra.printPdf(routes,"_S");
-        string ppp=(string)Registry.GetValue(regPath,@"cbPrintDupaSemnare","");
-        if(ppp=="1" && printFileS!="ERR")
+        if((string)Registry.GetValue(regPath,@"cbPrintDupaSemnare","")=="1" && printFileS!="ERR")
         {
           Process process2 = new Process();
           ProcessStartInfo pSI2 = new ProcessStartInfo();
@@ -1259,11 +1258,10 @@ namespace melnevel
           {
             if(retryTimes>0)
             {
-              int tr=retryTimes;
-              retryTimes=tr-1;
-              for(int ans=retryInterval;ans>0;ans--)
+              retryTimes--;
+              for(int secundeRamase=retryInterval;secundeRamase>0;secundeRamase--)
               {
-                tp.setRetry(cretryTimes-retryTimes,cretryTimes,ans);
+                tp.setRetry(cretryTimes-retryTimes,cretryTimes,secundeRamase);
                 Thread.Sleep(1000);
                 if(anulare) break;
               }
@@ -1371,7 +1369,7 @@ namespace melnevel
         }
 
         List<Document> actualResults=new List<Document>();
-        List<Document> toRecipiseDevices   = new List<Document>();
+        List<Document> procesateTura   = new List<Document>();
         List<Document> toate = new List<Document>();
         Dictionary<string,List<Document>> mailrec = new Dictionary<string,List<Document>>();
         List<System.Tuple<string,string>> routes = new List<System.Tuple<string,string>>();
@@ -1398,15 +1396,15 @@ namespace melnevel
 
         i=0;
         tp.setProgres(total,i,erori,true);
-        bool anadone=false;
+        bool gata=false;
         bool reloop=false;
-        int ans=retryInterval;
+        int secundeRamase=retryInterval;
 
-        while(anadone==false && actualResults.Count>0)
+        while(gata==false && actualResults.Count>0)
         {
           if(anulare) break;
 
-          foreach(Document d in toRecipiseDevices)
+          foreach(Document d in procesateTura)
           {
             if(actualResults.Contains(d))
             {
@@ -1417,32 +1415,31 @@ namespace melnevel
               }
             }
           }
-          toRecipiseDevices.Clear();
+          procesateTura.Clear();
 
           if (reloop)
           {
             if (doRetry && retryTimes>0)
             {
-              int tr = retryTimes;
-              retryTimes = tr - 1;
+              retryTimes--;
 
-              ans=retryInterval;
-              while(ans>0)
+              secundeRamase=retryInterval;
+              while(secundeRamase>0)
               {
-                tp.setRetry(cretryTimes-retryTimes,cretryTimes,ans);
+                tp.setRetry(cretryTimes-retryTimes,cretryTimes,secundeRamase);
                 Thread.Sleep(1000);
                 if (anulare)
                 {
                   break;
                 }
 
-                ans--;
+                secundeRamase--;
               }
             }
             else
             {
               doRetry=false;
-              anadone=true;
+              gata=true;
             }
           }
           reloop=false;
@@ -1657,27 +1654,26 @@ namespace melnevel
                     {
                         if (retryTimes > 0)
                         {
-                            int tr = retryTimes;
-                            retryTimes = tr - 1;
+                            retryTimes--;
 
-                            ans = retryInterval;
-                            while (ans > 0)
+                            secundeRamase = retryInterval;
+                            while (secundeRamase > 0)
                             {
-                                tp.setRetry(cretryTimes - retryTimes, cretryTimes, ans);
+                                tp.setRetry(cretryTimes - retryTimes, cretryTimes, secundeRamase);
                                 Thread.Sleep(1000);
                                 if (anulare)
                                 {
                                     break;
                                 }
 
-                                ans--;
+                                secundeRamase--;
                             }
                             break;
                         }
                         else
                         {
                             doRetry = false;
-                            anadone = true;
+                            gata = true;
                         }
                     }
 
@@ -1695,7 +1691,7 @@ namespace melnevel
                 }
 
               sendinfo(d,"recipisa");
-              toRecipiseDevices.Add(d);
+              procesateTura.Add(d);
               if(!ret && retVal.Contains("prelucrare")) continue;
             }
             catch(Exception ex)
@@ -1707,7 +1703,7 @@ namespace melnevel
               erori_procesare++;
 
               sendinfo(d,"recipisa");
-              toRecipiseDevices.Add(d);
+              procesateTura.Add(d);
             }
             tp.setProgres(total,++i,erori,true);
           }
@@ -1928,8 +1924,8 @@ namespace melnevel
 
             if (id.Length >= 24)
             {
-              string nd = id.Substring(0, 10);
-              string target_path = Extra.semnarePath + "\\" + nd + "_" + nrRapI + "_" + nrRapF + "_"+DateTime.Now.Month.ToString().PadLeft(2,'0')+DateTime.Now.Year.ToString()+".p7b";
+              string idOpis = id.Substring(0, 10);
+              string target_path = Extra.semnarePath + "\\" + idOpis + "_" + nrRapI + "_" + nrRapF + "_"+DateTime.Now.Month.ToString().PadLeft(2,'0')+DateTime.Now.Year.ToString()+".p7b";
                             alreadyProcessed.Add(file);
               int t;
               try {File.Delete(target_path);}
@@ -2311,7 +2307,7 @@ namespace melnevel
                     List<string> processedFiles = new List<string>();
                     Dictionary<string, string> attToDst = new Dictionary<string, string>();
                     int j = 0; int rs = 0;
-                    Dictionary<string,bool> ns = new Dictionary<string,bool>();
+                    Dictionary<string,bool> foldere = new Dictionary<string,bool>();
                     foreach (var attachment in message.Attachments)
                     {
                       j++;
@@ -2367,7 +2363,7 @@ namespace melnevel
                               }
                             }
 
-                            ns.Add(dest_dir,true);
+                            foldere.Add(dest_dir,true);
                           }
                           catch (Exception ex)
                           {
@@ -2377,9 +2373,9 @@ namespace melnevel
                         }
                         else
                         {
-                          if (!ns.ContainsKey(tmpPath))
+                          if (!foldere.ContainsKey(tmpPath))
                           {
-                            ns.Add(tmpPath,false);
+                            foldere.Add(tmpPath,false);
                             attToDst[tmpPath] = "(fisiere atasate direct)";
                           }
                         }
@@ -2394,24 +2390,24 @@ namespace melnevel
                     }
 
 
-                    int wholeResult=rs==5?5:-1;bool someStatus=false;foreach(KeyValuePair<string,bool> kv3 in ns)
+                    int wholeResult=rs==5?5:-1;bool rezultateDiferite=false;foreach(KeyValuePair<string,bool> kv3 in foldere)
                     {
                       logEvents += "\r\nProcesare folder "+kv3.Key+"\r\n";
 
                       string rStr = "Procesare atașament " + attToDst[kv3.Key];
 
-                      int opisss=0;int allrez=0;
+                      int opisuri=0;int allrez=0;
                       try
                       {
                         rs = 0;
-                        allrez = process4200folder(kv3.Key,kv3.Value,out opisss,false);
+                        allrez = process4200folder(kv3.Key,kv3.Value,out opisuri,false);
                       }
                       catch
                       {
                         rs = 5;rStr+=": eroare de procesare. Cel mai probabil un fisier de la casa de marcat este corupt. Extrageti Z-ul din nou si reincercati.";
                       }
 
-                      if (opisss > 1)
+                      if (opisuri > 1)
                       {
                         rs = 1;rStr+=": opis multiplu.";
                       }
@@ -2419,7 +2415,7 @@ namespace melnevel
                       {
                         if (rs != 5)
                         {
-                          if (opisss == 0)
+                          if (opisuri == 0)
                           {
                             rs = 2;rStr+=": fără opis.";
                           }
@@ -2448,7 +2444,7 @@ namespace melnevel
                       {
                         if (wholeResult != rs)
                         {
-                          someStatus = true;
+                          rezultateDiferite = true;
                         }
                       }
 
@@ -2460,7 +2456,7 @@ namespace melnevel
                       }));
                     }
 
-                    if (someStatus) rs = 4;
+                    if (rezultateDiferite) rs = 4;
 
 
                     
