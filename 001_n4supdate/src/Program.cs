@@ -10,35 +10,33 @@ namespace n4supdate
         static void Main(string[] args)
         {
             Console.WriteLine("Actualizare obdelix...");
-            int Err = 4;
-            bool K = false;
-            Process[] L;
+            int incercari = 4;
+            bool gasit = false;
             // Up to four passes that kill every process named "melnevel", waiting 1.5 s between
-            // passes; a pass that finds none exits early with K false.
-            while(Err>0)
+            // passes; a pass that finds none exits early with gasit false.
+            while(incercari>0)
             {
-                K = false;
-                L = Process.GetProcesses();
-                foreach(Process CP in L)
+                gasit = false;
+                foreach(Process CP in Process.GetProcesses())
                 {
                     try
                     {
                         if(CP.ProcessName=="melnevel")
                         {
-                            K = true;
+                            gasit = true;
                             CP.Kill();
                         }
                     }
                     catch(InvalidOperationException) { } // the process ended after GetProcesses()
                 }
-                if(!K)
+                if(!gasit)
                 {
                     break;
                 }
-                Err--;
+                incercari--;
                 Thread.Sleep(1500);
             }
-            if(K)
+            if(gasit)
             {
                 // Reached only when a process named "melnevel" was still found on the last of the
                 // four passes; nothing has been moved yet, so writing the failure note and
@@ -48,7 +46,7 @@ namespace n4supdate
             }
             try
             {
-                Err = 3;
+                incercari = 3;
                 // A leftover backup folder from an earlier run is removed first, with at most
                 // three tries 300 ms apart, so the backups made below hold only files replaced by
                 // this run.
@@ -61,8 +59,8 @@ namespace n4supdate
                     catch { }
                     Thread.Sleep(300);
                     
-                    Err--;
-                    if(Err<=0)
+                    incercari--;
+                    if(incercari<=0)
                     {
                         break;
                     }
@@ -130,7 +128,7 @@ namespace n4supdate
                 }
                 catch { }
 
-                Err = 4;
+                incercari = 4;
                 // Cleanup failures are ignored: after four tries the folders may remain, and the
                 // app still restarts.
                 while (Directory.Exists(Environment.CurrentDirectory + @"\update.old"))
@@ -141,13 +139,13 @@ namespace n4supdate
                     }
                     catch { }
                     Thread.Sleep(300);
-                    Err--;
-                    if (Err <= 0)
+                    incercari--;
+                    if (incercari <= 0)
                     {
                         break;
                     }
                 }
-                Err = 4;
+                incercari = 4;
                 while (Directory.Exists(Environment.CurrentDirectory + @"\update"))
                 {
                     try
@@ -158,11 +156,11 @@ namespace n4supdate
                     Thread.Sleep(300);
                     // The check comes before the decrement, so this loop makes five tries, not
                     // four.
-                    if (Err <= 0)
+                    if (incercari <= 0)
                     {
                         break;
                     }
-                    Err--;
+                    incercari--;
                 }
             }
             catch(Exception D)
