@@ -70,7 +70,7 @@ namespace melnevel
             clientExtra = "", token = "", lastSpvGetList = "", lastSpvError = "";
         public static int limita4200 = 190, mRecp = 1, zileSpv = 4, spvListaAzi = 0;
         public static bool reqFullSpv = false, lastSpvRequestSuccess = false;
-        // ListaSPV fills its per-client mail lists only inside this flag (and reads them for EXTRAS either way).
+        // ListaSPV fills its per-client mail lists only inside this flag.
         public static bool sendMailMesaje = true;
 
         public static X509Store store = null;
@@ -653,7 +653,7 @@ namespace melnevel
         /// </summary>
         public static string getXmlFromPdf(string pdf, string dst)
         {
-            foreach (KeyValuePair<string, byte[]> a in ataseazePdf(pdf))
+            foreach (KeyValuePair<string, byte[]> a in atasamentePdf(pdf))
             {
                 if (Path.GetExtension(a.Key).ToUpper() != ".XML")
                     continue;
@@ -673,7 +673,7 @@ namespace melnevel
             if (string.IsNullOrEmpty(pdf) || !File.Exists(pdf))
                 return;
             bool xls = false, xml = false;
-            foreach (KeyValuePair<string, byte[]> a in ataseazePdf(pdf))
+            foreach (KeyValuePair<string, byte[]> a in atasamentePdf(pdf))
             {
                 string ext = Path.GetExtension(a.Key).ToUpper();
                 if (!xls && (ext == ".XLS" || ext == ".XLSX") && !string.IsNullOrEmpty(xlsOut))
@@ -690,7 +690,7 @@ namespace melnevel
         }
 
         // Embedded files of a PDF (name, bytes) in document order: Catalog/Names/EmbeddedFiles name tree.
-        private static List<KeyValuePair<string, byte[]>> ataseazePdf(string pdf)
+        private static List<KeyValuePair<string, byte[]>> atasamentePdf(string pdf)
         {
             List<KeyValuePair<string, byte[]>> rez = new List<KeyValuePair<string, byte[]>>();
             PdfReader reader = new PdfReader(pdf);
@@ -701,7 +701,7 @@ namespace melnevel
                 {
                     PdfDictionary embedded = PdfReader.GetPdfObject(names.Get(PdfName.Embeddedfiles)) as PdfDictionary;
                     if (embedded != null)
-                        ataseazeNod(embedded, rez, 0);
+                        atasamenteNod(embedded, rez, 0);
                 }
             }
             finally
@@ -711,7 +711,7 @@ namespace melnevel
             return rez;
         }
 
-        private static void ataseazeNod(PdfDictionary nod, List<KeyValuePair<string, byte[]>> rez, int nivel)
+        private static void atasamenteNod(PdfDictionary nod, List<KeyValuePair<string, byte[]>> rez, int nivel)
         {
             PdfArray a = nod.GetAsArray(PdfName.Names);
             if (a != null)
@@ -738,7 +738,7 @@ namespace melnevel
                 {
                     PdfDictionary kid = kids.GetAsDict(k);
                     if (kid != null)
-                        ataseazeNod(kid, rez, nivel + 1);
+                        atasamenteNod(kid, rez, nivel + 1);
                 }
             }
         }
@@ -1156,8 +1156,8 @@ namespace melnevel
         /// <summary>
         /// Merges the existing PDFs (Item1) in order into rapoartePath\Raport_ddMMyyyy_HHmmss{sufix}.pdf and
         /// returns its path; Item2, when not empty, is written at the top of every page of that document. With
-        /// registry cbPrintPaginaAlba "1" every document is padded to an even page count. "" when nothing
-        /// was merged, "ERR" on failure. Never throws.
+        /// registry cbPrintPaginaAlba "1" every document is padded to an even page count. "" when none of the
+        /// files exists, "ERR" on failure or when none could be read. Never throws.
         /// </summary>
         public static string printPdf(List<Tuple<string, string>> fisiere, string sufix)
         {

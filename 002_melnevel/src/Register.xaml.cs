@@ -159,8 +159,7 @@ namespace melnevel
                         btnNew.IsEnabled = true;
                         gbR.Opacity = gbD.Opacity = 100;
                         gbD.IsEnabled = gbR.IsEnabled = true;
-                        string s = "Confirmă înregistrarea certificatului";
-                        btnNew.Content = btnRecover.Content = s;
+                        btnNew.Content = btnRecover.Content = "Confirmă înregistrarea certificatului";
                     });
                 }
             });
@@ -223,7 +222,7 @@ namespace melnevel
                 nrcui = "0";
             }
             string resp;
-            StringBuilder sb = new StringBuilder((int)(512 * 1024));
+            StringBuilder sb = new StringBuilder(512 * 1024);
             sb.Clear();
             // The 512 KB buffer size is passed as rLen so the native side knows how much it may
             // write.
@@ -298,7 +297,7 @@ namespace melnevel
                 NameValueCollection nvc = new NameValueCollection();
                 nvc.Add("certInfo", Extra.certInfo);
                 nvc.Add("cui", cui);
-                StringBuilder sb = new StringBuilder((int)(512 * 1024));
+                StringBuilder sb = new StringBuilder(512 * 1024);
                 try
                 {
                     preRegister(cui, sb, 512 * 1024);
@@ -349,7 +348,7 @@ namespace melnevel
                     }
                     if (r.Result == 1)
                     {
-                        StringBuilder sb = new StringBuilder((int)(512 * 1024));
+                        StringBuilder sb = new StringBuilder(512 * 1024);
                         if (doRegister("register2", "", "", "", 0, cui, sb, 512 * 1024) && sb.ToString() == "REGOK")
                         {
                             canClose = true;

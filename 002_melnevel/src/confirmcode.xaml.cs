@@ -14,7 +14,7 @@ namespace melnevel
     }
     private void Button_Click(object sender, RoutedEventArgs e)
     {
-      if (cod == tbPin.Text)
+      if (cod == tbCod.Text)
         DialogResult = true;
       else
         DialogResult = false;
@@ -31,9 +31,7 @@ namespace melnevel
       wb.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
       try
       {
-        byte[] resp = wb.UploadValues((string)Application.Current.FindResource("appUrl")+ "/api/confirmemail", "POST", val);
-
-        string responseInString = System.Text.Encoding.ASCII.GetString(resp);
+        wb.UploadValues((string)Application.Current.FindResource("appUrl")+ "/api/confirmemail", "POST", val);
       }
       catch (System.Exception)
       {

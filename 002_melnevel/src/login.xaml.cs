@@ -836,7 +836,7 @@ namespace melnevel
             {
                 tbInfoS2.Text = @"Verificare instalare DUKIntegrator.";
             });
-            bool fkexists = false;
+            bool lipsescFisiere = false;
             string[] krequired = { @"\Download.jar", @"\lib\bcmail-jdk15-145.jar", @"\lib\bcprov-jdk15-145.jar", @"\lib\D112Pdf.jar", @"\lib\D112Validator.jar", @"\lib\DecPdf.jar", @"\lib\DecValidation.jar", @"\lib\iText-5.0.4.jar", @"\lib\Validator.jar", @"\config\aladdin.cfg", @"\config\athena.cfg", @"\config\config.properties", @"\config\cryptoID.cfg", @"\config\epass3000.cfg", "\\config\\gemalto.cfg", @"\config\oberthur.cfg", @"\config\safeNet.cfg", @"\config\schlumberger.cfg" };
             string fmissing = "";
             foreach (string krf in krequired)
@@ -844,15 +844,15 @@ namespace melnevel
                 if (!File.Exists(dukpath + krf))
                 {
                     fmissing += krf + "\r\n";
-                    fkexists = true;
+                    lipsescFisiere = true;
                 }
             }
             if (!File.Exists(dukjar))
             {
                 fmissing += dukjar + "\r\n";
-                fkexists = true;
+                lipsescFisiere = true;
             }
-            if ((!forceDuk) && (!_internForce) && Directory.Exists(dukpath) && fkexists)
+            if ((!forceDuk) && (!_internForce) && Directory.Exists(dukpath) && lipsescFisiere)
             {
                 startLog = startLog + "Fisiere lipsa DUK! Se va descarca copia noastra si se va lansa updater-ul DUK\n";
                 MessageBox.Show("Atentie! Lipsesc unele fisiere din DUKIntegrator:\r\n " + fmissing + "\r\nVa rugam sa va asigurati ca antivirusul dumneavoastra este configurat sa evite folderul " + dukpath + "\r\n\r\nAplicatia o sa reinstaleze acum DUKIntegrator si il va porni pentru update manual!", "obdeLix", MessageBoxButton.OK, MessageBoxImage.Exclamation);
@@ -1130,31 +1130,31 @@ namespace melnevel
                                 {
                                     string[] urlo = ddlp.Key.Split('/');
                                     string fname = urlo[urlo.Length - 1];
-                                    string pdoll = distpath + "\\duk\\" + ddlp.Value;
-                                    if (!Directory.Exists(pdoll))
+                                    string caleDestinatie = distpath + "\\duk\\" + ddlp.Value;
+                                    if (!Directory.Exists(caleDestinatie))
                                     {
-                                        Directory.CreateDirectory(pdoll);
+                                        Directory.CreateDirectory(caleDestinatie);
                                     }
-                                    pdoll = pdoll + "\\" + fname;
-                                    startLog = startLog + "Descarcare " + ddlp.Key + " in " + pdoll + "\n";
+                                    caleDestinatie = caleDestinatie + "\\" + fname;
+                                    startLog = startLog + "Descarcare " + ddlp.Key + " in " + caleDestinatie + "\n";
                                     try
                                     {
-                                        File.Delete(pdoll + ".old");
+                                        File.Delete(caleDestinatie + ".old");
                                     }
                                     catch { }
-                                    if (File.Exists(pdoll))
+                                    if (File.Exists(caleDestinatie))
                                     {
-                                        File.Move(pdoll, pdoll + ".old");
+                                        File.Move(caleDestinatie, caleDestinatie + ".old");
                                     }
                                     try
                                     {
                                         WebClient downer = new WebClient();
-                                        downer.DownloadFile(new Uri(ddlp.Key), pdoll);
+                                        downer.DownloadFile(new Uri(ddlp.Key), caleDestinatie);
                                     }
                                     catch (Exception eddl)
                                     {
                                         rv = 444;
-                                        File.Move(pdoll + ".old", pdoll);
+                                        File.Move(caleDestinatie + ".old", caleDestinatie);
                                         throw new Exception("Eroare descarcare " + ddlp.Key + "\n" + eddl.ToString());
                                     }
                                 }
@@ -1312,13 +1312,13 @@ namespace melnevel
                                         Extra.certs[cfriendly] = currentCertificate;
                                         try
                                         {
-                                            string ggpp = (string)Microsoft.Win32.Registry.GetValue(regPath, currentCertificate.Thumbprint, "");
+                                            string pinSalvat = (string)Microsoft.Win32.Registry.GetValue(regPath, currentCertificate.Thumbprint, "");
                                             string pp = "";
-                                            if (ggpp != "")
+                                            if (pinSalvat != "")
                                             {
-                                                if (ggpp.Length > 32)
+                                                if (pinSalvat.Length > 32)
                                                 {
-                                                    pp = Encoding.ASCII.GetString(System.Convert.FromBase64String(ggpp.Substring(32)));
+                                                    pp = Encoding.ASCII.GetString(System.Convert.FromBase64String(pinSalvat.Substring(32)));
                                                 }
                                                 if (pp.Length >= 14)
                                                 {
