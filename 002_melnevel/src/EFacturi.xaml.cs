@@ -307,9 +307,9 @@ namespace melnevel {
 					// An empty month hides the document. A month that is not a number throws, the
 					// empty catch swallows it, and the document stays visible.
 					if (docEF.lunaFact != "") {
-						int lunaMin = Convert.ToInt32(cbLuna.Items[cbLuna.SelectedIndex].ToString());
+						int lunaSelectata = Convert.ToInt32(cbLuna.Items[cbLuna.SelectedIndex].ToString());
 						int lunaDoc = Convert.ToInt32(docEF.lunaFact);
-						if (lunaMin != lunaDoc) {
+						if (lunaSelectata != lunaDoc) {
 							e.Accepted = false;
 							return;
 						}

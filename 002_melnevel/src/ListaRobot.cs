@@ -125,7 +125,7 @@ namespace melnevel
         {
 
             int maxid = getMaxId();
-            int startdCol = -1;
+            int stareRobot = -1;
 
             try
             {
@@ -145,9 +145,9 @@ namespace melnevel
                         // A new job that is still running (status below 3) marks the batch as
                         // running, unless a known job has already finished in this batch; a new
                         // job that is already finished does not raise the finish notification.
-                        if (startdCol < 3 && document.status < 3)
+                        if (stareRobot < 3 && document.status < 3)
                         {
-                            startdCol = document.status;
+                            stareRobot = document.status;
 
                         }
 
@@ -242,16 +242,16 @@ namespace melnevel
 
                         if(document.status == 3 && docToupdate.status < 3)
                         {
-                            startdCol = 3;
+                            stareRobot = 3;
                             
                         }
 
                         // pana la primul robot terminat se va mentine 
                         // starea robotului in lucru
 
-                        if(startdCol < 3 && document.status < 3)
+                        if(stareRobot < 3 && document.status < 3)
                         {
-                            startdCol = document.status;
+                            stareRobot = document.status;
 
                         }
 
@@ -384,7 +384,7 @@ namespace melnevel
                                         Directory.CreateDirectory(cpath);
                                     }
 
-                                    string cstr = cpath;
+                                    string dirGrupate = cpath;
 
                                     cpath = cpath + "\\arhiva_" + docToupdate.data.Value.ToString("dd_MM_yyyy_HH_mm") + ".zip";
 
@@ -397,7 +397,7 @@ namespace melnevel
                                         wc.DownloadFile(App.Current.FindResource("appUrl") + "/robot/getRaportRobotZip?t=" + Extra.certUid + "&i=" + docToupdate.id.ToString(), cpath);
 
 
-                                        string extractRoot = Path.GetFullPath(cstr);
+                                        string extractRoot = Path.GetFullPath(dirGrupate);
                                         if (!extractRoot.EndsWith(Path.DirectorySeparatorChar.ToString()))
                                         {
                                             extractRoot = extractRoot + Path.DirectorySeparatorChar;
@@ -421,7 +421,7 @@ namespace melnevel
                                                         continue;
                                                     }
 
-                                                    entry.WriteToDirectory(cstr, new ExtractionOptions()
+                                                    entry.WriteToDirectory(dirGrupate, new ExtractionOptions()
                                                     {
 
                                                         ExtractFullPath = true,
@@ -434,7 +434,7 @@ namespace melnevel
 
 
 
-                                        Extra.sendRaportFisaRol(cstr);
+                                        Extra.sendRaportFisaRol(dirGrupate);
                                        
 
                                     }
@@ -480,7 +480,7 @@ namespace melnevel
                 // A value between 0 and 2 means at least one job is still running and none has
                 // just finished; -1 means nothing relevant changed, so the running flag is left
                 // unchanged.
-                if (startdCol < 3 && startdCol >= 0)
+                if (stareRobot < 3 && stareRobot >= 0)
                 {
 
                     r.setRobotRunning(1);
@@ -491,7 +491,7 @@ namespace melnevel
 
                 // A job that finished during this update takes priority over running ones and
                 // posts the user notification.
-                if (startdCol == 3)
+                if (stareRobot == 3)
                 {
                     r.setRobotRunning(2);
 

@@ -52,8 +52,8 @@ namespace melnevel
         }
 
         /// <summary>
-        /// The loop starts right away only if the "check on start" setting is "1". Otherwise run
-        /// must be started elsewhere.
+        /// The loop starts right away only if the "check on start" setting is "1". Otherwise the
+        /// SPV loop does not run.
         /// </summary>
         public ListaSPV(ref RunStatus r)
         {
@@ -209,7 +209,7 @@ namespace melnevel
 
                 // Copy to iterate over, because downloadQueue shrinks inside the loop. Progress is
                 // the copy's count minus what is left, for example 10 - 7 = 3 done.
-                List<DocumentSPV> fullDownloadQueue = new List<DocumentSPV>(downloadQueue.AsEnumerable());
+                List<DocumentSPV> fullDownloadQueue = new List<DocumentSPV>(downloadQueue);
                 r.progresSpvMaxim = fullDownloadQueue.Count();
                 
                 foreach(DocumentRobot rb in r.listaRobot)
@@ -393,8 +393,7 @@ namespace melnevel
                                     try
                                     {
                                         WebClient wc = new WebClient();
-                                        Encoding enc = Encoding.UTF8;
-                                        enc.GetString(wc.UploadFile(new Uri(Application.Current.FindResource("appUrl") + "/robot/uploadDoc?spv_id=" + d.spv_id + "&t=" + Extra.certUid), spvDir));
+                                        Encoding.UTF8.GetString(wc.UploadFile(new Uri(Application.Current.FindResource("appUrl") + "/robot/uploadDoc?spv_id=" + d.spv_id + "&t=" + Extra.certUid), spvDir));
                                         if (d.sync == 101)
                                             d.infoDownload += "Fișă rol încărcată în sistemul 4 secunde.";
                                         if (d.sync == 102)

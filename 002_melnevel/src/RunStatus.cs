@@ -81,7 +81,7 @@ namespace melnevel
             robotStatus = 0;
             notificationString = "Aveți notificări din partea aplicației obdelix.\r\nClick aici pentru mai multe detalii.";
 
-            // mreSpv starts unsignalled, so the SPV worker waits until changeSpvRunState(true);
+            // mreSpv and mreMainDone start unsignalled (the SPV worker still wakes every 5 s);
             // the other events start signalled, so their first wait passes immediately.
             mreSpv = new AutoResetEvent(false);
             mreMain = new AutoResetEvent(true);

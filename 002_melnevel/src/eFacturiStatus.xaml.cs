@@ -40,7 +40,7 @@ namespace melnevel
         int totalProcesate;
         int totalFaraId;
         int totalErori;
-        int totalDescarcarcate;
+        int totalDescarcate;
         int totalIncarcate;
         int stareNecunoscuta;
         string raport;
@@ -191,7 +191,7 @@ namespace melnevel
                         div.AddElement(new Paragraph("Total documente procesate: " + totalProcesate, new Font(Font.TIMES_ROMAN, 14, Font.NORMAL)));
                         div.AddElement(new Paragraph("   "));
                         if (_download)
-                            div.AddElement(new Paragraph("Total descarcate: " + totalDescarcarcate, new Font(Font.TIMES_ROMAN, 14, Font.NORMAL)));
+                            div.AddElement(new Paragraph("Total descarcate: " + totalDescarcate, new Font(Font.TIMES_ROMAN, 14, Font.NORMAL)));
                         else
                             div.AddElement(new Paragraph("Total incarcate: " + totalIncarcate, new Font(Font.TIMES_ROMAN, 14, Font.NORMAL)));
                         div.AddElement(new Paragraph("   "));
@@ -277,7 +277,6 @@ namespace melnevel
                     continue;
                 }
                 NameValueCollection postData = new NameValueCollection();
-                StringBuilder htmlContent = new StringBuilder(1048576);
                 var url = "https://api.anaf.ro/prod/FCTEL/rest/descarcare?id=" + doc.anaf_id.ToString();
                 var fileNameOri = dirTmp + "\\" + doc.anaf_id.ToString() + ".zip";
                 var fileNameNew = dirTmp + "\\" + doc.id_solicitare.ToString() + ".xml";
@@ -290,7 +289,7 @@ namespace melnevel
                     var respBytes = webClient.DownloadData(url);
                     if (respBytes.Length > 0)
                     {
-                        totalDescarcarcate++;
+                        totalDescarcate++;
                         File.WriteAllBytes(fileNameOri, respBytes);
                         cod_descarcare = 1;
                         doc.detalii_descarcare = "INDEX " + doc.anaf_id.ToString();
@@ -333,12 +332,11 @@ namespace melnevel
                             {
                                 // convert to pdf
 
-                                webClient = new WebClient();
-                                string fn = File.ReadAllText(fileNameNew);
-                                doc.loadDataFromXml(fn, false);
+                                string xml = File.ReadAllText(fileNameNew);
+                                doc.loadDataFromXml(xml, false);
 
                                 webClient = new WebClient();
-                                postData.Add("xml", fn);
+                                postData.Add("xml", xml);
                                 var respFile = webClient.UploadValues(new Uri((string)Application.Current.FindResource("appUrl") + "/efactura/factura/" + doc.anaf_id.ToString() + ".pdf"), "POST", postData);
                                 if (respFile.Length != 0)
                                 {
@@ -362,7 +360,7 @@ namespace melnevel
                             string downloadPath = Extra.efacturaDownloadPath + "\\";
                             string denumireFisier = "";
                             string finalDirectory = "";
-                            string finalDirectoryTrimise = "";
+                            string finalDirectoryTrimisePrimite = "";
 
                             if (doc.tip.ToUpper().Contains("MESAJ"))
                             {
@@ -379,7 +377,7 @@ namespace melnevel
                             {
                                 string foldDen = cleanPath(doc.numeEmitent.Substring(0, doc.numeEmitent.Length >= 15 ? 15 : doc.numeEmitent.Length).Trim());
                                 finalDirectory = Extra.getFinalDirectory(downloadPath, doc.cifEmitent, foldDen);
-                                finalDirectoryTrimise = finalDirectory + "\\Trimise";
+                                finalDirectoryTrimisePrimite = finalDirectory + "\\Trimise";
                                 finalDirectory = finalDirectory + "\\Trimise\\" + doc.lunaFact + "." + doc.anFact;
 
 
@@ -391,7 +389,7 @@ namespace melnevel
                             {
                                 string foldDen = cleanPath(doc.numeBeneficiar.Substring(0, doc.numeBeneficiar.Length >= 15 ? 15 : doc.numeBeneficiar.Length).Trim());
                                 finalDirectory = Extra.getFinalDirectory(downloadPath, doc.cifBeneficiar, foldDen);
-                                finalDirectoryTrimise = finalDirectory + "\\Primite";
+                                finalDirectoryTrimisePrimite = finalDirectory + "\\Primite";
                                 finalDirectory = finalDirectory + "\\Primite\\" + doc.lunaFact + "." + doc.anFact;
 
                                 denumireFisier = cleanPath(doc.numeEmitent.Substring(0, doc.numeEmitent.Length >= 15 ? 15 : doc.numeEmitent.Length).Trim() + "_" + doc.cifEmitent);
@@ -444,9 +442,9 @@ namespace melnevel
                                                 File.Delete(grupatPath + finalDirectory + "\\" + denumireFisier + ".pdf");
                                             }
                                             File.Copy(filenamePdf, grupatPath + finalDirectory + "\\" + denumireFisier + ".pdf");
-                                            if (finalDirectoryTrimise != "")
+                                            if (finalDirectoryTrimisePrimite != "")
                                             {
-                                                string ffn = grupatPath + finalDirectoryTrimise + "\\" + denumireFisier + ".pdf";
+                                                string ffn = grupatPath + finalDirectoryTrimisePrimite + "\\" + denumireFisier + ".pdf";
                                                 try
                                                 {
                                                     if (File.Exists(ffn))
@@ -497,9 +495,9 @@ namespace melnevel
                                         File.Delete(downloadPath + finalDirectory + "\\" + denumireFisier + ".pdf");
                                     }
 
-                                    if (finalDirectoryTrimise != "")
+                                    if (finalDirectoryTrimisePrimite != "")
                                     {
-                                        string ffn = downloadPath + finalDirectoryTrimise + "\\" + denumireFisier + ".pdf";
+                                        string ffn = downloadPath + finalDirectoryTrimisePrimite + "\\" + denumireFisier + ".pdf";
                                         try
                                         {
                                             if (File.Exists(ffn))
@@ -639,7 +637,7 @@ namespace melnevel
                         tbProgres.Text = "Trimitere mail cu facturile";
                         pb1.Value = cnt;
                     }));
-                    string xxx = DateTime.Now.ToString("dd.MM.yyyy HH:mm");
+                    string dataSesiune = DateTime.Now.ToString("dd.MM.yyyy HH:mm");
                     string s = "";
                     foreach (var x in respTrimise)
                     {
@@ -670,12 +668,12 @@ namespace melnevel
                                 {
 
                                     var message = new MimeMessage();
-                                    message.Subject = "Documente e-Facturi TRIMISE - responsabil " + contactPerson + " (" + xxx + ")";
+                                    message.Subject = "Documente e-Facturi TRIMISE - responsabil " + contactPerson + " (" + dataSesiune + ")";
                                     message.From.Add(new MailboxAddress("", spvMailUser.Trim()));
                                     message.To.Add(new MailboxAddress("", mailUser.Trim()));
 
                                     var bodyBuilder = new BodyBuilder();
-                                    bodyBuilder.HtmlBody = "Buna ziua.<br><br>\r\n\r\nAcest email contine o arhiva zip cu toate e-Facturile TRIMISE care au fost descarcate in sesiunea " + xxx + ", grupate per responsabil.\r\nSperam sa va fie de folos,<br>\r\n\r\nEchipa obdelix\r\n<br><br>\r\n";
+                                    bodyBuilder.HtmlBody = "Buna ziua.<br><br>\r\n\r\nAcest email contine o arhiva zip cu toate e-Facturile TRIMISE care au fost descarcate in sesiunea " + dataSesiune + ", grupate per responsabil.\r\nSperam sa va fie de folos,<br>\r\n\r\nEchipa obdelix\r\n<br><br>\r\n";
 
                                     bodyBuilder.Attachments.Add(dest);
                                     message.Body = bodyBuilder.ToMessageBody();
@@ -722,12 +720,12 @@ namespace melnevel
                                 {
 
                                     var message = new MimeMessage();
-                                    message.Subject = "Documente e-Facturi PRIMITE - responsabil " + contactPerson + " (" + xxx + ")";
+                                    message.Subject = "Documente e-Facturi PRIMITE - responsabil " + contactPerson + " (" + dataSesiune + ")";
                                     message.From.Add(new MailboxAddress("", spvMailUser.Trim()));
                                     message.To.Add(new MailboxAddress("", mailUser.Trim()));
 
                                     var bodyBuilder = new BodyBuilder();
-                                    bodyBuilder.HtmlBody = "Buna ziua.<br><br>\r\n\r\nAcest email contine o arhiva zip cu toate e-Facturile PRIMITE care au fost descarcate in sesiunea " + xxx + ", grupate per responsabil.\r\nSperam sa va fie de folos,<br>\r\n\r\nEchipa obdelix\r\n<br><br>\r\n";
+                                    bodyBuilder.HtmlBody = "Buna ziua.<br><br>\r\n\r\nAcest email contine o arhiva zip cu toate e-Facturile PRIMITE care au fost descarcate in sesiunea " + dataSesiune + ", grupate per responsabil.\r\nSperam sa va fie de folos,<br>\r\n\r\nEchipa obdelix\r\n<br><br>\r\n";
 
                                     bodyBuilder.Attachments.Add(dest);
                                     message.Body = bodyBuilder.ToMessageBody();
@@ -774,13 +772,13 @@ namespace melnevel
                                 {
 
                                     var message = new MimeMessage();
-                                    message.Subject = "Documente e-Facturi TRIMISE  (" + xxx + ")";
+                                    message.Subject = "Documente e-Facturi TRIMISE  (" + dataSesiune + ")";
                                     message.From.Add(new MailboxAddress("", spvMailUser.Trim()));
                                     message.To.Add(new MailboxAddress("", mailUser.Trim()));
                                     message.Cc.Add(new MailboxAddress("", mailCc.Trim()));
 
                                     var bodyBuilder = new BodyBuilder();
-                                    bodyBuilder.HtmlBody = "Buna ziua.<br><br>\r\n\r\nAcest email contine o arhiva zip cu toate e-Facturile TRIMISE care au fost descarcate in sesiunea " + xxx + ".\r\nSperam sa va fie de folos,<br>\r\n\r\nEchipa obdelix\r\n<br><br>\r\n";
+                                    bodyBuilder.HtmlBody = "Buna ziua.<br><br>\r\n\r\nAcest email contine o arhiva zip cu toate e-Facturile TRIMISE care au fost descarcate in sesiunea " + dataSesiune + ".\r\nSperam sa va fie de folos,<br>\r\n\r\nEchipa obdelix\r\n<br><br>\r\n";
 
                                     bodyBuilder.Attachments.Add(dest);
                                     message.Body = bodyBuilder.ToMessageBody();
@@ -827,13 +825,13 @@ namespace melnevel
                                 {
 
                                     var message = new MimeMessage();
-                                    message.Subject = "Documente e-Facturi PRIMITE  (" + xxx + ")";
+                                    message.Subject = "Documente e-Facturi PRIMITE  (" + dataSesiune + ")";
                                     message.From.Add(new MailboxAddress("", spvMailUser.Trim()));
                                     message.To.Add(new MailboxAddress("", mailUser.Trim()));
                                     message.Cc.Add(new MailboxAddress("", mailCc.Trim()));
 
                                     var bodyBuilder = new BodyBuilder();
-                                    bodyBuilder.HtmlBody = "Buna ziua.<br><br>\r\n\r\nAcest email contine o arhiva zip cu toate e-Facturile PRIMITE care au fost descarcate in sesiunea " + xxx + ".\r\nSperam sa va fie de folos,<br>\r\n\r\nEchipa obdelix\r\n<br><br>\r\n";
+                                    bodyBuilder.HtmlBody = "Buna ziua.<br><br>\r\n\r\nAcest email contine o arhiva zip cu toate e-Facturile PRIMITE care au fost descarcate in sesiunea " + dataSesiune + ".\r\nSperam sa va fie de folos,<br>\r\n\r\nEchipa obdelix\r\n<br><br>\r\n";
 
                                     bodyBuilder.Attachments.Add(dest);
                                     message.Body = bodyBuilder.ToMessageBody();
@@ -869,7 +867,7 @@ namespace melnevel
             string s1 = "Am terminat descărcarea, cu următoarele rezultate: \n\n";
 
             s1 += "Fișiere totale: " + totalProcesate;
-            s1 += "\nFinalizate cu succes: " + totalDescarcarcate;
+            s1 += "\nFinalizate cu succes: " + totalDescarcate;
             s1 += "\nFara Index ANAF: " + totalFaraId;
             s1 += "\nEroare descarcare: " + totalErori;
             tbRezultat.Text = s1;
@@ -898,7 +896,7 @@ namespace melnevel
             }
             catch (Exception Ex)
             {
-                Extra.ev_log("upload/init " + Ex.StackTrace.ToString(), true);
+                Extra.ev_log("upload/init " + Ex.StackTrace, true);
                 throw (new Exception("Problema la accesarea folderului de upload. Verifica permisiuni pe disc!"));
             }
 
@@ -929,7 +927,6 @@ namespace melnevel
                 doc = new DocumentEFactura();
                 if (Path.GetExtension(file).ToUpper() == ".XML")
                 {
-                    StringBuilder htmlContent = new StringBuilder(1048576);
                     string s = File.ReadAllText(file);
                     if (s.ToLower().Contains("specification:ubl"))
                     {
@@ -952,7 +949,7 @@ namespace melnevel
                                     doc.descarcat = 10;
                                     doc.detalii_descarcare = Errors;
                                     currentStatus = "Erori incarcare";
-                                    int x = eroare; eroare = x + 1;
+                                    eroare++;
                                     try { File.Move(file, errorPath + "\\" + Path.GetFileName(file)); } catch { }
                                 }
                                 else if (idMesaj == "")
@@ -961,7 +958,7 @@ namespace melnevel
                                     Errors = "Lipsa index incarcare";
                                     doc.detalii_descarcare = "Lipsa index incarcare";
                                     totalErori++;
-                                    int x = eroare; eroare = x + 1;
+                                    eroare++;
                                     Extra.ev_log("efactura incarcare anaf/2 lipsa index, raspuns: " + response, true);
                                     try { File.Move(file, errorPath + "\\" + Path.GetFileName(file)); } catch { }
                                 }
@@ -987,7 +984,7 @@ namespace melnevel
                                             totalIncarcate++;
                                             doc.detalii_descarcare = "Index " + doc.anaf_id.ToString() + "Id_ANAF ";
                                             currentStatus = "FACTURA TRIMISA";
-                                            int x = succes; succes = x + 1;
+                                            succes++;
                                             try { File.Move(file, uploadPath + "\\" + Path.GetFileName(file)); }
                                             catch (Exception ExMove)
                                             {
@@ -1001,7 +998,7 @@ namespace melnevel
                                             totalErori++;
                                             doc.descarcat = 10;
                                             currentStatus = "Erori prelucrare";
-                                            int x = eroare; eroare = x + 1;
+                                            eroare++;
                                             doc.detalii_descarcare = Errors = "Eroare prelucrare ANAF. Descarcati documentul de eroare pentru detalii suplimentare. Index " + doc.anaf_id.ToString();
                                             try { File.Move(file, errorPath + "\\" + Path.GetFileName(file)); }
                                             catch (Exception ExMove)
@@ -1013,7 +1010,7 @@ namespace melnevel
                                         {
                                             mark = false;
                                             totalIncarcate++;
-                                            int x = succes; succes = x + 1;
+                                            succes++;
                                             doc.detalii_descarcare = Errors = currentStatus = "In prelucrare";
                                             try { File.Move(file, uploadPath + "\\" + Path.GetFileName(file)); } catch { }
                                         }
@@ -1032,7 +1029,7 @@ namespace melnevel
                                         totalErori++;
                                         currentStatus = "Erori incarcare";
                                         Errors = "Raspuns stare ANAF gol";
-                                        int x = eroare; eroare = x + 1;
+                                        eroare++;
                                         try { File.Move(file, errorPath + "\\" + Path.GetFileName(file)); } catch { }
                                     }
                                 }
@@ -1044,7 +1041,7 @@ namespace melnevel
                                 doc.detalii_descarcare = "Raspuns ANAF gol";
                                 currentStatus = "Erori incarcare";
                                 Errors = "Raspuns ANAF gol";
-                                int x = eroare; eroare = x + 1;
+                                eroare++;
                                 Extra.ev_log("efactura incarcare anaf/1, cert " + Extra.mycert.GetSerialNumberString() + ", raspuns gol ", true);
                                 try { File.Move(file, errorPath + "\\" + Path.GetFileName(file)); } catch { }
                             }
@@ -1057,7 +1054,7 @@ namespace melnevel
                             currentStatus = "Erori incarcare";
                             Errors = "Eroare apeluri ANAF";
                             Extra.ev_log("efactura incarcare anaf, cert " + Extra.mycert.GetSerialNumberString() + ", " + Ex.ToString(), true);
-                            int x = eroare; eroare = x + 1;
+                            eroare++;
                             try { File.Move(file, errorPath + "\\" + Path.GetFileName(file)); } catch { }
                         }
                         NameValueCollection postData1 = new NameValueCollection();
@@ -1087,7 +1084,7 @@ namespace melnevel
                         totalErori++;
                         doc.descarcat = 10;
                         doc.detalii_descarcare = Path.GetFileName(file) + " nu este in format UBL";
-                        int x = format; format = x + 1;
+                        format++;
                         try { File.Move(file, errorPath + "\\" + Path.GetFileName(file)); } catch { }
                     }
 
@@ -1097,7 +1094,7 @@ namespace melnevel
                     doc.descarcat = 10;
                     doc.detalii_descarcare = Path.GetFileName(file) + " nu este XML";
                     totalErori++;
-                    int x = extensie; extensie = x + 1;
+                    extensie++;
                     try { File.Move(file, errorPath + "\\" + Path.GetFileName(file)); } catch { }
                 }
                 l.Add(doc);

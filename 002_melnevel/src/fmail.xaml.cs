@@ -59,8 +59,7 @@ namespace melnevel
                     message.From.Add(new MimeKit.MailboxAddress("", email.Trim()));
                     // Several recipients are separated by ';', and each part is trimmed before it
                     // is added; empty parts are skipped.
-                    var lm = tbDestinatar.Text.Split(';');
-                    foreach (var dest in lm)
+                    foreach (var dest in tbDestinatar.Text.Split(';'))
                         if (dest.Trim() != "")
                             message.To.Add(new MimeKit.MailboxAddress("", dest.Trim()));
 
