@@ -293,7 +293,7 @@ namespace melnevel
                 rez = wc.UploadValues(new Uri((string)Application.Current.FindResource("appUrl") + "/getvector"), nvfiltrevect);
                 // Records are separated by "$$$" and fields by "###"; a reply with no "$$$" at all
                 // is treated as containing no records.
-                string[] splitRez = Convert.ToString(System.Text.Encoding.UTF8.GetString(rez)).Split(new[] { "$$$" }, StringSplitOptions.None);
+                string[] splitRez = System.Text.Encoding.UTF8.GetString(rez).Split(new[] { "$$$" }, StringSplitOptions.None);
                 if (splitRez.Length > 1)
                 {
                     foreach (string s in splitRez)

@@ -488,7 +488,7 @@ namespace melnevel
                 return;
             }
 
-            // The button stays disabled from here. OnAfisareVector is the only call made after it.
+            // OnAfisareVector enables the button again when its query ends.
             btnAplicaFiltreVect.IsEnabled = false;
             OnAfisareVector(sender, e);
         }
@@ -705,7 +705,7 @@ namespace melnevel
         private void BtnStergeFiltreV_Click(object sender, RoutedEventArgs e)
         {
             cbCUIVect.SelectedIndex = cbDenumireVect.SelectedIndex = 0;
-            // Both vector buttons stay disabled until something else enables them again.
+            // OnAfisareVector enables both vector buttons again when its query ends.
             this.btnStergeFiltreV.IsEnabled = this.btnAplicaFiltreVect.IsEnabled = false;
             OnAfisareVector(sender, e);
         }

@@ -79,13 +79,13 @@ namespace melnevel {
                 // Otherwise the message type is used. The name has the creation time with ':'
                 // replaced by '.', because ':' is not allowed in Windows file names.
                 if (d.tip_cerere != null && d.tip_cerere != "" && d.tip_cerere.Length > 3) {
-                    filename = companyName + "_" + d.cui + "_" + d.tip_cerere + "_" + d.data_creare!.Value.ToString("dd.MM.yyyy HH:mm:ss").Replace(':', '.') + ".pdf";
+                    filename = companyName + "_" + d.cui + "_" + d.tip_cerere + "_" + d.data_creare.Value.ToString("dd.MM.yyyy HH:mm:ss").Replace(':', '.') + ".pdf";
                     // filename2 leaves out the company name. This lets the wildcard search below
                     // still find the file if the company was renamed or abbreviated differently.
-                    filename2 = "_" + d.cui + "_" + d.tip_cerere + "_" + d.data_creare!.Value.ToString("dd.MM.yyyy HH:mm:ss").Replace(':', '.') + ".pdf";
+                    filename2 = "_" + d.cui + "_" + d.tip_cerere + "_" + d.data_creare.Value.ToString("dd.MM.yyyy HH:mm:ss").Replace(':', '.') + ".pdf";
                 } else {
-                    filename = companyName + "_" + d.cui + "_" + d.tip + "_" + d.data_creare!.Value.ToString("dd.MM.yyyy HH:mm:ss").Replace(':', '.') + ".pdf";
-                    filename2 = "_" + d.cui + "_" + d.tip + "_" + d.data_creare!.Value.ToString("dd.MM.yyyy HH:mm:ss").Replace(':', '.') + ".pdf";
+                    filename = companyName + "_" + d.cui + "_" + d.tip + "_" + d.data_creare.Value.ToString("dd.MM.yyyy HH:mm:ss").Replace(':', '.') + ".pdf";
+                    filename2 = "_" + d.cui + "_" + d.tip + "_" + d.data_creare.Value.ToString("dd.MM.yyyy HH:mm:ss").Replace(':', '.') + ".pdf";
                 }
 
                 List<string> paths = new List<string>();
@@ -203,7 +203,7 @@ namespace melnevel {
                     WebClient wc = new WebClient();
                     string dstPath = Extra.rapoartePath + "\\Robot";
                     string dstPathGPR = Extra.rapoartePath + "\\Robot";
-                    string dstPathGPR_OpenDoc = Extra.rapoartePath + "\\Robot";
+                    string dstPathXlsx = Extra.rapoartePath + "\\Robot";
 
                     if (!Directory.Exists(dstPath)) {
                         Directory.CreateDirectory(dstPath);
@@ -212,14 +212,14 @@ namespace melnevel {
                     // requests created in the same minute share file names, and the second one
                     // reuses the files already on disk.
                     dstPath = dstPath + "\\FisaRol_" + d.data.Value.ToString("dd_MM_yyyy_HH_mm") + ".PDF";
-                    dstPathGPR_OpenDoc = dstPathGPR_OpenDoc + "\\FisaRol_" + d.data.Value.ToString("dd_MM_yyyy_HH_mm") + ".XLSX";
+                    dstPathXlsx = dstPathXlsx + "\\FisaRol_" + d.data.Value.ToString("dd_MM_yyyy_HH_mm") + ".XLSX";
 
                     if (!File.Exists(dstPath)) {
                         wc.DownloadFile(Application.Current.FindResource("appUrl") + "/robot/getRaport?t=" + Extra.certUid + "&i=" + d.id.ToString(), dstPath);
                     }
 
-                    if (!File.Exists(dstPathGPR_OpenDoc)) {
-                        wc.DownloadFile(Application.Current.FindResource("appUrl") + "/robot/getRaportXls2?t=" + Extra.certUid + "&i=" + d.id.ToString(), dstPathGPR_OpenDoc);
+                    if (!File.Exists(dstPathXlsx)) {
+                        wc.DownloadFile(Application.Current.FindResource("appUrl") + "/robot/getRaportXls2?t=" + Extra.certUid + "&i=" + d.id.ToString(), dstPathXlsx);
                     }
 
                     dstPathGPR += "\\GrupatePerResponsabil";
@@ -277,18 +277,18 @@ namespace melnevel {
         private void dgrid_depusdblclick(object sender, MouseButtonEventArgs e) {
             Document d = (Document)dgrid.SelectedItem;
             try {
-                string sirc = "nf";
+                string caleArhiva = "nf";
                 if (System.IO.File.Exists(d.cale + "\\" + d.fisier)) {
                     Process.Start(d.cale + "\\" + d.fisier);
                 } else {
-                    // arhivareOpt selects the archive layout. When it is 0 or missing, sirc keeps
+                    // arhivareOpt selects the archive layout. When it is 0 or missing, caleArhiva keeps
                     // the placeholder "nf", File.Exists fails, and the not-found message is shown.
-                    int sa = (int)Registry.GetValue(MainWindow.regPath, "arhivareOpt", 0);
-                    if (sa > 0) {
-                        sirc = Extra.getDstPathArhivare(sa, Extra.arhivarePath, d.denumire, d.cui, d.luna, d.an, d.tip, false) + "\\" + d.fisier;
+                    int arhivareOpt = (int)Registry.GetValue(MainWindow.regPath, "arhivareOpt", 0);
+                    if (arhivareOpt > 0) {
+                        caleArhiva = Extra.getDstPathArhivare(arhivareOpt, Extra.arhivarePath, d.denumire, d.cui, d.luna, d.an, d.tip, false) + "\\" + d.fisier;
                     }
-                    if (System.IO.File.Exists(sirc)) {
-                        Process.Start(sirc);
+                    if (System.IO.File.Exists(caleArhiva)) {
+                        Process.Start(caleArhiva);
                     } else {
                         MessageBox.Show("Fișierul nu a fost găsit în directorul de depunere sau în arhivă!\r\n\r\n" + d.cale + "\\" + d.fisier, "Eroare deschidere", MessageBoxButton.OK, MessageBoxImage.Warning);
                     }
@@ -332,18 +332,18 @@ namespace melnevel {
             
             Document d = (Document)dgrid.SelectedItem;
             try {
-                string sirc = "nf";
+                string caleArhiva = "nf";
                 if (System.IO.File.Exists(d.fisier_recipisa)) {
                     Process.Start(d.fisier_recipisa);
                 } else {
-                    int sa = (int)Registry.GetValue(MainWindow.regPath, "arhivareOpt", 0);
-                    if (sa > 0) {
+                    int arhivareOpt = (int)Registry.GetValue(MainWindow.regPath, "arhivareOpt", 0);
+                    if (arhivareOpt > 0) {
                         // Only the receipt's file name is kept. It is looked up in the archive
                         // folder computed for the document's company, month, year and type.
-                        sirc = Extra.getDstPathArhivare(sa, Extra.arhivarePath, d.denumire, d.cui, d.luna, d.an, d.tip, false) + "\\" + System.IO.Path.GetFileName(d.fisier_recipisa);
+                        caleArhiva = Extra.getDstPathArhivare(arhivareOpt, Extra.arhivarePath, d.denumire, d.cui, d.luna, d.an, d.tip, false) + "\\" + System.IO.Path.GetFileName(d.fisier_recipisa);
                     }
-                    if (System.IO.File.Exists(sirc)) {
-                        Process.Start(sirc);
+                    if (System.IO.File.Exists(caleArhiva)) {
+                        Process.Start(caleArhiva);
                     } else {
                         MessageBox.Show("Fișierul nu a fost găsit pe disc!\r\nVedeți acest mesaj în cazul în care recipisa nu s-a descărcat sau a fost ștearsă.\r\n\r\n" + d.fisier_recipisa, "Eroare deschidere", MessageBoxButton.OK, MessageBoxImage.Warning);
                     }
@@ -478,7 +478,7 @@ namespace melnevel {
         }
 
         private void VectorIgnoraDepunere(object sender, RoutedEventArgs e) {
-            DataGrid d = (DataGrid)(((ContextMenu)((MenuItem)sender).Parent).PlacementTarget as DataGrid);
+            DataGrid d = ((ContextMenu)((MenuItem)sender).Parent).PlacementTarget as DataGrid;
             // The declaration code is taken from the header of the currently selected column,
             // upper-cased, so the context menu must be opened on a declaration cell.
             string dcl = ((string)d.CurrentCell.Column.Header).ToUpper();
@@ -510,15 +510,15 @@ namespace melnevel {
         private void Image_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) {
             if (e.ClickCount == 1) {
                 if (MessageBox.Show("Această acțiune va lansa aplicația de suport de la distanță, va trebui să comunicați ID și parola colegului nostru care vă ajută prin telefon.\r\nDoriți să continuați?", "Suport obdelix", MessageBoxButton.YesNo) == MessageBoxResult.Yes) {
-                    string tvPath2 = (string)Registry.GetValue(MainWindow.regPath, "root", "");
+                    string rootPath = (string)Registry.GetValue(MainWindow.regPath, "root", "");
                     // A missing "root" registry value means the install is incomplete, and the
                     // window closes.
-                    if (tvPath2 == "") {
+                    if (rootPath == "") {
                         MessageBox.Show("Aplicația nu este instalată corect. Lipsesc setări din registrul windows al utilizatorului curent.\r\nDescărcați kitul de instalare și reinstalați aplicația.\r\n\r\nArătați acest mesaj administratorului de retea: Pentru rezolvarea acestei probleme, la momentul instalării trebuie că utilizatorul de Windows pe care se face instalarea sa aibă PROPRIILE drepturi de administrator și nu sa introducă un Administrator credentialele in acel moment. Ulterior instalării se pot retrage aceste drepturi respectivului utilizator.", "obdelix", MessageBoxButton.OK, MessageBoxImage.Error);
                         Close();
                         return;
                     }
-                    string tvPath = tvPath2 + "\\dist\\tvqs.exe";
+                    string tvPath = rootPath + "\\dist\\tvqs.exe";
                     try {
                         // Any old support executable is deleted before the download. The
                         // File.Exists check after the dialog then reflects only the new download.
@@ -542,13 +542,13 @@ namespace melnevel {
                 return;
 
             // Requests with status 2 are not marked for cancellation.
-            if(d!.status == 2)
+            if(d.status == 2)
                 return;
 
             // Cancellation is only flagged here. The worker handling the request reads anulare and
             // decides whether to stop requests or downloads.
-            d!.anulare = true;
-            d!.detalii = "Anulare....";
+            d.anulare = true;
+            d.detalii = "Anulare....";
         }
 
         private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled) {
@@ -583,10 +583,10 @@ namespace melnevel {
                     });                    
                     // The continuation restores the tabs hidden by showProgress. Only thProcesare
                     // stays collapsed, and the receipts tab is selected again.
-                    t.ContinueWith(_ => {
-                        if (_.IsFaulted) Extra.ev_log("HotFix1 " + _.Exception.ToString(), true);
+                    t.ContinueWith(antecedent => {
+                        if (antecedent.IsFaulted) Extra.ev_log("HotFix1 " + antecedent.Exception.ToString(), true);
                         Application.Current.Dispatcher.Invoke(() => {
-                            MessageBox.Show(_.IsFaulted ? "A aparut o eroare. Modificarile pot fi incomplete." : "Modificarile au fost făcute.");
+                            MessageBox.Show(antecedent.IsFaulted ? "A aparut o eroare. Modificarile pot fi incomplete." : "Modificarile au fost făcute.");
                             cvs.View.Refresh();
                             UpdateOtherFilters();
                             btnAplicaFiltre.Visibility = btnAplicaFiltreSpv.Visibility = Visibility.Visible;

@@ -80,9 +80,9 @@ namespace melnevel
                 {
                     runStatus.mreEfactura.WaitOne(new TimeSpan(0, 15, 0));
                 }
-                // last_rsp records the last step reached. It is written into the log if the cycle
+                // ultimulPas records the last step reached. It is written into the log if the cycle
                 // throws.
-                string last_rsp = " NEW " + DateTime.Now.ToString("dd.MM.yyyy HH: mm:ss");
+                string ultimulPas = " NEW " + DateTime.Now.ToString("dd.MM.yyyy HH: mm:ss");
 
                 try
                 {
@@ -95,7 +95,7 @@ namespace melnevel
                         rsp = "";
                         data2 = new NameValueCollection();
                         data2.Add("certUid", Extra.certUid);
-                        last_rsp = "STEP1 " + DateTime.Now.ToString("dd.MM.yyyy HH: mm:ss");
+                        ultimulPas = "STEP1 " + DateTime.Now.ToString("dd.MM.yyyy HH: mm:ss");
                         client = new WebClient();
                         rsp =
                           System.Text.Encoding.UTF8.GetString(client.UploadValues(new Uri(Application.Current.FindResource("appUrl") as String + "/efactura/getCuiList"), "POST", data2));
@@ -214,7 +214,7 @@ namespace melnevel
                                         break;
                                     }
 
-                                    int jsondataitem = 1;
+                                    int trecere = 1;
                                     string today = DateTime.Now.ToString("yyyy-MM-dd");
 
                                     int max_crt = 0, crt = 0;
@@ -224,13 +224,13 @@ namespace melnevel
                                     // queries them again. Passes 1 to 3 go to the public VAT
                                     // service. Pass 4 (direct4S) goes through the back-office
                                     // getTvaDenumiri endpoint. After pass 4 the loop exits with
-                                    // jsondataitem equal to 5.
+                                    // trecere equal to 5.
                                     while (true)
                                     {
                                         bool direct4S = false;
-                                        if (jsondataitem == 4)
+                                        if (trecere == 4)
                                             direct4S = true;
-                                        if (jsondataitem > 4) break;
+                                        if (trecere > 4) break;
 
                                         max_crt = 0;
                                         crt = 0;
@@ -289,13 +289,13 @@ namespace melnevel
 
                                                     if (direct4S == false)
                                                     {
-                                                        last_rsp = "STEP2 " + DateTime.Now.ToString("dd.MM.yyyy HH: mm:ss");
+                                                        ultimulPas = "STEP2 " + DateTime.Now.ToString("dd.MM.yyyy HH: mm:ss");
                                                         Extra.efacturaLocalLog("ApiTVA Req din ANAF: " + body);
                                                         rsp3 = client.UploadString("https://webservicesp.anaf.ro/PlatitorTvaRest/api/v8/ws/tva", body);
                                                     }
                                                     else
                                                     {
-                                                        last_rsp = "STEP3 " + DateTime.Now.ToString("dd.MM.yyyy HH: mm:ss");
+                                                        ultimulPas = "STEP3 " + DateTime.Now.ToString("dd.MM.yyyy HH: mm:ss");
                                                         Extra.efacturaLocalLog("ApiTVA Req din 4S: " + body);
                                                         data2 = new NameValueCollection();
                                                         data2.Add("certUid", Extra.certUid);
@@ -316,7 +316,7 @@ namespace melnevel
 
                                                         try
                                                         {
-                                                            last_rsp = "STEP4 " + DateTime.Now.ToString("dd.MM.yyyy HH: mm:ss");
+                                                            ultimulPas = "STEP4 " + DateTime.Now.ToString("dd.MM.yyyy HH: mm:ss");
                                                             data2 = new NameValueCollection();
                                                             data2.Add("certUid", Extra.certUid);
                                                             data2.Add("action", "anafTva");
@@ -369,7 +369,7 @@ namespace melnevel
                                         }
                                         else
                                         {
-                                            jsondataitem = jsondataitem + 1;
+                                            trecere = trecere + 1;
                                             // Pauses 4 s before the next pass.
                                             Thread.Sleep(4000);
                                         }
@@ -378,16 +378,16 @@ namespace melnevel
                                     // Reached only when all four passes ran and some CIFs still
                                     // had no name. The page is still uploaded, just without those
                                     // names.
-                                    if (jsondataitem > 4)
+                                    if (trecere > 4)
                                     {
                                         Extra.ev_log("Efactura, problema rezolvare nume TVA, mai mult de 3 rulari ANAF si 1 4S  dar nu s-au rezolvat toate", false);
-                                        string sad = "";
+                                        string ramase = "";
                                         foreach (string c in cifuri)
                                         {
-                                            sad = sad + " " + c;
+                                            ramase = ramase + " " + c;
                                         }
 
-                                        Extra.efacturaLocalLog("Problema rezolvare nume TVA, mai mult de 3 rulari ANAF si 1 4S  dar nu s-au rezolvat toate. Au ramas: " + sad);
+                                        Extra.efacturaLocalLog("Problema rezolvare nume TVA, mai mult de 3 rulari ANAF si 1 4S  dar nu s-au rezolvat toate. Au ramas: " + ramase);
                                     }
 
                                     foreach (rspAnafEFactura x in rsp_rez.mesaje)
@@ -437,7 +437,7 @@ namespace melnevel
                                     string rsp_ef2 = JsonConvert.SerializeObject(rsp_rez);
 
 
-                                    last_rsp = "STEP5 " + DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss");
+                                    ultimulPas = "STEP5 " + DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss");
                                     client = new WebClient(240000);
                                     data2 = new NameValueCollection();
                                     data2.Add("certUid", Extra.certUid);
@@ -467,7 +467,7 @@ namespace melnevel
                         continue;
                     }
 
-                    last_rsp = "FSTEP " + DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss");
+                    ultimulPas = "FSTEP " + DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss");
 
                     client = new WebClient(240000);
                     data2 = new NameValueCollection();
@@ -485,8 +485,8 @@ namespace melnevel
                 {
 
                     // Any unhandled error is logged, and the next cycle starts after the usual wait.
-                    Extra.ev_log("run_eFactura ds " + last_rsp + " current " + DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss") + "\n" + e.ToString() + e.StackTrace, true);
-                    Extra.efacturaLocalLog("run_eFactura ds " + last_rsp + " current " + DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss") + "\n" + e.ToString() + e.StackTrace);
+                    Extra.ev_log("run_eFactura ds " + ultimulPas + " current " + DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss") + "\n" + e.ToString() + e.StackTrace, true);
+                    Extra.efacturaLocalLog("run_eFactura ds " + ultimulPas + " current " + DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss") + "\n" + e.ToString() + e.StackTrace);
                 }
             }
         }
@@ -592,8 +592,8 @@ namespace melnevel
                         ListaRobot local_rs = JsonConvert.DeserializeObject<ListaRobot>(rsp_rs);
                         listaRobot.update(local_rs);
 
-                        // mreMainDone is set on both success and failure, so anyone waiting on it
-                        // is released.
+                        // mreMainDone is set on success and on a failed list update, so anyone
+                        // waiting on it is released; a failed getInfo request does not set it.
                         runStatus.mreMainDone.Set();
 
                         // These prompts appear only after the first successful list update.

@@ -144,21 +144,21 @@ namespace melnevel
 
         private void SingleR_Click(object sender, RoutedEventArgs e)
         {
-            bool veChe;
+            bool adauga;
             List<ListBoxItem> rem = new List<ListBoxItem>();
             foreach (ListBoxItem li1 in lbCuiSrc.Items)
             {
                 if (li1.IsSelected)
                 {
-                    veChe = true;
+                    adauga = true;
                     foreach (ListBoxItem li2 in lbCuiDst.Items)
                     {
                         if (li2.Content.ToString().Equals(li1.Content.ToString()))
                         {
-                            veChe = false;
+                            adauga = false;
                         }
                     }
-                    if (veChe)
+                    if (adauga)
                     {
                         ListBoxItem lbi = new ListBoxItem();
                         lbi.Content = li1.Content;
@@ -235,7 +235,7 @@ namespace melnevel
 
         private void TbCautare_KeyUp(object sender, KeyEventArgs e)
         {
-            bool veChe;
+            bool adauga;
             // With text, the source list is rebuilt as the case-insensitive matches that are not
             // already selected; with none, missing items are added back without clearing.
             if (tbCautare.Text.Length > 0)
@@ -243,17 +243,17 @@ namespace melnevel
                 lbCuiSrc.Items.Clear();
                 foreach (ListBoxItem lbi1 in srcAvailable)
                 {
-                    veChe = true;
+                    adauga = true;
                     if (lbi1.Content.ToString().ToUpper().Contains(tbCautare.Text.ToUpper()))
                     {
                         foreach (ListBoxItem lbi2 in lbCuiDst.Items)
                         {
                             if (lbi2.Content.ToString().Equals(lbi1.Content.ToString()))
                             {
-                                veChe = false;
+                                adauga = false;
                             }
                         }
-                        if (veChe)
+                        if (adauga)
                         {
                             ListBoxItem lbi = new ListBoxItem();
                             lbi.Content = lbi1.Content;
@@ -267,22 +267,22 @@ namespace melnevel
             {
                 foreach (ListBoxItem lbi1 in srcAvailable)
                 {
-                    veChe = true;
+                    adauga = true;
                     foreach (ListBoxItem lbi2 in lbCuiDst.Items)
                     {
                         if (lbi2.Content.ToString().Equals(lbi1.Content.ToString()))
                         {
-                            veChe = false;
+                            adauga = false;
                         }
                     }
                     foreach (ListBoxItem lbi2 in lbCuiSrc.Items)
                     {
                         if (lbi2.Content.ToString().Equals(lbi1.Content.ToString()))
                         {
-                            veChe = false;
+                            adauga = false;
                         }
                     }
-                    if (veChe)
+                    if (adauga)
                     {
                         ListBoxItem lbi = new ListBoxItem();
                         lbi.Content = lbi1.Content;
@@ -321,21 +321,21 @@ namespace melnevel
 
         private void respSingleR_Click(object sender, RoutedEventArgs e)
         {
-            bool veChe;
+            bool adauga;
             List<ListBoxItem> rem = new List<ListBoxItem>();
             foreach (ListBoxItem li1 in lbRespSrc.Items)
             {
                 if (li1.IsSelected)
                 {
-                    veChe = true;
+                    adauga = true;
                     foreach (ListBoxItem li2 in lbRespDst.Items)
                     {
                         if (li2.Content.ToString().Equals(li1.Content.ToString()))
                         {
-                            veChe = false;
+                            adauga = false;
                         }
                     }
-                    if (veChe)
+                    if (adauga)
                     {
                         ListBoxItem lbi = new ListBoxItem();
                         lbi.Content = li1.Content;

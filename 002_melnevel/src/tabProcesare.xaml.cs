@@ -41,7 +41,7 @@ namespace melnevel
             }
         }
 
-        public event RoutedEventHandler SemnareEventHandler
+        public event RoutedEventHandler AnulareEventHandler
         {
             add { AddHandler(tabProcesare.Anulare, value); }
             remove { RemoveHandler(tabProcesare.Anulare, value); }
