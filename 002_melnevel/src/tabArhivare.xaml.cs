@@ -19,7 +19,7 @@ namespace melnevel
     /// </summary>
     public partial class tabArhivare : UserControl
     {
-        int w;
+        int structura;
         bool toSet;
         MainWindow mw;
 
@@ -33,17 +33,17 @@ namespace melnevel
                 lbArhivarePath2.Text = Extra.arhivarePath2;
             }
             toSet = false;
-            w = (int)Registry.GetValue("HKEY_CURRENT_USER\\Software\\obdelix", "arhivareOpt", 0);
+            structura = (int)Registry.GetValue("HKEY_CURRENT_USER\\Software\\obdelix", "arhivareOpt", 0);
             tbArhivareFormat.Text = (string)Registry.GetValue("HKEY_CURRENT_USER\\Software\\obdelix", "tbArhivareFormat", "");
-            if (w == 0) toSet = true;
-            if (w == 1) cbArOpt1.IsChecked = true;
-            if (w == 2) cbArOpt2.IsChecked = true;
-            if (w == 3) cbArOpt3.IsChecked = true;
-            if (w == 4) cbArOpt4.IsChecked = true;
-            if (w == 5) cbArOpt5.IsChecked = true;
-            if (w == 6) cbArOpt6.IsChecked = true;
+            if (structura == 0) toSet = true;
+            if (structura == 1) cbArOpt1.IsChecked = true;
+            if (structura == 2) cbArOpt2.IsChecked = true;
+            if (structura == 3) cbArOpt3.IsChecked = true;
+            if (structura == 4) cbArOpt4.IsChecked = true;
+            if (structura == 5) cbArOpt5.IsChecked = true;
+            if (structura == 6) cbArOpt6.IsChecked = true;
 
-            if (w == 0)
+            if (structura == 0)
             {
                 cbArOpt1.IsEnabled = cbArOpt2.IsEnabled = cbArOpt3.IsEnabled = cbArOpt4.IsEnabled = cbArOpt5.IsEnabled = cbArOpt6.IsEnabled = true;
                 tbAtentie.Visibility = Visibility.Visible;
@@ -108,21 +108,21 @@ namespace melnevel
                 return;
             }
 
-            if (cbArOpt1.IsChecked == true) w = 1;
-            if (cbArOpt2.IsChecked == true) w = 2;
-            if (cbArOpt3.IsChecked == true) w = 3;
-            if (cbArOpt4.IsChecked == true) w = 4;
-            if (cbArOpt5.IsChecked == true) w = 5;
-            if (cbArOpt6.IsChecked == true) w = 6;
+            if (cbArOpt1.IsChecked == true) structura = 1;
+            if (cbArOpt2.IsChecked == true) structura = 2;
+            if (cbArOpt3.IsChecked == true) structura = 3;
+            if (cbArOpt4.IsChecked == true) structura = 4;
+            if (cbArOpt5.IsChecked == true) structura = 5;
+            if (cbArOpt6.IsChecked == true) structura = 6;
 
-            if (w == 0)
+            if (structura == 0)
             {
                 MessageBox.Show("Nu ați ales o structură pentru arhivare!", "obdelix", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
             if (toSet == true)
             {
-                Registry.SetValue("HKEY_CURRENT_USER\\Software\\obdelix", "arhivareOpt", w, RegistryValueKind.DWord);
+                Registry.SetValue("HKEY_CURRENT_USER\\Software\\obdelix", "arhivareOpt", structura, RegistryValueKind.DWord);
                 toSet = false;
                 cbArOpt1.IsEnabled = cbArOpt2.IsEnabled = cbArOpt3.IsEnabled = cbArOpt4.IsEnabled = cbArOpt5.IsEnabled = cbArOpt6.IsEnabled = false;
             }
@@ -134,7 +134,7 @@ namespace melnevel
                 return;
 
             showProgress("Arhivare");
-            Task ar = Task.Factory.StartNew(() => doArhivare(w, Extra.arhivarePath));
+            Task ar = Task.Factory.StartNew(() => doArhivare(structura, Extra.arhivarePath));
             ar.ContinueWith(_ =>
             {
                 Application.Current.Dispatcher.Invoke(() => hideProgress());
@@ -153,11 +153,11 @@ namespace melnevel
         /// are skipped on later runs by way of arhivare_existing.txt. The run ends by writing a PDF
         /// report and opening it.
         /// </summary>
-        private void doArhivare(int t, string path)
+        private void doArhivare(int structura, string path)
         {
             string[] depuseFiles = Directory.GetFiles(Extra.depusePath, "*", SearchOption.TopDirectoryOnly);
             string[] recipiseFiles = Directory.GetFiles(Extra.recipisePath, "*", SearchOption.TopDirectoryOnly);
-            string firma, an, tip, luna, sursa, sursa2;
+            string firma, cui, tip, perioada, luna, an;
             string dstpath, dstpath2;
             Dictionary<string, string> existingHashes = new Dictionary<string, string>();
             string dstFile, hash;
@@ -259,8 +259,8 @@ namespace melnevel
             }
 
 
-            List<string> proc = new List<string>();
-            // The outer key is the company, the inner key is "tip-luna". Item1 is true when a
+            List<string> neprocesate = new List<string>();
+            // The outer key is the company, the inner key is "tip-perioada". Item1 is true when a
             // declaration was seen and Item2 when a receipt was seen. SortedDictionary keeps the
             // report rows ordered by company and then period.
             var Firme = new SortedDictionary<string, SortedDictionary<string, Tuple<bool, bool>>>();
@@ -285,7 +285,7 @@ namespace melnevel
                 mw.TabProcesare.setCurrentFile(fl);
                 mar++;
                 // A declaration name must split on '_' into exactly 4 parts: company, type,
-                // period, year. Any other count is reported as an unrecognised name and the file
+                // period, CUI. Any other count is reported as an unrecognised name and the file
                 // is left in place.
                 var split = System.IO.Path.GetFileNameWithoutExtension(fl).ToUpper().Split('_');
                 dstFile = System.IO.Path.GetFileName(fl);
@@ -295,42 +295,42 @@ namespace melnevel
                     {
                         firma = split[0];
                         tip = split[1];
-                        luna = split[2];
-                        an = split[3];
-                        // Trailing text after the year, such as "2023 (2)" or "2023(1)", is
-                        // removed. This keeps duplicate-named copies in the same year folder.
-                        if (an.Contains(' '))
+                        perioada = split[2];
+                        cui = split[3];
+                        // Trailing text after the CUI, such as "123 (2)" or "123(1)", is
+                        // removed. This keeps duplicate-named copies in the same company folder.
+                        if (cui.Contains(' '))
                         {
-                            var st = an.Split(' ');
+                            var st = cui.Split(' ');
                             if (st.Length >= 1)
                             {
-                                an = st[0].Trim();
+                                cui = st[0].Trim();
                             }
                         }
-                        if (an.Contains('('))
+                        if (cui.Contains('('))
                         {
-                            var st = an.Split('(');
+                            var st = cui.Split('(');
                             if (st.Length >= 1)
                             {
-                                an = st[0].Trim();
+                                cui = st[0].Trim();
                             }
                         }
-                        // The period is split into a leading code and a 4-character year. A
+                        // The period is split into the month and a 4-character year. A
                         // 6-character value gives "01"+"2023"; any other length gives a
-                        // 1-character code, so "12023" becomes "1"+"2023". A value shorter than 5
+                        // 1-character month, so "12023" becomes "1"+"2023". A value shorter than 5
                         // throws, which lands in the per-file catch.
-                        if (luna.Length == 6)
+                        if (perioada.Length == 6)
                         {
-                            sursa = luna.Substring(0, 2);
-                            sursa2 = luna.Substring(2, 4);
+                            luna = perioada.Substring(0, 2);
+                            an = perioada.Substring(2, 4);
                         }
                         else
                         {
-                            sursa = luna.Substring(0, 1);
-                            sursa2 = luna.Substring(1, 4);
+                            luna = perioada.Substring(0, 1);
+                            an = perioada.Substring(1, 4);
                         }
 
-                        dstpath = Extra.getDstPathArhivare(t, path, firma, an, sursa, sursa2, tip, false);
+                        dstpath = Extra.getDstPathArhivare(structura, path, firma, cui, luna, an, tip, false);
                         // The second destination mirrors the first by replacing the path prefix.
                         // This only works if getDstPathArhivare returns a path that starts with
                         // arhivarePath.
@@ -359,9 +359,9 @@ namespace melnevel
                         var Perioade = Firme[firma];
                         // Only the first file for a period sets the flags, so a later duplicate
                         // declaration for the same period does not change the row.
-                        if (!Perioade.ContainsKey(tip + "-" + luna))
+                        if (!Perioade.ContainsKey(tip + "-" + perioada))
                         {
-                            Perioade[tip + "-" + luna] = new Tuple<bool, bool>(true, false);
+                            Perioade[tip + "-" + perioada] = new Tuple<bool, bool>(true, false);
                         }
 
                         //cautare originale de comparat cu cele de pe disk
@@ -401,7 +401,7 @@ namespace melnevel
                             if (!tva112)
                             {
                                 Extra.CopyFile(fl, dstpath + "\\" + dstFile);
-                                dstpath = Extra.getDstPathArhivare(t, path, firma, an, sursa, sursa2, tip, true);
+                                dstpath = Extra.getDstPathArhivare(structura, path, firma, cui, luna, an, tip, true);
                                 if (Extra.arhivarePath2 != "")
                                 {
                                     dstpath2 = dstpath.Replace(Extra.arhivarePath, Extra.arhivarePath2);
@@ -417,7 +417,7 @@ namespace melnevel
                             {
                                 // For type 112 the existing file is not overwritten. The new file
                                 // goes only into the alternate folder under the third destination.
-                                dstpath = Extra.getDstPathArhivare(t, path, firma, an, sursa, sursa2, tip, true);
+                                dstpath = Extra.getDstPathArhivare(structura, path, firma, cui, luna, an, tip, true);
                                 dstpath = dstpath.Replace(Extra.arhivarePath, Extra.arhivarePath3);
                                 Extra.MoveFile(fl, dstpath + "\\" + dstFile);
                             }
@@ -435,14 +435,14 @@ namespace melnevel
                         }
                     } catch(Exception exs)
                     {
-                        proc.Add("Depuse:" + System.IO.Path.GetFileName(fl) + " Eroare procesare");
+                        neprocesate.Add("Depuse:" + System.IO.Path.GetFileName(fl) + " Eroare procesare");
                         outGlob = outGlob + System.IO.Path.GetFileName(fl)+" " + exs.ToString() + "\n";
                     }
                     
                 }
                 else
                 {
-                    proc.Add("Depuse:" + System.IO.Path.GetFileName(fl) + " Format nume nerecunoscut");
+                    neprocesate.Add("Depuse:" + System.IO.Path.GetFileName(fl) + " Format nume nerecunoscut");
                 }
             }
 
@@ -460,7 +460,7 @@ namespace melnevel
                 mar++;
                 var split = System.IO.Path.GetFileNameWithoutExtension(fl).ToUpper().Split('_');
                 dstFile = System.IO.Path.GetFileName(fl);
-                // A receipt name must have 5 parts. Part 1 is skipped, so type, period and year
+                // A receipt name must have 5 parts. Part 1 is skipped, so type, period and CUI
                 // sit one position later than in declarations.
                 if (split.Length == 5)
                 {
@@ -468,36 +468,36 @@ namespace melnevel
                     {
                         firma = split[0];
                         tip = split[2];
-                        luna = split[3];
-                        an = split[4];
-                        if (an.Contains(' '))
+                        perioada = split[3];
+                        cui = split[4];
+                        if (cui.Contains(' '))
                         {
-                            var st = an.Split(' ');
+                            var st = cui.Split(' ');
                             if (st.Length >= 1)
                             {
-                                an = st[0].Trim();
+                                cui = st[0].Trim();
                             }
                         }
-                        if (an.Contains('('))
+                        if (cui.Contains('('))
                         {
-                            var st = an.Split('(');
+                            var st = cui.Split('(');
                             if (st.Length >= 1)
                             {
-                                an = st[0].Trim();
+                                cui = st[0].Trim();
                             }
                         }
-                        if (luna.Length == 6)
+                        if (perioada.Length == 6)
                         {
-                            sursa = luna.Substring(0, 2);
-                            sursa2 = luna.Substring(2, 4);
+                            luna = perioada.Substring(0, 2);
+                            an = perioada.Substring(2, 4);
                         }
                         else
                         {
-                            sursa = luna.Substring(0, 1);
-                            sursa2 = luna.Substring(1, 4);
+                            luna = perioada.Substring(0, 1);
+                            an = perioada.Substring(1, 4);
                         }
 
-                        dstpath = Extra.getDstPathArhivare(t, path, firma, an, sursa, sursa2, tip, false);
+                        dstpath = Extra.getDstPathArhivare(structura, path, firma, cui, luna, an, tip, false);
                         if (Extra.arhivarePath2 != "")
                         {
                             dstpath2 = dstpath.Replace(Extra.arhivarePath, Extra.arhivarePath2);
@@ -518,25 +518,25 @@ namespace melnevel
                             Firme[firma] = new SortedDictionary<string, Tuple<bool, bool>>();
                         }
                         var Perioade = Firme[firma];
-                        if (!Perioade.ContainsKey(tip + "-" + luna))
+                        if (!Perioade.ContainsKey(tip + "-" + perioada))
                         {
                             // A receipt with no matching declaration appears in the report with
                             // "---" in the declaration column.
-                            Perioade[tip + "-" + luna] = new Tuple<bool, bool>(false, true);
+                            Perioade[tip + "-" + perioada] = new Tuple<bool, bool>(false, true);
                         }
                         else
                         {
                             // This keeps the declaration flag already set for the period and only
                             // marks the receipt as present.
-                            bool d = Perioade[tip + "-" + luna].Item1;
-                            Perioade[tip + "-" + luna] = new Tuple<bool, bool>(d, true);
+                            bool d = Perioade[tip + "-" + perioada].Item1;
+                            Perioade[tip + "-" + perioada] = new Tuple<bool, bool>(d, true);
                         }
                         // Unlike declarations, the destination-2 copy is made before the existence
                         // check. It always goes to the primary-equivalent folder, and the return
                         // value of getDstPathArhivare is discarded.
                         if (dstpath2 != "")
                         {
-                            Extra.getDstPathArhivare(t, path, firma, an, sursa, sursa2, tip, true);
+                            Extra.getDstPathArhivare(structura, path, firma, cui, luna, an, tip, true);
                             Extra.CopyFile(fl, dstpath2 + "\\" + dstFile);
                         }
                         if (System.IO.File.Exists(dstpath + "\\" + dstFile))
@@ -544,12 +544,12 @@ namespace melnevel
                             if (!tva112)
                             {
                                 Extra.CopyFile(fl, dstpath + "\\" + dstFile);
-                                dstpath = Extra.getDstPathArhivare(t, path, firma, an, sursa, sursa2, tip, true);
+                                dstpath = Extra.getDstPathArhivare(structura, path, firma, cui, luna, an, tip, true);
                                 Extra.MoveFile(fl, dstpath + "\\" + dstFile);
                             }
                             else
                             {
-                                dstpath = Extra.getDstPathArhivare(t, path, firma, an, sursa, sursa2, tip, true);
+                                dstpath = Extra.getDstPathArhivare(structura, path, firma, cui, luna, an, tip, true);
                                 dstpath = dstpath.Replace(Extra.arhivarePath, Extra.arhivarePath3);
                                 Extra.MoveFile(fl, dstpath + "\\" + dstFile);
                             }
@@ -561,13 +561,13 @@ namespace melnevel
                         }
                     } catch (Exception exr)
                     {
-                        proc.Add("Recipise:" + System.IO.Path.GetFileName(fl) + " Eroare procesare");
+                        neprocesate.Add("Recipise:" + System.IO.Path.GetFileName(fl) + " Eroare procesare");
                         outGlob = outGlob + System.IO.Path.GetFileName(fl) + " " + exr.ToString() + "\n";
                     }
                 }
                 else
                 {
-                    proc.Add("Recipise:" + System.IO.Path.GetFileName(fl) + " : Format nume nerecunoscut");
+                    neprocesate.Add("Recipise:" + System.IO.Path.GetFileName(fl) + " : Format nume nerecunoscut");
                 }
             }
 
@@ -842,7 +842,7 @@ namespace melnevel
                     nested.AddCell(cellN);
 
                     tExterior.AddCell(nested);
-                    divExterior.KeepTogether = true; // This is to keep the spaces title and total area together on the same afacere
+                    divExterior.KeepTogether = true; // This is to keep the spaces title and total area together on the same page
                     divExterior.AddElement(new Paragraph($"Raport arhivare {DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss")}", new Font(Font.TIMES_ROMAN, 16, Font.BOLD)));
                     divExterior.AddElement(new Paragraph("   "));
                     divExterior.AddElement(tExterior);
@@ -875,11 +875,11 @@ namespace melnevel
                         divExterior.AddElement(new Paragraph($"eFacturi incarcate arhivate: {nrenc.ToString()}"));
                     }
 
-                    if (proc.Count > 0)
+                    if (neprocesate.Count > 0)
                     {
                         divExterior.AddElement(new Paragraph("   "));
-                        divExterior.AddElement(new Paragraph($"Fisiere neprocesate: {proc.Count.ToString()} : "));
-                        foreach (string pf in proc)
+                        divExterior.AddElement(new Paragraph($"Fisiere neprocesate: {neprocesate.Count.ToString()} : "));
+                        foreach (string pf in neprocesate)
                         {
                             divExterior.AddElement(new Paragraph(pf));
                         }
