@@ -60,8 +60,7 @@ namespace melnevel
             cb4200SendMailAuth.Items.Add("SSL/TLS");
             cb4200SendMailAuth.Items.Add("STARTTLS");
             cb4200SendMailAuth.Items.Add("STARTTLS dacă există");
-            int autosel = (int)Registry.GetValue(regPath, "4200auth", 0);
-            cb4200SendMailAuth.SelectedIndex = autosel;
+            cb4200SendMailAuth.SelectedIndex = (int)Registry.GetValue(regPath, "4200auth", 0);
 
             cbLuna.Items.Add("");
             cbLuna.Items.Add("1");
@@ -541,8 +540,7 @@ namespace melnevel
                 foreach (KeyValuePair<string, Extra.CuiInfo> c in Extra.cuiNuiInfo.cuiInfo)
                 {
                     ListBoxItem lbi = new ListBoxItem();
-                    string val = c.Key + " - " + c.Value.denumire;
-                    lbi.Content = val;
+                    lbi.Content = c.Key + " - " + c.Value.denumire;
                     lbi.Tag = c.Key;
                     sel.srcAvailable.Add(lbi);
                 }
@@ -890,7 +888,7 @@ namespace melnevel
 
         private string importSaga(string id, string cui, string _xml, string cui_cod, bool isPS)
         {
-            string ciel_cod = "", ret = "Import SAGA pentru CUI " + cui;
+            string saga_cod = "", ret = "Import SAGA pentru CUI " + cui;
             if (!sagaPathsOk)
             {
                 ret += " Nu am cale Saga corecta.";
@@ -907,9 +905,9 @@ namespace melnevel
                 XmlDocument doc = new XmlDocument();
                 doc.LoadXml(Regex.Unescape(_xml));
                 xn = doc.FirstChild;
-                ciel_cod = xn.Attributes["idR"].Value.ToString().Substring(0, 10);
-                ret = ret + ", NUI " + ciel_cod + ", data " + xn.Attributes["idR"].Value.ToString().Substring(10, 14) + ". ";
-                mw.TabProcesare.setCurrentFile("CUI " + cui + ", NUI " + ciel_cod + " /  Luna " + xn.Attributes["idR"].Value.ToString().Substring(14, 2) + " Zi " + xn.Attributes["idR"].Value.ToString().Substring(16, 2));
+                saga_cod = xn.Attributes["idR"].Value.ToString().Substring(0, 10);
+                ret = ret + ", NUI " + saga_cod + ", data " + xn.Attributes["idR"].Value.ToString().Substring(10, 14) + ". ";
+                mw.TabProcesare.setCurrentFile("CUI " + cui + ", NUI " + saga_cod + " /  Luna " + xn.Attributes["idR"].Value.ToString().Substring(14, 2) + " Zi " + xn.Attributes["idR"].Value.ToString().Substring(16, 2));
 
                 dataz = new DateTime(Convert.ToInt32(xn.Attributes["idR"].Value.ToString().Substring(10, 4)),
                    Convert.ToInt32(xn.Attributes["idR"].Value.ToString().Substring(14, 2)),
@@ -920,7 +918,7 @@ namespace melnevel
                 wc.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
                 reqparm = new NameValueCollection();
                 reqparm.Add("certUid", Extra.certUid);
-                raspuns = Encoding.UTF8.GetString(wc.UploadValues(new Uri((string)Application.Current.FindResource("appUrl") + "/a4200/getNuiInfo/" + cui + "/" + ciel_cod + "/" + cui_cod), "POST", reqparm));
+                raspuns = Encoding.UTF8.GetString(wc.UploadValues(new Uri((string)Application.Current.FindResource("appUrl") + "/a4200/getNuiInfo/" + cui + "/" + saga_cod + "/" + cui_cod), "POST", reqparm));
 
                 if (raspuns.Length == 0)
                 {
@@ -1071,9 +1069,9 @@ namespace melnevel
                     {
                         if (r1.HasRows)
                         {
-                            if (!int.TryParse(r1["cnt"] as string, out int first))
+                            if (!int.TryParse(r1["cnt"] as string, out int nrExistente))
                                 throw new Exception("eroare verificare existenta bon " + doc_ser);
-                            if (first > 0)
+                            if (nrExistente > 0)
                             {
                                 ret = ret + " Bonul " + doc_ser + " exista deja in saga";
                                 g1.Close();
@@ -1123,7 +1121,7 @@ namespace melnevel
                         string curCod = "";
                         string tva = "0";
 
-                        float zero_value = 0, zero_tva = 0;
+                        float curVal = 0, curTva = 0;
                         if (node.Name == "coteZ" && _xml.StartsWith("<rB"))
                         {
                             tva = node.Attributes["cota"].Value;
@@ -1131,14 +1129,14 @@ namespace melnevel
                             if (tva == "9" || tva == "09") { curCod = cont_rate_9; }
                             if (tva == "5" || tva == "05") { curCod = cont_rate_5; }
                             if (tva == "0" || tva == "00") { curCod = cont_rate_0; }
-                            zero_value = Convert.ToSingle(node.Attributes["valOp"].Value);
-                            if (zero_value == 0) continue;
-                            zero_tva = Convert.ToSingle(node.Attributes["tva"].Value);
+                            curVal = Convert.ToSingle(node.Attributes["valOp"].Value);
+                            if (curVal == 0) continue;
+                            curTva = Convert.ToSingle(node.Attributes["tva"].Value);
                         }
                         if (node.Name == "set")
                         {
                             curCod = cont_rate_0;
-                            zero_tva = 0;
+                            curTva = 0;
                             foreach (XmlNode node2 in xn.ChildNodes)
                             {
                                 if (node2.Name == "coteZ")
@@ -1148,18 +1146,18 @@ namespace melnevel
                                     if (tva == "9" || tva == "09") { curCod = cont_rate_9; }
                                     if (tva == "5" || tva == "05") { curCod = cont_rate_5; }
                                     if (tva == "0" || tva == "00") { curCod = cont_rate_0; }
-                                    zero_tva = Convert.ToSingle(node2.Attributes["tva"].Value);
+                                    curTva = Convert.ToSingle(node2.Attributes["tva"].Value);
                                 }
                             }
-                            zero_value = Convert.ToSingle(node.Attributes["totSet"].Value);
+                            curVal = Convert.ToSingle(node.Attributes["totSet"].Value);
                         }
                         if (ky == 0)
                         {
                             curCod = cont_rate_0;
-                            zero_value = ant_cas;
-                            zero_tva = 0;
+                            curVal = ant_cas;
+                            curTva = 0;
                         }
-                        if (zero_value - zero_tva == 0) continue;
+                        if (curVal - curTva == 0) continue;
 
                         g1.Close();
                         g1 = new OleDbConnection("Provider=vfpoledb.1;Data Source=" + iesDetPath + ";Collating Sequence=general;");
@@ -1181,12 +1179,12 @@ namespace melnevel
                             }
                             cmd1.Parameters.AddWithValue("@id_u", id_u);
                             cmd1.Parameters.AddWithValue("@id_iesire", nr1);
-                            cmd1.Parameters.AddWithValue("@denumire", "Incasari cota TVA " + tva + " (" + ciel_cod + ")");
+                            cmd1.Parameters.AddWithValue("@denumire", "Incasari cota TVA " + tva + " (" + saga_cod + ")");
                             cmd1.Parameters.AddWithValue("@tva_art", Convert.ToDecimal(tva));
-                            cmd1.Parameters.AddWithValue("@pret_unitar", Convert.ToDecimal(zero_value - zero_tva));
-                            cmd1.Parameters.AddWithValue("@valoare", Convert.ToDecimal(zero_value - zero_tva));
-                            cmd1.Parameters.AddWithValue("@tva_ded", Convert.ToDecimal(zero_tva));
-                            cmd1.Parameters.AddWithValue("@total", Convert.ToDecimal(zero_value));
+                            cmd1.Parameters.AddWithValue("@pret_unitar", Convert.ToDecimal(curVal - curTva));
+                            cmd1.Parameters.AddWithValue("@valoare", Convert.ToDecimal(curVal - curTva));
+                            cmd1.Parameters.AddWithValue("@tva_ded", Convert.ToDecimal(curTva));
+                            cmd1.Parameters.AddWithValue("@total", Convert.ToDecimal(curVal));
                             if (!isPS)
                             {
                                 cmd1.Parameters.AddWithValue("@cont", curCod);
@@ -1207,8 +1205,8 @@ namespace melnevel
                                 cmd1.Parameters.AddWithValue("@id_nota", nr1);
                                 cmd1.Parameters.AddWithValue("@cont_d", cont_client);
                                 cmd1.Parameters.AddWithValue("@cont_c", curCod);
-                                cmd1.Parameters.AddWithValue("@suma", Convert.ToDecimal(zero_value - zero_tva));
-                                cmd1.Parameters.AddWithValue("@explicatie", "Iesire " + den_client + "(tva " + tva + "%, " + ciel_cod + ")");
+                                cmd1.Parameters.AddWithValue("@suma", Convert.ToDecimal(curVal - curTva));
+                                cmd1.Parameters.AddWithValue("@explicatie", "Iesire " + den_client + "(tva " + tva + "%, " + saga_cod + ")");
                                 cmd1.Parameters.Add("@data", OleDbType.DBDate).Value = dataz;
                                 cmd1.Parameters.AddWithValue("@id_cont_d", cont_client);
                                 cmd1.Parameters.AddWithValue("@id_cont_c", curCod);
@@ -1235,7 +1233,7 @@ namespace melnevel
                             cmd1.Parameters.AddWithValue("@id_nota", nr1);
                             cmd1.Parameters.AddWithValue("@cont_d", cont_client);
                             cmd1.Parameters.AddWithValue("@suma", Convert.ToDecimal(ant_tva));
-                            cmd1.Parameters.AddWithValue("@explicatie", "TVA client " + den_client + " (" + ciel_cod + ")");
+                            cmd1.Parameters.AddWithValue("@explicatie", "TVA client " + den_client + " (" + saga_cod + ")");
                             cmd1.Parameters.Add("@data", OleDbType.DBDate).Value = dataz;
                             cmd1.Parameters.AddWithValue("@id_cont_d", cont_client);
                             cmd1.Parameters.AddWithValue("@ndp", doc_ser);
@@ -1245,7 +1243,7 @@ namespace melnevel
                 }
                 g1.Close();
 
-                int manu2 = id_u;
+                int idNota = id_u;
 
                 int last = 0;
                 foreach (XmlNode node in xn.ChildNodes)
@@ -1288,11 +1286,11 @@ namespace melnevel
                                 {
                                     cmd1.CommandText = "INSERT INTO REGISTRU.DBF (id_nota,validat,cont_d,cont_c,suma,cod_valuta,curs,suma_val,tva,explicatie,data,id_cont_d,id_cont_c,categorie,ndp,fel_d,tip,cod,plan,sector,sursa,capitol,articol) " +
                                    "VALUES (?,'l',?,?,?,'',0,0,0,?,?,?,?,'',?,?,'A',?,'','','','','')";
-                                    cmd1.Parameters.AddWithValue("@id_nota", manu2);
+                                    cmd1.Parameters.AddWithValue("@id_nota", idNota);
                                     cmd1.Parameters.AddWithValue("@cont_d", cont);
                                     cmd1.Parameters.AddWithValue("@cont_c", cont_client);
                                     cmd1.Parameters.AddWithValue("@suma", Convert.ToDecimal(factv));
-                                    cmd1.Parameters.AddWithValue("@explicatie", "Incas client " + den_client + " nr.: " + doc_ser + ", " + ciel_cod);
+                                    cmd1.Parameters.AddWithValue("@explicatie", "Incas client " + den_client + " nr.: " + doc_ser + ", " + saga_cod);
                                     cmd1.Parameters.Add("@data", OleDbType.DBDate).Value = dataz;
                                     cmd1.Parameters.AddWithValue("@id_cont_d", cont);
                                     cmd1.Parameters.AddWithValue("@id_cont_c", cont_client);
@@ -1313,10 +1311,10 @@ namespace melnevel
                                     float tb = Convert.ToSingle(factv) - (Convert.ToSingle(factv) / (ant_cas / ant_baza));
                                     cmd1.CommandText = "INSERT INTO REGISTRU.DBF (ip,id_nota,validat,suma,cod_valuta,curs,suma_val,tva,explicatie,data,id_cont_d,id_cont_c,categorie,ndp,fel_d,tip_o,cod) " +
                                    "VALUES ('IF',?,'',?,'',0,0,?,?,?,?,?,'',?,'','007',?)";
-                                    cmd1.Parameters.AddWithValue("@id_nota", manu2);
+                                    cmd1.Parameters.AddWithValue("@id_nota", idNota);
                                     cmd1.Parameters.AddWithValue("@suma", Convert.ToDecimal(factv));
                                     cmd1.Parameters.AddWithValue("@tva", Convert.ToDecimal(tb));
-                                    cmd1.Parameters.AddWithValue("@explicatie", "Incas client " + den_client + " nr.: " + doc_ser + ", " + ciel_cod);
+                                    cmd1.Parameters.AddWithValue("@explicatie", "Incas client " + den_client + " nr.: " + doc_ser + ", " + saga_cod);
                                     cmd1.Parameters.Add("@data", OleDbType.DBDate).Value = dataz;
                                     cmd1.Parameters.AddWithValue("@id_cont_d", cont);
                                     cmd1.Parameters.AddWithValue("@id_cont_c", cont_client);
@@ -1341,21 +1339,21 @@ namespace melnevel
                                     cmd1.CommandText = "INSERT INTO NOTE_FACTURI.DBF (ID_NOTA,ID_FACTURA,DATA,SUMA,TVAINC,TVA_P,IS_STORN,ASOC) " +
                                     "VALUES (?,?,?,?,0,0,0,0)";
                                 }
-                                cmd1.Parameters.AddWithValue("@id_nota", manu2);
+                                cmd1.Parameters.AddWithValue("@id_nota", idNota);
                                 cmd1.Parameters.AddWithValue("@id_factura", nr1);
                                 cmd1.Parameters.Add("@data", OleDbType.DBDate).Value = dataz;
                                 cmd1.Parameters.AddWithValue("@suma", Convert.ToDecimal(factv));
                                 cmd1.ExecuteNonQuery();
                             }
                             g1.Close();
-                            manu2++;
+                            idNota++;
                             if (last == 0)
                                 break;
                         }
                     }
                 }
 
-                int fmax = manu2 - 1;
+                int fmax = idNota - 1;
                 g1 = new OleDbConnection("Provider=vfpoledb.1;Data Source=" + societDbf + ";Collating Sequence=general;");
                 g1.Open();
                 using (OleDbCommand cmd1 = new OleDbCommand())
@@ -1366,7 +1364,7 @@ namespace melnevel
                 }
                 g1.Close();
                 reqparm.Add("id", id);
-                wc.UploadValues(new Uri((string)Application.Current.FindResource("appUrl") + "/a4200/confirmNuiExport/" + cui + "/" + ciel_cod), "POST", reqparm);
+                wc.UploadValues(new Uri((string)Application.Current.FindResource("appUrl") + "/a4200/confirmNuiExport/" + cui + "/" + saga_cod), "POST", reqparm);
                 g1.Close();
             }
             catch (Exception e)
@@ -1374,7 +1372,7 @@ namespace melnevel
                 if (g1 != null)
                     g1.Close();
                 ret += ": EROARE IMPORT. VERIFICATI MANUAL IN SAGA !!";
-                Extra.ev_log("Import saga, cui " + cui + " nui " + ciel_cod + " " + e.ToString(), true);
+                Extra.ev_log("Import saga, cui " + cui + " nui " + saga_cod + " " + e.ToString(), true);
             }
             return ret;
         }

@@ -58,7 +58,6 @@ namespace melnevel
                 return;
             }
 
-            Window win2 = Window.GetWindow(this);
             RaiseEvent(new RoutedEventArgs(tabRobot.StartRobot));
         }
 

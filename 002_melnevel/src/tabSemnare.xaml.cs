@@ -24,8 +24,7 @@ namespace melnevel
             }
             // The setting is written as a DWord and comes back as an int. If the value is missing
             // or of another type, the cast gives null and index 2 is used.
-            int cbOpreste394_value = (Registry.GetValue(regPath, "cbOpreste394", 2) as int?) ?? 2;
-            cbOpreste394.SelectedIndex = cbOpreste394_value;
+            cbOpreste394.SelectedIndex = (Registry.GetValue(regPath, "cbOpreste394", 2) as int?) ?? 2;
         }
         //Representation of the Routed Event. A Static readonly field can be called without instanciate its enclosing class.
         public static readonly RoutedEvent Semnare = EventManager.RegisterRoutedEvent("Semnare", RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(tabSemnare));

@@ -122,8 +122,7 @@ namespace melnevel
                 foreach (KeyValuePair<string, Extra.CuiInfo> CUI in Extra.cuiNuiInfo.cuiInfo)
                 {
                     ListBoxItem lbi = new ListBoxItem();
-                    string val = CUI.Key + " - " + CUI.Value.denumire;
-                    lbi.Content = val;
+                    lbi.Content = CUI.Key + " - " + CUI.Value.denumire;
                     lbi.Tag = CUI.Key;
                     sel.srcAvailable.Add(lbi);
                 }
@@ -178,7 +177,7 @@ namespace melnevel
             string basedst = lbDescarcarePath.Text;
 
             mw.anulare = false;
-            Task an = new Task(() =>
+            Task task = new Task(() =>
             {
                 foreach (string s in lcui)
                 {
@@ -194,7 +193,7 @@ namespace melnevel
                     {
                         mw.TabProcesare.setProgres(lcui.Count, pr, er, true);
                         mw.TabProcesare.setCurrentFile("Cerere pentru CUI " + s);
-                        WebClient werr = new WebClient();
+                        WebClient wc = new WebClient();
                         // Example: CUI 123 for a client whose name is longer than 15 characters
                         // gives <folder>\123_<first 15 chars>_Termene_ro_<ddMMyyyy_HHmm>.pdf; an
                         // unknown CUI leaves the name part empty.
@@ -210,7 +209,7 @@ namespace melnevel
 
                         // This call runs synchronously inside the task; an exception here ends the
                         // whole loop, so later CUIs get no log line.
-                        byte[] r = werr.UploadValues(new Uri((string)Application.Current.FindResource("appUrl") + "/termene/getRaport"), "POST", reqparm);
+                        byte[] r = wc.UploadValues(new Uri((string)Application.Current.FindResource("appUrl") + "/termene/getRaport"), "POST", reqparm);
                         // A valid reply starts with the PDF signature "%PDF"; any other body is
                         // taken as a server error text and logged as ASCII.
                         if (r.Length < 4 || (r[0] != 0x25 || r[1] != 0x50 || r[2] != 0x44 || r[3] != 0x46))
@@ -288,15 +287,15 @@ Echipa obdelix
             });
             // Runs after the task ends, even if it faulted; UI updates are marshalled back to the
             // dispatcher because the task runs off the UI thread.
-            an.ContinueWith((Task) =>
+            task.ContinueWith(t =>
             {
                 Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
                     hideProgress();
-                    if (Task.IsFaulted)
+                    if (t.IsFaulted)
                     {
-                        Extra.ev_log("termene " + Task.Exception.ToString(), true);
-                        ret.Add(log + " EROARE / " + Task.Exception.InnerException.Message);
+                        Extra.ev_log("termene " + t.Exception.ToString(), true);
+                        ret.Add(log + " EROARE / " + t.Exception.InnerException.Message);
                     }
                     foreach (string s in ret)
                     {
@@ -319,7 +318,7 @@ Echipa obdelix
                     re.ShowDialog();
                 }));
             });
-            an.Start();
+            task.Start();
         }
 
         /// <summary>
@@ -329,7 +328,6 @@ Echipa obdelix
         /// </summary>
         private void BtnEmail_Click(object sender, RoutedEventArgs e)
         {
-            Window win = Window.GetWindow(this);
             TabItem item = this.Parent as TabItem;
             // Stores the TabControl in the field p so the continuation can re-enable it after the
             // background send.
@@ -360,7 +358,7 @@ Echipa obdelix
                     MessageBox.Show(ex.ToString(), "Eroare verificare setari", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             });
-            t1.ContinueWith((Task) =>
+            t1.ContinueWith(t =>
             {
                 Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
@@ -370,7 +368,7 @@ Echipa obdelix
             });
             t1.Start();
         }
-        private void ButtonSchimbaCale(object sender, RoutedEventArgs e)
+        private void ButtonDeschideCale(object sender, RoutedEventArgs e)
         {
             // Opens the Termene.ro reports folder in the shell; the folder shown in the label is
             // built from the same path.

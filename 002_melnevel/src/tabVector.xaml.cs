@@ -54,7 +54,6 @@ namespace melnevel
         private void BtnPrint_Click(object sender, RoutedEventArgs e)
         {
             Extra.getServerStatus();
-            Window win = Window.GetWindow(this);
             TabItem item = this.Parent as TabItem;
             TabControl p = item.Parent as TabControl;
             string pdfFile = "";
@@ -90,7 +89,7 @@ namespace melnevel
                 }
                 return;
             });
-            t1.ContinueWith((Task) =>
+            t1.ContinueWith(t =>
             {
                 Application.Current.Dispatcher.Invoke(new Action(() =>
                 {

@@ -73,10 +73,8 @@ namespace melnevel
 			// Stored as a DWord by CbDepunereRetryCb_Click; the cast fails if the value exists
 			// with another kind, and an index beyond the list leaves the ComboBox without a
 			// selection.
-			i = (int)Registry.GetValue(regPath, "cbDepunereRetryInterval", 0);
-			cbDepunereRetryInterval.SelectedIndex = i;
-			i = (int)Registry.GetValue(regPath, "cbDepunereRetryTimes", 0);
-			cbDepunereRetryTimes.SelectedIndex = i;
+			cbDepunereRetryInterval.SelectedIndex = (int)Registry.GetValue(regPath, "cbDepunereRetryInterval", 0);
+			cbDepunereRetryTimes.SelectedIndex = (int)Registry.GetValue(regPath, "cbDepunereRetryTimes", 0);
 			if ((string)Registry.GetValue(regPath, "continuaDupaDepunere", "") == "1" )
 			{
 				cbContinua.IsChecked = true;
