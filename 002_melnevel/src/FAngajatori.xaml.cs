@@ -117,8 +117,8 @@ namespace melnevel
             if (dep is DataGridCell)
             {
 
-                var grid = dep as DataGridCell;
-                grid.Focus();
+                var cell = dep as DataGridCell;
+                cell.Focus();
 
 
                 while (dep != null && !(dep is DataGridRow))
@@ -136,13 +136,13 @@ namespace melnevel
 
                     var item = row.Item as Angajator;
                     var contextMenu = new ContextMenu();
-                    var menuItemDelete = new MenuItem();
-                    menuItemDelete.Header = "Editează companie";
-                    menuItemDelete.Click += (x, y) =>
+                    var menuItemEdit = new MenuItem();
+                    menuItemEdit.Header = "Editează companie";
+                    menuItemEdit.Click += (x, y) =>
                     {
                         edit(item);
                     };
-                    contextMenu.Items.Add(menuItemDelete);
+                    contextMenu.Items.Add(menuItemEdit);
 
                     contextMenu.IsOpen = true;
                 }

@@ -69,14 +69,14 @@ namespace melnevel {
         }
 
         /// <summary>
-        /// Downloads template w once, then builds one document per checked employee named
+        /// Downloads the template once, then builds one document per checked employee named
         /// prefix_surname firstname.docx; Extra.docReplace fills the placeholders.
         /// </summary>
-        private void genericDoc(string w, string prefix) {
+        private void genericDoc(string template, string prefix) {
             
-            string local_file_2 = System.IO.Path.GetTempPath() + "\\" + System.IO.Path.GetRandomFileName();
-            WebClient cln_2 = new WebClient();
-            cln_2.DownloadFile((string)Application.Current.FindResource("appUrl") + "/doc/" + w, local_file_2);
+            string local_file = System.IO.Path.GetTempPath() + "\\" + System.IO.Path.GetRandomFileName();
+            WebClient cln = new WebClient();
+            cln.DownloadFile((string)Application.Current.FindResource("appUrl") + "/doc/" + template, local_file);
 
             string docPath;
 
@@ -84,8 +84,8 @@ namespace melnevel {
                 if (ng.chk == true) {
 
                     docPath = Extra.resursePath + "\\";
-                    // The folder name is the registered company name plus "_" when the CUI is
-                    // known, otherwise just the CUI. If the CUI is empty, files go straight into
+                    // The folder name is the registered company name, "_" and the CUI when the
+                    // CUI is known, otherwise just the CUI. If the CUI is empty, files go straight into
                     // the resources folder.
                     if (ang.cui != "") {
                         if (Extra.cuiNuiInfo.cuiInfo.Keys.Contains(ang.cui)) {
@@ -104,7 +104,7 @@ namespace melnevel {
 
                     // The template is reloaded for every employee, because ReplaceText edits the
                     // loaded copy in place.
-                    var doc = DocX.Load(local_file_2);
+                    var doc = DocX.Load(local_file);
                     Extra.docReplace(doc, ng, ang);
                     doc.SaveAs(docPath);
 
@@ -117,7 +117,7 @@ namespace melnevel {
             // The temporary template is deleted only if generation got this far. A failure to
             // delete is ignored.
             try {
-                File.Delete(local_file_2);
+                File.Delete(local_file);
             }
             catch {
 
@@ -125,8 +125,8 @@ namespace melnevel {
         }
 
         /// <summary>
-        /// Same flow as genericDoc for the h217.docx template, but the fields of Angajator and
-        /// Angajat are filled by reflection.
+        /// Same flow as genericDoc for the h217.docx template, with the reflection loop of
+        /// Extra.docReplace written out here.
         /// </summary>
         private void h217() {
             string local_file = System.IO.Path.GetTempPath() + "\\" + System.IO.Path.GetRandomFileName();
@@ -352,12 +352,12 @@ namespace melnevel {
             t.Rows[0].Cells[7].Paragraphs[0].Append("Numarul de zile aferente suspendarii contractui individual de munca in perioada starii de urgenta");
             t.Rows[0].Cells[8].Paragraphs[0].Append("Indemnizatia solicitata**");
 
-            int col = 0;
+            int totalSuma = 0;
             foreach (Angajat ng in lista_ang.getAngajatiList(ang.id).Where(s => s.chk == true)) {
 
                 // The first CNP digit decides the birth century: 1 or 2 means 1900s, 5 or 6 means
                 // 2000s. Any other digit, or a CNP shorter than 3 characters, leaves the age empty.
-                string judC = ng.cnp.Length > 2 ? ng.cnp.Substring(0, 1) : "";
+                string primaCifraCnp = ng.cnp.Length > 2 ? ng.cnp.Substring(0, 1) : "";
 
                 double sal = 0.0;
                 double ind = 0.0;
@@ -372,16 +372,16 @@ namespace melnevel {
                     if (ind > 4071) {
                         ind = 4071;
                     }
-                    col += (int)ind;
+                    totalSuma += (int)ind;
                 }
 
                 string varsta="";
 
-                if (judC == "1" || judC == "2") {
+                if (primaCifraCnp == "1" || primaCifraCnp == "2") {
                     // varsta is computed but never written to the table or the sheet.
                     varsta = Convert.ToString(DateTime.Now.Year - 1900 - Convert.ToInt32(ng.cnp.Substring(1, 2)));
                 }
-                if (judC == "5" || judC == "6") {
+                if (primaCifraCnp == "5" || primaCifraCnp == "6") {
                     varsta = Convert.ToString(DateTime.Now.Year - 2000 - Convert.ToInt32(ng.cnp.Substring(1, 2)));
                 }
 
@@ -429,9 +429,7 @@ namespace melnevel {
             // the list.
             doc.ReplaceTextWithObject("{tabel}", t);
 
-            string columna = col.ToString();
-
-            doc.ReplaceText("{totalSuma}", columna, false, RegexOptions.None,
+            doc.ReplaceText("{totalSuma}", totalSuma.ToString(), false, RegexOptions.None,
                             null, null, MatchFormattingOptions.SubsetMatch);
 
             replace = "";

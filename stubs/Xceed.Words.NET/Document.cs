@@ -1,5 +1,5 @@
 // Stand-in for Xceed DocX's Xceed.Document.NET types, which are not served here. This is not DocX: only the
-// members 002_melnevel uses (GenerareSelectie.xaml.cs) are here, written from those callers, over
+// members 002_melnevel uses (GenerareSelectie.xaml.cs, Extra.docReplace) are here, written from those callers, over
 // DocumentFormat.OpenXml elements.
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
