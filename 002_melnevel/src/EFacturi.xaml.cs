@@ -91,8 +91,7 @@ namespace melnevel {
 
 			// Here only "1" is acted on, so any other value leaves the checkbox at its designer
 			// default.
-			string cbMailsFacturi = (string)Registry.GetValue(regPath, "cbMaileFacturi", "");
-			if (cbMailsFacturi == "1") {
+			if ((string)Registry.GetValue(regPath, "cbMaileFacturi", "") == "1") {
 				this.cbMaileFacturi.IsChecked = true;
 			} 
 		}
