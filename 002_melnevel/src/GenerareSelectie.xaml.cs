@@ -85,8 +85,8 @@ namespace melnevel {
 
                     docPath = Extra.resursePath + "\\";
                     // The folder name is the registered company name, "_" and the CUI when the
-                    // CUI is known, otherwise just the CUI. If the CUI is empty, files go straight into
-                    // the resources folder.
+                    // CUI is known, otherwise just the CUI. If the CUI is empty, files go straight
+                    // into the resources folder.
                     if (ang.cui != "") {
                         if (Extra.cuiNuiInfo.cuiInfo.Keys.Contains(ang.cui)) {
                             docPath += Extra.cuiNuiInfo.cuiInfo[ang.cui].denumire + "_";
